@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Net;
+using PCLinkService.Utility;
+using PCLinkService.Common;
+
+namespace PCLinkService
+{
+    class UpdateAndroidConfig
+    {
+        public static void UpdateAndroidConfiguration(string strLocalOriginFile, string strLocalNewFile, string strRemoteURL)
+        {
+            DateTime nBeforDT = System.DateTime.Now;
+            HttpWebRequest webReq = (HttpWebRequest)HttpWebRequest.Create(strRemoteURL);
+            HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
+
+            Stream stream = webRes.GetResponseStream();
+            int maxlength = 8192;
+            byte[] read = new byte[maxlength];
+
+            try
+            {
+                FileStream fs = new FileStream(strLocalNewFile, FileMode.Create, FileAccess.Write);
+                int tempBytes = 0;
+                uint totalBytes = 0;
+                do
+                {
+                    tempBytes = stream.Read(read, 0, read.Length);
+                    totalBytes += Convert.ToUInt32(tempBytes);
+                    if (tempBytes > 0)
+                    {
+                        fs.Write(read, 0, tempBytes);
+                    }
+                } while (tempBytes > 0);
+
+                fs.Close();
+                webRes.Close();
+                stream.Close();
+            }
+            catch (DirectoryNotFoundException de)
+            {
+                BRIVERIADebug.Write(LogType.Error, "UpdateAndroidConfiguration(). DirectoryNotFoundException: \n" + de.ToString());
+                // to create root directory first ...
+
+                Directory.CreateDirectory(Constant.BRIVERIA_PCLINK_APPLICATION_DATA_FOLDER);
+                Directory.CreateDirectory(Constant.BRIVERIA_ANDROID_VIDEO_CONFIG_FOLDER);
+
+                return;
+            }
+            catch (Exception e)
+            {
+                BRIVERIADebug.Write(LogType.Error, "UpdateAndroidConfiguration(). Exception: \n" + e.ToString());
+                return;
+            }
+
+            // remove origin file first...
+            try
+            {
+                FileInfo fiLocalOrigin = new FileInfo(strLocalOriginFile);
+                if (fiLocalOrigin.Exists)
+                {
+                    fiLocalOrigin.Delete();
+                }
+
+                FileInfo fiLocalNew = new FileInfo(strLocalNewFile);
+                fiLocalNew.CopyTo(strLocalOriginFile, true);
+
+                if (fiLocalNew.Exists)
+                {
+                    fiLocalNew.Delete();
+                }
+            }
+            catch (IOException e)
+            {
+                BRIVERIADebug.Write(LogType.Error, "IOException: \n" + e.ToString());
+            }
+
+            DateTime nAfterDT = System.DateTime.Now;
+            TimeSpan ts = nAfterDT.Subtract(nBeforDT);
+
+            BRIVERIADebug.Write(LogType.Info, "UpdateAndroidConfiguration() Done. Cost Time: " + ts.ToString(@"hh\:mm\:ss"));
+        }
+    }
+}
