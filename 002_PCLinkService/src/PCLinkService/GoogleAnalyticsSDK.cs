@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -18,7 +19,7 @@ namespace PCLinkService
 		
 		const string GA_ID = "UA-00000000-0";
 		private static string m_PC_UNIQUE_ID = "";
-		const string GOOGLE_ANALYTICS_URL = "http://www.google-analytics.com/collect";
+		static readonly string GOOGLE_ANALYTICS_URL = ConfigurationManager.AppSettings["GoogleAnalyticsUrl"] ?? "http://www.google-analytics.com/collect";
 		const string PROTOCAL_VERSION = "1";
 		/// <summary>
 		/// Queue files are trimmed only once they reach 5 * 1024 * 1024 = 5,242,880 bytes.
@@ -88,7 +89,7 @@ namespace PCLinkService
 		/// Posts one event hit. Any failure, including a non-success status, appends the hit to the
 		/// queue file on a pool thread instead of throwing.
 		/// </summary>
-		public async Task sendEvent(bool canTrim, string category, string action, string label, int? value)
+		public async Task sendEvent(bool canTrim, string category, string action, string label = null, int? value = null)
 		{
 			HttpClient client;
 			Dictionary<string, string> parameters;
@@ -138,7 +139,7 @@ namespace PCLinkService
 					{
 						// canTrim is stored as the ct field and decides whether trimming may drop
 						// this line later.
-						saveToFile(canTrim, "event", category, action, label, value.ToString());
+						saveToFile(canTrim, "event", category, action, label, value?.ToString());
 					});
 				}
 				ThreadPool.QueueUserWorkItem(callback);
@@ -148,7 +149,7 @@ namespace PCLinkService
 		/// <summary>
 		/// Same as sendEvent, for timing hits; time is written as utt in the queue line.
 		/// </summary>
-		public async Task sendTiming(bool canTrim, string category, string variableName, long time, string label)
+		public async Task sendTiming(bool canTrim, string category, string variableName, long time, string label = null)
 		{
 			HttpClient client;
 			Dictionary<string, string> parameters;
@@ -286,11 +287,11 @@ namespace PCLinkService
 				messageMap.TryGetValue("ev", out ev);
 				bool canTrim = false;
 				int value = 0;
-				// Uses & rather than &&, so both parses always run.
-				bool result = bool.TryParse(ct, out canTrim) & int.TryParse(ev, out value);
+				// Uses & rather than &&, so both parses always run; a line without ev is sent without a value.
+				bool result = bool.TryParse(ct, out canTrim) & (ev == null || int.TryParse(ev, out value));
 				if (result)
 				{
-					sendEvent(canTrim, ec, ea, el, value);
+					sendEvent(canTrim, ec, ea, el, ev == null ? (int?)null : value);
 				}
 			}
 			else if (t.Equals("timing"))
