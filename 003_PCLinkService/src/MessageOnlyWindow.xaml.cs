@@ -1,5 +1,4 @@
 using PCLinkService.Utility;
-using PCLinkServiceManager;
 using System;
 using System.Linq;
 using System.Windows;
@@ -9,7 +8,6 @@ using System.Windows.Threading;
 using PCLinkService.Common;
 using System.Windows.Interop;
 using System.Diagnostics;
-using PCLinkService.Device;
 using System.Runtime.InteropServices;
 using System.Threading;
 

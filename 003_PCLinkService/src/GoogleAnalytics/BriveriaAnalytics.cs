@@ -18,7 +18,12 @@ namespace PCLinkService.GoogleAnalytics
     /// </summary>
     public static class BriveriaAnalytics
     {
-        
+        // The tray opens settings while no phone is connected, and reports it as from the tray.
+        public enum GAEventSettingsConnectStatus
+        {
+            DISCONNECTED = (int)SettingsStartFrom.SystemTray,
+        }
+
         /// <summary>
         /// First argument to every send; install and uninstall counts pass the "can not be delete"
         /// flag, ordinary feature events the other.

@@ -116,14 +116,14 @@ namespace PCLinkService.GoogleAnalytics
         /// Opens or creates the subkey, so reading never fails for a missing key; any error,
         /// including a non-integer value, returns the default.
         /// </summary>
-        private static int RegReadDwordVal(string KeyName, int idefault)
+        internal static int RegReadDwordVal(string KeyName, int idefault, string subKey = REGISTRY_SUB_KEY)
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.CreateSubKey(REGISTRY_SUB_KEY);
+                RegistryKey rk = Registry.CurrentUser.CreateSubKey(subKey);
                 if (rk == null)
                 {
-                    BRIVERIADebug.WriteLine(LogType.Error, "RegReadDwordVal(). Error! failed to create subkey: " + REGISTRY_SUB_KEY);
+                    BRIVERIADebug.WriteLine(LogType.Error, "RegReadDwordVal(). Error! failed to create subkey: " + subKey);
                     return idefault;
                 }
 
@@ -143,14 +143,14 @@ namespace PCLinkService.GoogleAnalytics
             }
         }
 
-        private static string RegReadStringVal(string KeyName, string strdefault)
+        internal static string RegReadStringVal(string KeyName, string strdefault, string subKey = REGISTRY_SUB_KEY)
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.CreateSubKey(REGISTRY_SUB_KEY);
+                RegistryKey rk = Registry.CurrentUser.CreateSubKey(subKey);
                 if (rk == null)
                 {
-                    BRIVERIADebug.WriteLine(LogType.Error, "RegReadStringVal(). Error! failed to create subkey: " + REGISTRY_SUB_KEY);
+                    BRIVERIADebug.WriteLine(LogType.Error, "RegReadStringVal(). Error! failed to create subkey: " + subKey);
                     return strdefault;
                 }
 
@@ -171,11 +171,11 @@ namespace PCLinkService.GoogleAnalytics
         /// <summary>
         /// Returns false and logs instead of throwing when the key cannot be opened or written.
         /// </summary>
-        private static bool RegWriteVal(string KeyName, object Value, RegistryValueKind type)
+        internal static bool RegWriteVal(string KeyName, object Value, RegistryValueKind type, string subKey = REGISTRY_SUB_KEY)
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.CreateSubKey(REGISTRY_SUB_KEY);
+                RegistryKey rk = Registry.CurrentUser.CreateSubKey(subKey);
 
                 rk.SetValue(KeyName, Value, type);
                 rk.Close();

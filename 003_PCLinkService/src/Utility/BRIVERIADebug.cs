@@ -16,17 +16,18 @@ namespace PCLinkService.Utility
         private static StreamWriter m_LogFile;
 
         /// <summary>
-        /// GetFiles runs outside the try, so a missing folder throws to the caller. Deletion stops
-        /// at the first file that fails and leaves the rest.
+        /// A missing log folder is logged, not thrown, since Init creates it only afterwards.
+        /// Deletion stops at the first file that fails and leaves the rest.
         /// </summary>
         static private void CleanLogsNow()
         {
             WriteLine(LogType.Info, "CleanLogsNow().");
             
             DirectoryInfo m_LogDir = new DirectoryInfo(Constant.BRIVERIA_PCLINK_LOG_FOLDER);
-            FileInfo[] m_LogFileArray = m_LogDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
+            FileInfo[] m_LogFileArray = null;
             try
             {
+                m_LogFileArray = m_LogDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
                 foreach (FileInfo log in m_LogFileArray)
                 {
                     File.Delete(log.FullName);

@@ -1,4 +1,3 @@
-using PCLinkService.Device;
 
 namespace PCLinkService.Utility
 {    
