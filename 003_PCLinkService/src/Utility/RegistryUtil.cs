@@ -99,7 +99,8 @@ namespace PCLinkService.Utility
         public static void EnableLaunchMirrorFirstWifi(bool bEnable) { WriteFlag(REGISTRY_LAUNCH_MIRROR_FIRST_WIFI, bEnable); }
         public static void EnableLaunchMirrorFirstUsb(bool bEnable) { WriteFlag(REGISTRY_LAUNCH_MIRROR_FIRST_USB, bEnable); }
 
-        // false once the setup wizard has been completed.
+        // True until the setup wizard has been completed once, so a first start shows it.
+        public static bool GetSetupWizard() { return ReadFlag(REGISTRY_SETUP_WIZARD, true); }
         public static void SetSetupWizard(bool bShow) { WriteFlag(REGISTRY_SETUP_WIZARD, bShow); }
 
         // Opt-ins to the test upgrade channels.
