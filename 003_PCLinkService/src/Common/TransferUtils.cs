@@ -27,5 +27,15 @@ namespace PCLinkService.Common
             return new byte[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
         }
 
+        public static byte[] longToByteArray(long value)
+        {
+            byte[] b = new byte[8];
+            for (int i = 7; i >= 0; i--, value >>= 8)
+            {
+                b[i] = (byte)value;
+            }
+            return b;
+        }
+
     }
 }

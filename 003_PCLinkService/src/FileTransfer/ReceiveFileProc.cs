@@ -211,6 +211,7 @@ namespace PCLinkService.FileTransfer
                             {
                                 fileName = tmpFileName + "(" + (prefix++) + ")" + extention;
                             }
+                            FirstFileName = FirstFileName ?? fileName;
                             fileStream = new FileStream(targetPath + fileName, FileMode.Create);
                             break;
                         }

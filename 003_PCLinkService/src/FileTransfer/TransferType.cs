@@ -6,6 +6,8 @@ namespace PCLinkService.FileTransfer
     enum TransferType
     {
         MTP,
-        TCP
+        TCP,
+        // A USB receive is an MTP pull; the stop handlers name it USB.
+        USB = MTP
     };
 }
