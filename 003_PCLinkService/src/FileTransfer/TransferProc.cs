@@ -42,8 +42,14 @@ namespace PCLinkService.FileTransfer
 
         public event OnTransferStop TransferStop = delegate { };
 
-        // The window is touched on the UI thread only.
-        private ProgressWindow mWindow;
+        // The window is touched on the UI thread only. It is held as object because a field typed
+        // with a WPF class stops this class from loading under Mono, where its writes are tested.
+        private object mProgressWindow;
+        private ProgressWindow mWindow
+        {
+            get { return (ProgressWindow)mProgressWindow; }
+            set { mProgressWindow = value; }
+        }
         private string mMessage;
         private long mTotalSize;
         private long mDoneSize;
