@@ -72,6 +72,15 @@ namespace PCLinkService
 			public const byte GA_STOP_RECORDING = 73;
 		}
 
+		/// <summary>
+		/// Where a mirror launch comes from; same values as MirrorWindowStartFrom. The normal start
+		/// is 0, which callers pass as a literal.
+		/// </summary>
+		public enum FromWhere
+		{
+			FROM_NOTIFICATION_WINDOW = 1,
+		}
+
         private static NotificationWindow mNotificationWindow;
 		private static NotificationHistoryWindow mNotificationHistoryWindow;
 		private Thread mReceiveThread;

@@ -48,6 +48,7 @@ namespace PCLinkService.Utility
 
         // 1 keeps the notification channel when the mirror closes; 0 goes back to connecting.
         public static int IsKeepReceivingNotification() { return ReadInt(REGISTRY_KEEP_RECEIVING_NOTIFICATION, 1); }
+        public static void SetKeepReceivingNotification(int iKeep) { WriteInt(REGISTRY_KEEP_RECEIVING_NOTIFICATION, iKeep); }
 
         // Feature bits the phone reported (Utility/Features.cs); 0 while no phone is connected.
         public static int GetAndroidFeatureSet() { return ReadInt(REGISTRY_ANDROID_FEATURE_SET, 0); }
@@ -89,6 +90,7 @@ namespace PCLinkService.Utility
             string path = ReadString(REGISTRY_SAVE_FILE_PATH, "");
             return path.Length != 0 ? path : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\PC Link";
         }
+        public static void SetSaveFilePath(string path) { WriteString(REGISTRY_SAVE_FILE_PATH, path); }
 
         public static bool IsAutoConnectionWifi() { return ReadFlag(REGISTRY_AUTO_CONNECTION_WIFI, false); }
         public static bool IsAutoConnectionUsb() { return ReadFlag(REGISTRY_AUTO_CONNECTION_USB, false); }
