@@ -53,7 +53,7 @@ namespace PCLinkService
 
         private Storyboard FadeOutStoryBoard;
 
-        private static string DEFAULT_IMAGE_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) +
+        internal static string DEFAULT_IMAGE_PATH = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) +
 @"\images\briveria_link_icon_default_notification.png";
 
         public event NotifyNotificationClick NotificationClick = delegate { };
