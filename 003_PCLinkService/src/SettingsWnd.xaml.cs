@@ -48,6 +48,10 @@ namespace PCLinkService
             if (!createdNew)
             {
                 BRIVERIADebug.WriteLine(LogType.Warning, "SettingsWnd: a settings window already exists");
+                // This handle does not own the lock, but while it is open the lock exists, and
+                // no later window could take it.
+                m_Mutex.Close();
+                m_Mutex = null;
                 Close();
                 // The owner subscribes after this constructor returns, so it hears of the close
                 // later and drops this window.
