@@ -11,15 +11,16 @@ namespace PCLinkService
         public static void UpdateAndroidConfiguration(string strLocalOriginFile, string strLocalNewFile, string strRemoteURL)
         {
             DateTime nBeforDT = System.DateTime.Now;
-            HttpWebRequest webReq = (HttpWebRequest)HttpWebRequest.Create(strRemoteURL);
-            HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
-
-            Stream stream = webRes.GetResponseStream();
-            int maxlength = 8192;
-            byte[] read = new byte[maxlength];
 
             try
             {
+                HttpWebRequest webReq = (HttpWebRequest)HttpWebRequest.Create(strRemoteURL);
+                HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
+
+                Stream stream = webRes.GetResponseStream();
+                int maxlength = 8192;
+                byte[] read = new byte[maxlength];
+
                 FileStream fs = new FileStream(strLocalNewFile, FileMode.Create, FileAccess.Write);
                 int tempBytes = 0;
                 uint totalBytes = 0;
