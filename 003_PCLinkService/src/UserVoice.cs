@@ -18,7 +18,7 @@ namespace PCLinkService
     /// </summary>
     class UserVoice
     {
-        private static string URL             = "http://feedback.example";
+        private static string URL             = System.Configuration.ConfigurationManager.AppSettings["FeedbackUrl"] ?? "http://feedback.example";
         private static string API_KEY         = "YOUR_API_KEY";
         private static string API_SECRET      = "YOUR_API_SECRET";
         private static string CALLBACK        = "http://localhost:4567/";
