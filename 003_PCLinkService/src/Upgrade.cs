@@ -127,7 +127,7 @@ namespace PCLinkService
 		[DllImport("BRIVERIAUtility.dll", CallingConvention = CallingConvention.Cdecl)]
 		private static extern void AU_Install_PCLinkSetup(string installPath);
 		#endregion
-		static string BRIVERIA_UPDATE_SERVER = @"http://liveupdate01.example";
+		static string BRIVERIA_UPDATE_SERVER = System.Configuration.ConfigurationManager.AppSettings["UpgradeServerUrl"] ?? @"http://liveupdate01.example";
 		#region interface
 
 
