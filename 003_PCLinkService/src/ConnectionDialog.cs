@@ -10,7 +10,6 @@ using System.Windows.Media.Effects;
 using PCLinkService.Popup;
 using PCLinkService.Utility;
 using System.ComponentModel;
-using PCLinkService.RestfulApi;
 using System.Resources;
 using System.Net;
 using System.Net.Sockets;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using PCLinkService.Popup;
 using System;
 using PCLinkService.Utility;
-using PCLinkService.Communication;
 using System.Runtime.InteropServices;
 
 

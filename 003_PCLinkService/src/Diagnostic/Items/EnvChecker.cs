@@ -1,5 +1,3 @@
-using AUCommunicationManager;
-using GoogleAnalyticsUtils;
 using Microsoft.Win32;
 using PCLinkService.BugReport;
 using PCLinkService.Diagnostic.Dialog;
