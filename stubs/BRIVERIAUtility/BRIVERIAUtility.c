@@ -234,6 +234,7 @@ static void native_path(const char *in, char *out, size_t size)
 EXPORT void WINAPI_CC AU_Log_Enable(void) { g_Log = 1; }
 EXPORT void WINAPI_CC AU_Log_Disable(void) { g_Log = 0; }
 
+/* Nothing is held but the scanners' state: at shutdown they go quiet and forget the callbacks. */
 EXPORT void WINAPI_CC AU_DLL_DisposeInstance(void)
 {
     stop_scan(&g_BRIVERIA);
