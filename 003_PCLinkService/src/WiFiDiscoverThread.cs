@@ -56,6 +56,7 @@ namespace PCLinkService
         private bool mIsDiscoveryStart = false;
         private EventWaitHandle DeviceWaitHandle = null;
         private EventWaitHandle ReceiveWaitHandle = null;
+        private Socket mUdpSocket = null;
 
         class DeviceInfo
         {
@@ -75,6 +76,8 @@ namespace PCLinkService
         {
             WifiDeviceList = new ConcurrentDictionary<IPAddress, DeviceInfo>();
             mIsDiscoveryStart = true;
+            // Discovery pauses while a phone is connected; Stop removes this handler again.
+            ConnectionManager.m_DeviceConnecttionCallBack += OnDeviceConnectionChanged;
 
             if (DeviceWaitHandle == null)
             {
@@ -118,6 +121,14 @@ namespace PCLinkService
         public void Stop()
         {
             ConnectionManager.m_DeviceConnecttionCallBack -= OnDeviceConnectionChanged;
+            // Cleared first, and the socket closed, so the receive loop leaves its blocking
+            // ReceiveFrom and ends before the handles below are closed.
+            mIsDiscoveryStart = false;
+            if (mUdpSocket != null)
+            {
+                mUdpSocket.Close();
+                mUdpSocket = null;
+            }
 
             if (mUpdateThread != null)
             {
@@ -142,8 +153,6 @@ namespace PCLinkService
             // Clearing the thread references lets a later Start create fresh threads.
             mUdpReceiveThread = null;
             mUpdateThread = null;
-
-            mIsDiscoveryStart = false;
 
             if (WifiDeviceList != null)
             {
@@ -237,6 +246,7 @@ namespace PCLinkService
             IPEndPoint ipLocal = new IPEndPoint(IPAddress.Any, DEFAULT_LISTEN_PORT);
 
             Socket udpReceive = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            mUdpSocket = udpReceive;
             udpReceive.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
             udpReceive.Bind(ipLocal);
@@ -247,6 +257,10 @@ namespace PCLinkService
             {
                 //lock thread when android device is connected
                 ReceiveWaitHandle.WaitOne();
+                if (!mIsDiscoveryStart)
+                {
+                    break;
+                }
 
                 MatchCollection matches = null;
                 MatchCollection matches2 = null;
@@ -254,6 +268,11 @@ namespace PCLinkService
                 {
                     Byte[] buffer = new Byte[1024];
                     int size = udpReceive.ReceiveFrom(buffer, ref Remote);
+                    // A packet awaited since before discovery paused is dropped.
+                    if (!ReceiveWaitHandle.WaitOne(0))
+                    {
+                        continue;
+                    }
                     BRIVERIADebug.WriteLine(LogType.Info, "In UdpReceiveThreadProc: " + Encoding.UTF8.GetString(buffer, 0, size));
 
                     BRIVERIADebug.WriteLine(LogType.Info, ((IPEndPoint)Remote).Address.ToString());

@@ -435,7 +435,7 @@ namespace PCLinkService
 		/// hashed, so the ID is stable on the same hardware and the raw serials are never sent. A
 		/// missing serial still leaves its separator in the string.
 		/// </summary>
-		static string getUniqueIDForCurrentPC()
+		internal static string getUniqueIDForCurrentPC()
 		{
 			if (m_PC_UNIQUE_ID.Length == 0)
 			{

@@ -16,6 +16,8 @@ namespace PCLinkService.Diagnostic
         CONNECTION_TYPE_ANDROID_5_USB,
         CONNECTION_TYPE_ANDROID_4_USB,
         CONNECTION_TYPE_ANDROID_5_WIFI,
+        // No method chosen yet.
+        CONNECTION_TYPE_UNKNOWN,
     };
 
     public enum WindowViewIndex
