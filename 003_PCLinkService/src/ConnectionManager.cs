@@ -92,7 +92,7 @@ namespace PCLinkService
         public static string m_PCLinkManagerState = "";
 
         private static readonly object m_Lock = new object();
-        // A phone is picked and not yet connected.
+        // A phone is picked and not yet connected, or its mirror closed and is not yet back.
         private static bool m_bConnecting = false;
 
         /// <summary>
@@ -154,14 +154,15 @@ namespace PCLinkService
 
         /// <summary>
         /// Reached from the mirror's connect command and from the notification handshake, often
-        /// both for one phone; the connected callback is raised only on the first.
+        /// both for one phone; the connected callback is raised only on the first, and again when
+        /// the mirror comes back after onDeviceConnectingStatusChange.
         /// </summary>
         public static void onDeviceConnected()
         {
             bool bRaise;
             lock (m_Lock)
             {
-                bRaise = !m_ConnectInfo.Connected;
+                bRaise = !m_ConnectInfo.Connected || m_bConnecting;
                 m_ConnectInfo.Connected = true;
                 m_bConnecting = false;
             }
@@ -205,10 +206,18 @@ namespace PCLinkService
 
         /// <summary>
         /// Called when the mirror closes and notifications are not kept: the tray goes back to
-        /// "connecting" while the phone stays the target, so Open brings the mirror back.
+        /// "connecting" while the phone stays the target, so Open brings the mirror back and the
+        /// mirror's next connect raises connected again.
         /// </summary>
         public static void onDeviceConnectingStatusChange(bool bConnecting)
         {
+            lock (m_Lock)
+            {
+                if (bConnecting && m_ConnectInfo.Connected)
+                {
+                    m_bConnecting = true;
+                }
+            }
             if (bConnecting && m_DeviceConnectingCallback != null)
             {
                 m_DeviceConnectingCallback(m_ConnectInfo.ViaUSB);

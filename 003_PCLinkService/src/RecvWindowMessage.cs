@@ -229,12 +229,9 @@ namespace PCLinkService
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_Device_Connected)
                 {
                     BRIVERIADebug.WriteLine(LogType.Info, "cmd: Command_Device_Connected");
-                    // onDeviceConnected runs only on the first transition to connected. The mirror
-                    // state and the other channels are updated every time.
-                    if (!ConnectionManager.IsConnected())
-                    {
-                        ConnectionManager.onDeviceConnected();
-                    }
+                    // onDeviceConnected raises connected only when the phone was not connected or
+                    // was back to connecting. The mirror state and the other channels are updated every time.
+                    ConnectionManager.onDeviceConnected();
                     ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Mirror, ConnectionManager.FunctionConnectState.CONNECTED);
 
                     ConnectionManager.m_hasPCLinkManager = true;

@@ -66,6 +66,35 @@ namespace PCLinkService.Tests
         }
 
         [Fact]
+        public void MirrorClosedWithoutKeepingNotificationsIsConnectingUntilTheMirrorReturns()
+        {
+            List<bool> connecting = new List<bool>();
+            ConnectionManager.DeviceConnectingCallback onConnecting = (bUSB) => connecting.Add(bUSB);
+            ConnectionManager.m_DeviceConnectingCallback += onConnecting;
+            try
+            {
+                ConnectionManager.onDeviceConnected();
+                ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.CONNECTED);
+                ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Mirror, ConnectionManager.FunctionConnectState.CONNECTED);
+
+                // What RecvWindowMessage does on the mirror's Device_DisConnected with KeepReceivingNotification 0.
+                ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Mirror, ConnectionManager.FunctionConnectState.DISCONNECTED);
+                ConnectionManager.onDeviceConnectingStatusChange(true);
+                Assert.Single(connecting);
+                Assert.True(ConnectionManager.IsConnected());
+
+                // And on its Device_Connected, once the mirror is opened again.
+                ConnectionManager.onDeviceConnected();
+                ConnectionManager.onDeviceConnected();
+                Assert.Equal(new[] { true, true }, m_Connected);
+            }
+            finally
+            {
+                ConnectionManager.m_DeviceConnectingCallback -= onConnecting;
+            }
+        }
+
+        [Fact]
         public void DisconnectWhileIdleRaisesNothing()
         {
             ConnectionManager.DisconnectDevice();
