@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using PCLinkService.Popup;
 using PCLinkService.Utility;
 
 namespace PCLinkService
@@ -43,15 +44,9 @@ namespace PCLinkService
         /// </summary>
         public SettingsWnd()
         {
-            bool createdNew;
-            m_Mutex = new Mutex(true, ConstData.SETTING_DIALOG_MUTEX, out createdNew);
-            if (!createdNew)
+            m_Mutex = PopupMutex.Take(ConstData.SETTING_DIALOG_MUTEX);
+            if (null == m_Mutex)
             {
-                BRIVERIADebug.WriteLine(LogType.Warning, "SettingsWnd: a settings window already exists");
-                // This handle does not own the lock, but while it is open the lock exists, and
-                // no later window could take it.
-                m_Mutex.Close();
-                m_Mutex = null;
                 Close();
                 // The owner subscribes after this constructor returns, so it hears of the close
                 // later and drops this window.
@@ -99,7 +94,7 @@ namespace PCLinkService
                 rows.Add(new BlockedApp
                 {
                     AppName = app.AppName,
-                    Icon = NotificationHistoryWindow.LoadImage(File.Exists(iconPath) ? iconPath : NotificationWindow.DEFAULT_IMAGE_PATH)
+                    Icon = NotificationWindow.LoadImage(File.Exists(iconPath) ? iconPath : NotificationWindow.DEFAULT_IMAGE_PATH)
                 });
             }
             ID_BLOCK_LIST.ItemsSource = rows;
@@ -187,12 +182,8 @@ namespace PCLinkService
         /// </summary>
         private void onWindowClosing(object sender, CancelEventArgs e)
         {
-            if (null != m_Mutex)
-            {
-                m_Mutex.ReleaseMutex();
-                m_Mutex.Close();
-                m_Mutex = null;
-            }
+            PopupMutex.Release(m_Mutex);
+            m_Mutex = null;
         }
 
         private void onWindowClosed(object sender, EventArgs e)

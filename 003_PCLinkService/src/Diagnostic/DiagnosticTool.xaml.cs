@@ -1,5 +1,6 @@
 using PCLinkService.Diagnostic;
 using PCLinkService.Diagnostic.Items;
+using PCLinkService.Popup;
 using PCLinkService.Utility;
 using System;
 using System.ComponentModel;
@@ -65,7 +66,8 @@ namespace PCLinkService
         /// </summary>
         public DiagnosticTool()
         {
-            if (!makeSureSingleInstance(ConstData.POPUP_WND_DIAGNOSTIC_MUTEX))
+            m_Mutex = PopupMutex.Take(ConstData.POPUP_WND_DIAGNOSTIC_MUTEX);
+            if (null == m_Mutex)
             {
                 Close();
                 return;
@@ -131,30 +133,9 @@ namespace PCLinkService
             m_Instance = null;
 
             // Taken with initial ownership in the constructor, so it is released on this thread.
-            m_Mutex.ReleaseMutex();
-            m_Mutex.Close();
+            PopupMutex.Release(m_Mutex);
             m_Mutex = null;
             BRIVERIADebug.WriteLine(LogType.Info, "DiagnosticTool: WindowClosing");
-        }
-
-        /// <summary>
-        /// A handle that did not create the lock does not own it, so it is closed here rather than
-        /// kept for a release that would throw.
-        /// </summary>
-        private bool makeSureSingleInstance(string diagnostic_mutex)
-        {
-            bool createdNew;
-
-            m_Mutex = new Mutex(true, diagnostic_mutex, out createdNew);
-
-            if (!createdNew)
-            {
-                BRIVERIADebug.WriteLine(LogType.Warning, "makeSureSingleInstance(). !!!!!!!!!!  Diagnostic Tool is already existing....  !!!!!!!!!!");
-                m_Mutex.Close();
-                m_Mutex = null;
-            }
-
-            return createdNew;
         }
     }
 }

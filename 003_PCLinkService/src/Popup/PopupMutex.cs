@@ -4,9 +4,10 @@ using PCLinkService.Utility;
 namespace PCLinkService.Popup
 {
     /// <summary>
-    /// The popups' single-instance lock, taken the way ConnectionDialog takes its own: a named
-    /// mutex created with initial ownership before InitializeComponent. A window that does not get
-    /// it closes at once; the owner releases it when it closes, on the thread that took it.
+    /// The single-instance lock of the popups, the settings window, the setup wizard and the
+    /// diagnostic tool, taken the way ConnectionDialog takes its own: a named mutex created with
+    /// initial ownership before InitializeComponent. A window that does not get it closes at once;
+    /// the owner releases it when it closes, on the thread that took it.
     /// </summary>
     static class PopupMutex
     {

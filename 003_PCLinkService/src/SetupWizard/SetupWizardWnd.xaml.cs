@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using PCLinkService.Popup;
 using PCLinkService.SetupWizard.Items;
 using PCLinkService.Utility;
 
@@ -25,14 +26,9 @@ namespace PCLinkService.SetupWizard
         /// </summary>
         public SetupWizardWnd(ConnectionCALLBACK connectionCallback)
         {
-            bool createdNew;
-            m_Mutex = new Mutex(true, ConstData.POPUP_WND_SETUP_WIZARD_MUTEX, out createdNew);
-            if (!createdNew)
+            m_Mutex = PopupMutex.Take(ConstData.POPUP_WND_SETUP_WIZARD_MUTEX);
+            if (null == m_Mutex)
             {
-                BRIVERIADebug.WriteLine(LogType.Warning, "SetupWizardWnd(). Setup wizard is already existing....");
-                // onWindowClosed is not wired on this path, so the handle is closed here.
-                m_Mutex.Close();
-                m_Mutex = null;
                 Close();
                 return;
             }
@@ -110,12 +106,8 @@ namespace PCLinkService.SetupWizard
             SearchEngine.NotifyUIUpdateProgressBar -= m_SearchingDevice.UpdateProgressBar;
             SearchEngine.NotifyUIDeviceFound -= onDeviceFound;
             SearchEngine.NotifyUIDeviceGone -= m_DeviceFound.onDeviceRemove;
-            if (null != m_Mutex)
-            {
-                m_Mutex.ReleaseMutex();
-                m_Mutex.Close();
-                m_Mutex = null;
-            }
+            PopupMutex.Release(m_Mutex);
+            m_Mutex = null;
             BRIVERIADebug.WriteLine(LogType.Info, "SetupWizardWnd: WindowClosed");
         }
     }
