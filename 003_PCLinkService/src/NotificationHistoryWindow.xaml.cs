@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using PCLinkService.Utility;
@@ -46,7 +45,7 @@ namespace PCLinkService
         /// </summary>
         public void UpdateNotificationHistory(NotificationHistoryInfo info, BitmapImage icon, NotificationAction[] actions)
         {
-            info.NotifyIcon = (icon != null) ? icon : LoadImage(NotificationWindow.DEFAULT_IMAGE_PATH);
+            info.NotifyIcon = (icon != null) ? icon : NotificationWindow.LoadImage(NotificationWindow.DEFAULT_IMAGE_PATH);
             UpdateActions(info, actions);
 
             int index = FindRow(info.PackageName, info.Id);
@@ -71,21 +70,6 @@ namespace PCLinkService
             Show();
             WindowState = WindowState.Normal;
             Activate();
-        }
-
-        /// <summary>
-        /// Reads the whole file at once, so the file is not held open, and freezes the image so any
-        /// thread may use it.
-        /// </summary>
-        internal static BitmapImage LoadImage(string path)
-        {
-            BitmapImage image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(File.ReadAllBytes(path));
-            image.EndInit();
-            image.Freeze();
-            return image;
         }
 
         private int FindRow(string packageName, int id)

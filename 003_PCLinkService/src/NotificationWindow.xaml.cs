@@ -92,20 +92,29 @@ namespace PCLinkService
                 NotificationList.Clear();
         }
 
+        /// <summary>
+        /// OnLoad reads the bytes at once, so the file is not held open, and Freeze lets the bitmap
+        /// be used from any thread.
+        /// </summary>
+        internal static BitmapImage LoadImage(string path)
+        {
+            BitmapImage image = new BitmapImage();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.StreamSource = new MemoryStream(File.ReadAllBytes(path));
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+
         public void AddNotification(NotificationInfo notiInfo, BitmapImage icon, NotificationAction[] actions)
         {
             BRIVERIADebug.WriteLine(LogType.Info, "Add notification, state: " + NotificationState);
 
-            // A missing icon falls back to a file in the images folder beside the assembly. OnLoad
-            // reads the bytes at once, and Freeze lets the bitmap be used from any thread.
+            // A missing icon falls back to a file in the images folder beside the assembly.
             if (icon == null)
             {
-                icon = new BitmapImage();
-                icon.BeginInit();
-                icon.CacheOption = BitmapCacheOption.OnLoad;
-                icon.StreamSource = new MemoryStream(File.ReadAllBytes(DEFAULT_IMAGE_PATH));
-                icon.EndInit();
-                icon.Freeze();
+                icon = LoadImage(DEFAULT_IMAGE_PATH);
             }
 
             notiInfo.NotifyIcon = icon;
