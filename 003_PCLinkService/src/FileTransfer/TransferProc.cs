@@ -178,7 +178,7 @@ namespace PCLinkService.FileTransfer
         {
             if (mWindow != null)
             {
-                ((Window)mWindow).Close();
+                mWindow.Close();
             }
         }
 
@@ -189,7 +189,7 @@ namespace PCLinkService.FileTransfer
             {
                 if (mWindow != null)
                 {
-                    ((Window)mWindow).Close();
+                    mWindow.Close();
                 }
             });
             ShowMessageBox(Application.Current.FindResource(key) as string);
