@@ -1,7 +1,7 @@
 // Stand-in for System.Management (WMI) under Mono, which throws NotImplementedException there.
 // Only the members GoogleAnalyticsSDK.getUniqueIDForCurrentPC calls. Each WMI class it reads is
 // answered from this machine (/sys/class/dmi/id, /sys/block, /proc/cpuinfo where readable), and
-// with an empty string where a value cannot be read.
+// with an empty string where a value cannot be read, but for the BIOS serial, which is then null.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -142,7 +142,9 @@ namespace System.Management
                     values["ProcessorId"] = ProcessorId();
                     break;
                 case "win32_bios":
-                    values["SerialNumber"] = ReadFile("/sys/class/dmi/id/product_serial");
+                    // WMI leaves the BIOS serial null when the firmware reports none.
+                    string serial = ReadFile("/sys/class/dmi/id/product_serial");
+                    values["SerialNumber"] = serial.Length > 0 ? serial : null;
                     break;
                 case "win32_baseboard":
                     values["Tag"] = "Base Board";

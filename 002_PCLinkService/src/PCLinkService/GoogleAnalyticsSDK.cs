@@ -91,10 +91,10 @@ namespace PCLinkService
 		/// </summary>
 		public async Task sendEvent(bool canTrim, string category, string action, string label = null, int? value = null)
 		{
-			HttpClient client;
+			HttpClient client = null;
 			Dictionary<string, string> parameters;
 			FormUrlEncodedContent postData;
-			HttpResponseMessage response;
+			HttpResponseMessage response = null;
 			WaitCallback callback = null;
 
 			string.Format("[GA] Request sendEvent: {0}\t{1}\t{2}\t{3}\t{4}\t{5}", canTrim, "event", category, action, label, value);
@@ -144,6 +144,17 @@ namespace PCLinkService
 				}
 				ThreadPool.QueueUserWorkItem(callback);
 			}
+			finally
+			{
+				if (response != null)
+				{
+					response.Dispose();
+				}
+				if (client != null)
+				{
+					client.Dispose();
+				}
+			}
 		}
 
 		/// <summary>
@@ -151,10 +162,10 @@ namespace PCLinkService
 		/// </summary>
 		public async Task sendTiming(bool canTrim, string category, string variableName, long time, string label = null)
 		{
-			HttpClient client;
+			HttpClient client = null;
 			Dictionary<string, string> parameters;
 			FormUrlEncodedContent postData;
-			HttpResponseMessage response;
+			HttpResponseMessage response = null;
 			WaitCallback callback = null;
 
 			string.Format("[GA] Request sendTiming: {0}\t{1}\t{2}\t{3}\t{4}\t{5}", canTrim, "timing", category, variableName, time, label);
@@ -194,6 +205,17 @@ namespace PCLinkService
 				}
 				ThreadPool.QueueUserWorkItem(callback);
 			}
+			finally
+			{
+				if (response != null)
+				{
+					response.Dispose();
+				}
+				if (client != null)
+				{
+					client.Dispose();
+				}
+			}
 		}
 
 		/// <summary>
@@ -229,7 +251,14 @@ namespace PCLinkService
 				{
 					while ((message = inputStreamReader.ReadLine()) != null)
 					{
-						messageMap = parseMessage(message);
+						try
+						{
+							messageMap = parseMessage(message);
+						}
+						catch (Exception)
+						{
+							continue;
+						}
 						ct = null;
 						trim = false;
 						messageMap.TryGetValue("ct", out ct);
@@ -327,7 +356,7 @@ namespace PCLinkService
 			char[] charSeparatorsTab = new char[] { ':' };
 			for (int i = 0; i < args.Length; i++)
 			{
-				var item = args[i].Split(charSeparatorsTab);
+				var item = args[i].Split(charSeparatorsTab, 2);
 				pairs.Add(item[0], item[1]);
 			}
 			return pairs;
@@ -354,8 +383,14 @@ namespace PCLinkService
 					message = null;
 					while ((message = inputStreamReader.ReadLine()) != null)
 					{
-						sendPendingData(message);
-						
+						try
+						{
+							sendPendingData(message);
+						}
+						catch (Exception)
+						{
+							// A line that cannot be parsed is dropped alone; the lines after it are still resent.
+						}
 					}
 				}
 				catch (Exception)
@@ -469,7 +504,7 @@ namespace PCLinkService
 				{
 					foreach (ManagementObject mo in searcher.Get())
 					{
-						m_MotherBoardSerialNumber = mo["SerialNumber"].ToString();
+						m_MotherBoardSerialNumber = Convert.ToString(mo["SerialNumber"]);
 					}
 				}
 
