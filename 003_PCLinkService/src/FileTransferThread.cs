@@ -25,6 +25,7 @@ namespace PCLinkService
         public delegate void SendMessage(FileTransferMessage msg);
 
         Thread mReceiveThread;
+        TcpClient mClient;
         IPAddress mRemoteIp;
         int mRemotePort;
         bool mIsThreadStart;
@@ -86,6 +87,11 @@ namespace PCLinkService
             ewh = null;
             mIsThreadStart = false;
             mReceiveThread = null;
+            // Closing the connection ends a read that is blocked on it, so the receive thread ends too.
+            if (mClient != null)
+            {
+                mClient.Client.Close();
+            }
         }
 
         public void addTransferFileToQueue(string[] pathList)
@@ -121,7 +127,7 @@ namespace PCLinkService
         private void ReceiveThreadProc()
         {
             IPEndPoint remote_ep = new IPEndPoint(mRemoteIp, mRemotePort);
-            TcpClient client = new TcpClient();
+            TcpClient client = mClient = new TcpClient();
             if (client.Connected)
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "File transfer thread: already connected");
@@ -182,7 +188,15 @@ namespace PCLinkService
                     // Only the head of the list is served. An entry stays at index 0, and is
                     // driven again on each pass, until a stop handler or the branches below remove
                     // it.
-                    if (mReceivingList.Count > 0) // means request has been sent
+                    ReceiveFileProc receiving = null;
+                    lock (mReceivingList)
+                    {
+                        if (mReceivingList.Count > 0)
+                        {
+                            receiving = mReceivingList[0];
+                        }
+                    }
+                    if (receiving != null) // means request has been sent
                     {
                         BRIVERIADebug.WriteLine(LogType.Info, "FileTransferThread: ReceivingList is not empty");
                         PortableDevice portableDevice = null;
@@ -198,17 +212,17 @@ namespace PCLinkService
                         // USB with a found device goes through the portable device interface
                         // unless the request was flagged to use TCP. If that attempt fails,
                         // onReceiveMTPFailed may add the request back to the list.
-                        if (ConnectionManager.m_ConnectInfo.ViaUSB && portableDevice != null && !mReceivingList[0].enforceTCP)
+                        if (ConnectionManager.m_ConnectInfo.ViaUSB && portableDevice != null && !receiving.enforceTCP)
                         {
                             // This is subscribed before starting, so a failure raised during the
                             // MTP exchange is caught and the request can be requeued.
-                            mReceivingList[0].MTPStop += onReceiveMTPFailed;//for MTP failed
-                            mReceivingList[0].RequestFileList();
-                            mReceivingList[0].StartCommunicateWithMTPDevice(portableDevice);
+                            receiving.MTPStop += onReceiveMTPFailed;//for MTP failed
+                            receiving.RequestFileList();
+                            receiving.StartCommunicateWithMTPDevice(portableDevice);
 
                             lock (mReceivingList)
                             {
-                                mReceivingList.RemoveAt(0);
+                                mReceivingList.Remove(receiving);
                             }
 
                         }
@@ -216,15 +230,15 @@ namespace PCLinkService
                         {
                             // Cancelled requests are dropped here. continue re-checks the loop
                             // condition before the next entry is served.
-                            if (mReceivingList[0].State == ReceiveFileProc.ReceiveState.CANCEL)
+                            if (receiving.State == ReceiveFileProc.ReceiveState.CANCEL)
                             {
                                 lock (mReceivingList)
                                 {
-                                    mReceivingList.RemoveAt(0);
+                                    mReceivingList.Remove(receiving);
                                 }
                                 continue;
                             }
-                            mReceivingList[0].StartTransferViaTCP();
+                            receiving.StartTransferViaTCP();
                         }
                         
                         
@@ -264,19 +278,18 @@ namespace PCLinkService
                             break;
                         }
 
-                        // Eight bytes because the size field is the widest header field; the
-                        // 4-byte reads below reuse only the first four bytes of it.
-                        byte[] dataBuf = new byte[8];
-
-                        // The transfer-type field is read only to advance the stream; its value is
-                        // overwritten by the size read that follows.
-                        ns.Read(dataBuf, 0, 4);    // transfer type
-
-                        ns.Read(dataBuf, 0, 8); // file size
-                        long file_size = TransferUtils.byteArrayToLong(dataBuf);
-
-                        ns.Read(dataBuf, 0, 4);    // file name length
-                        int nameLength = TransferUtils.byteArrayToInt(dataBuf);
+                        // Each header field is read in full, as it may arrive split across segments.
+                        // The transfer-type field is read only to advance the stream.
+                        byte[] typeBuf = readBytes(ns, 4);    // transfer type
+                        byte[] sizeBuf = readBytes(ns, 8); // file size
+                        byte[] lengthBuf = readBytes(ns, 4);    // file name length
+                        if (typeBuf == null || sizeBuf == null || lengthBuf == null)
+                        {
+                            BRIVERIADebug.WriteLine(LogType.Info, "FileTransferThread: stream ended while reading header");
+                            break;
+                        }
+                        long file_size = TransferUtils.byteArrayToLong(sizeBuf);
+                        int nameLength = TransferUtils.byteArrayToInt(lengthBuf);
                         // A negative length cannot be a valid name length. Without this check it
                         // would reach readBytes as a negative size.
                         if (nameLength < 0)
@@ -420,10 +433,13 @@ namespace PCLinkService
                         continue;
                     }
 
-                    // This is reset before waiting, so only a Set that follows wakes the thread. A
-                    // Set that lands between the empty check and Reset is lost until the next one.
+                    // This is reset before waiting, so only a Set that follows wakes the thread. The
+                    // list is checked again after Reset, so a file queued since the check is not missed.
                     ewh.Reset();//manual invoke
-                    ewh.WaitOne();
+                    if (mSendingList.Count == 0)
+                    {
+                        ewh.WaitOne();
+                    }
                 }
             }
             catch (Exception ex)
@@ -490,8 +506,11 @@ namespace PCLinkService
         public void onReceiveStop(object proc)
         {
             // The counter drops on every stop, whichever branch runs below. It mirrors the
-            // increments made when requests are queued.
-            --unreceivedcount;
+            // increments made under the list lock when requests are queued.
+            lock (mReceivingList)
+            {
+                --unreceivedcount;
+            }
             ReceiveFileProc stopthread = proc as ReceiveFileProc;
             // Only a TCP receiver in RECEIVING state is removed here. Others only lose the
             // handler, leaving any list entry to the receive loop.

@@ -2,12 +2,15 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
 using PCLinkService.FileTransfer;
 using Xunit;
 
 namespace PCLinkService.Tests
 {
-    /// <summary>TransferProc's writes to the phone, read back through a loopback socket.</summary>
+    /// <summary>File transfer with the phone, over a loopback socket.</summary>
     public class TransferTests
     {
         [Fact]
@@ -63,6 +66,53 @@ namespace PCLinkService.Tests
                 TransferProc.mNetworkStream = pc.GetStream();
                 pc.Close();
                 Assert.ThrowsAny<Exception>(() => TransferProc.WriteMessageToNetworkStream(DataType.MSG_BROWSE));
+            }
+            listener.Stop();
+        }
+
+        /// <summary>A phone that closes the connection in the middle of a length ends the receive, not a spinning read.</summary>
+        [Fact]
+        public void ReceiveEndsWhenThePhoneClosesInsideALength()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (TcpClient pc = new TcpClient())
+            {
+                pc.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (TcpClient phone = listener.AcceptTcpClient())
+                {
+                    TransferProc.resetTransferProc();
+                    TransferProc.mNetworkStream = pc.GetStream();
+                    // Its constructor shows the progress text through WPF, which Mono lacks.
+                    ReceiveFileProc proc = (ReceiveFileProc)FormatterServices.GetUninitializedObject(typeof(ReceiveFileProc));
+
+                    // A file-list entry whose 4-byte length stops after two bytes.
+                    phone.GetStream().Write(new byte[] { 0, 0, 0 }, 0, 3);
+                    phone.Client.Shutdown(SocketShutdown.Send);
+                    Task receive = Task.Run(() => proc.StartCommunicateWithMTPDevice(null));
+
+                    Assert.True(Task.WaitAny(new Task[] { receive }, 5000) == 0, "the receive still reads a closed stream");
+                    Assert.IsType<EndOfStreamException>(receive.Exception.InnerException);
+                }
+            }
+            listener.Stop();
+        }
+
+        /// <summary>Stop closes the connection the receive thread is blocked on, so a later Start does not run beside it.</summary>
+        [Fact]
+        public void StopClosesTheConnectionOfABlockedReceive()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            FileTransferThread thread = new FileTransferThread("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            thread.Start();
+            using (TcpClient phone = listener.AcceptTcpClient())
+            {
+                Thread.Sleep(500); // the receive thread is now waiting for the phone's first byte
+                thread.Stop();
+
+                phone.ReceiveTimeout = 5000;
+                Assert.Equal(0, phone.GetStream().Read(new byte[1], 0, 1));
             }
             listener.Stop();
         }

@@ -137,6 +137,10 @@ namespace PCLinkService.FileTransfer
                 catch (Exception e)
                 {
                     BRIVERIADebug.WriteLine(LogType.Info, "MTP failed: " + e.ToString());
+                    if (MTPDevice != null)
+                    {
+                        MTPDevice.SendDownloadProgressToTransferThread -= onProgressUpdate;
+                    }
                     enforceTCP = true;
                     MTPStop(this);
                 }
@@ -172,85 +176,105 @@ namespace PCLinkService.FileTransfer
 
             string path = RegistryUtil.GetSaveFilePath();
             byte[] dataBuffer = new byte[TRANSFER_SIZE];
-            do
+            try
             {
-                message = mNetworkStream.ReadByte();
-                BRIVERIADebug.WriteLine(LogType.Info, "TCP message: " + message);
-                switch (message)
+                do
                 {
-                    case 0:
-                        {
-                            fileName = ReadStringFromNetworkStream();
-                            BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: receive file name: " + fileName);
-                            UpdateReceiveFileName(fileName);
-                            break;
-                        }
-                    case 2:
-                        {
-                            fileSize = ReadLongFromNetworkStream();
+                    message = mNetworkStream.ReadByte();
+                    BRIVERIADebug.WriteLine(LogType.Info, "TCP message: " + message);
+                    switch (message)
+                    {
+                        case 0:
+                            {
+                                fileName = ReadStringFromNetworkStream();
+                                BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: receive file name: " + fileName);
+                                UpdateReceiveFileName(fileName);
+                                break;
+                            }
+                        case 2:
+                            {
+                                fileSize = ReadLongFromNetworkStream();
 
-                            if (fileName == null)
-                            {
-                                return;
-                            }
-                            fileName = Path.GetFileName(fileName);
-                            string targetPath = path;
-                            if (!Directory.Exists(targetPath))
-                            {
-                                Directory.CreateDirectory(targetPath);
-                                BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: create directory: " + targetPath);
-                            }
-                            targetPath += "\\";
-                            BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: file size: " + fileSize);
+                                if (fileName == null)
+                                {
+                                    return;
+                                }
+                                fileName = Path.GetFileName(fileName);
+                                string targetPath = path;
+                                if (!Directory.Exists(targetPath))
+                                {
+                                    Directory.CreateDirectory(targetPath);
+                                    BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: create directory: " + targetPath);
+                                }
+                                targetPath += "\\";
+                                BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: file size: " + fileSize);
 
-                            int prefix = 1;
-                            int extIndex = fileName.LastIndexOf(".");
-                            string extention = extIndex == -1 ? "" : fileName.Substring(extIndex);
-                            string tmpFileName = fileName.Substring(0, extIndex == -1 ? fileName.Length : extIndex);
-                            while (new FileInfo(targetPath + fileName).Exists)
-                            {
-                                fileName = tmpFileName + "(" + (prefix++) + ")" + extention;
+                                int prefix = 1;
+                                int extIndex = fileName.LastIndexOf(".");
+                                string extention = extIndex == -1 ? "" : fileName.Substring(extIndex);
+                                string tmpFileName = fileName.Substring(0, extIndex == -1 ? fileName.Length : extIndex);
+                                while (new FileInfo(targetPath + fileName).Exists)
+                                {
+                                    fileName = tmpFileName + "(" + (prefix++) + ")" + extention;
+                                }
+                                FirstFileName = FirstFileName ?? fileName;
+                                fileStream = new FileStream(targetPath + fileName, FileMode.Create);
+                                break;
                             }
-                            FirstFileName = FirstFileName ?? fileName;
-                            fileStream = new FileStream(targetPath + fileName, FileMode.Create);
-                            break;
-                        }
-                    case 3:
-                        {
-                            int dataLength = ReadIntFromNetworkStream();
-                            BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: data length: " + dataLength);
-                            for (int i = dataLength; i > 0; )
+                        case 3:
                             {
-                                int read = mNetworkStream.Read(dataBuffer, dataLength - i, i);
-                                i -= read;
+                                int dataLength = ReadIntFromNetworkStream();
+                                BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: data length: " + dataLength);
+                                if (dataLength > dataBuffer.Length)
+                                {
+                                    dataBuffer = new byte[dataLength];
+                                }
+                                for (int i = dataLength; i > 0; )
+                                {
+                                    int read = mNetworkStream.Read(dataBuffer, dataLength - i, i);
+                                    if (read == 0)
+                                    {
+                                        throw new EndOfStreamException("ReceiveFileProc: stream ended in a data block");
+                                    }
+                                    i -= read;
+                                }
+                                fileStream.Write(dataBuffer, 0, dataLength);
+                                UpdateWindowProgress(dataLength);
+                                break;
                             }
-                            fileStream.Write(dataBuffer, 0, dataLength);
-                            UpdateWindowProgress(dataLength);
-                            break;
-                        }
-                    case 21:
-                        {
-                            fileStream.Close();
-                            fileStream = null;
+                        case 21:
+                            {
+                                fileStream.Close();
+                                fileStream = null;
 
-                            fileName = null;
-                            fileSize = 0;
+                                fileName = null;
+                                fileSize = 0;
+                                break;
+                            }
+                        case 16:
+                            {
+                                long size = ReadLongFromNetworkStream();
+                                string name = ReadStringFromNetworkStream();
+                                ReceiveTransferRequest(size, name);
+                                break;
+                            }
+                        case 1:
                             break;
-                        }
-                    case 16:
-                        {
-                            long size = ReadLongFromNetworkStream();
-                            string name = ReadStringFromNetworkStream();
-                            ReceiveTransferRequest(size, name);
+                        default:
+                            ReadDataFromNetworkStream();
                             break;
-                        }
-                    case 1:
-                        break;
-                    default:
-                        ReadDataFromNetworkStream();
-                        break;
+                    }
+                } while (message != 20 && message != 19);
+            }
+            catch (Exception)
+            {
+                // A file left half received is closed before the error goes on to the caller.
+                if (fileStream != null)
+                {
+                    fileStream.Close();
                 }
-            } while (message != 20 && message != 19);
+                throw;
+            }
 
             WriteMessageToNetworkStream(19);
 
@@ -291,6 +315,10 @@ namespace PCLinkService.FileTransfer
             for (; size > 0; )
             {
                 int read = TransferProc.mNetworkStream.Read(buffer, buffer.Length - size, size);
+                if (read == 0)
+                {
+                    throw new EndOfStreamException("ReceiveFileProc: stream ended in a length");
+                }
                 size -= read;
             }
             return TransferUtils.byteArrayToInt(buffer);
@@ -303,6 +331,10 @@ namespace PCLinkService.FileTransfer
             for (; dataSize > 0; )
             {
                 int read = mNetworkStream.Read(dataBuffer, dataBuffer.Length - dataSize, dataSize);
+                if (read == 0)
+                {
+                    throw new EndOfStreamException("ReceiveFileProc: stream ended in a message");
+                }
                 dataSize -= read;
             }
             return dataBuffer;

@@ -230,21 +230,35 @@ namespace PCLinkService.FileTransfer
                     long remainSize = i.size;
                     WriteLongToNetworkStream(DataType.START_TRANSFER, remainSize);
                     byte[] buffer = new byte[TRANSFER_SIZE];
-                    // Stops early on cancel; remainSize counts down by the bytes actually read,
-                    // not by the requested chunk size.
-                    while (remainSize > 0 && isTransfering == true)
+                    try
                     {
-                        var actualSize = remainSize < TRANSFER_SIZE ? remainSize : TRANSFER_SIZE;
-                        var outputCnt = fs.Read(buffer, 0, (int)actualSize);
-                        BRIVERIADebug.WriteLine(LogType.Info, "SendFileProc: read size: " + outputCnt);
-                        WriteByteArrayToNetworkStream(DataType.RAW_DATA, outputCnt, buffer);
-                        progress += outputCnt;
-                        if(progress > target)
+                        // Stops early on cancel; remainSize counts down by the bytes actually read,
+                        // not by the requested chunk size. A file cut short while it is sent ends the
+                        // send with an error.
+                        while (remainSize > 0 && isTransfering == true)
                         {
-                            UpdateWindowProgress(progress);
-                            progress = 0;
+                            var actualSize = remainSize < TRANSFER_SIZE ? remainSize : TRANSFER_SIZE;
+                            var outputCnt = fs.Read(buffer, 0, (int)actualSize);
+                            if (outputCnt == 0)
+                            {
+                                throw new EndOfStreamException("SendFileProc: file ended before its size: " + i.path);
+                            }
+                            BRIVERIADebug.WriteLine(LogType.Info, "SendFileProc: read size: " + outputCnt);
+                            WriteByteArrayToNetworkStream(DataType.RAW_DATA, outputCnt, buffer);
+                            progress += outputCnt;
+                            if(progress > target)
+                            {
+                                UpdateWindowProgress(progress);
+                                progress = 0;
+                            }
+                            remainSize -= outputCnt;
                         }
-                        remainSize -= outputCnt;
+                    }
+                    catch (Exception)
+                    {
+                        // The file is closed before a read or write error goes on to the caller.
+                        fs.Close();
+                        throw;
                     }
                     // Flushes the progress left over since the last report.
                     UpdateWindowProgress(progress);
