@@ -29,9 +29,10 @@ namespace PCLinkService
         public delegate void DeviceFoundWithUUID(string name, IPAddress ip, string uuid);
         public delegate void DeviceGone(string name, IPAddress ip);
 
-        event DeviceFound mDeviceFound = null;
-        event DeviceFoundWithUUID mDeviceFoundWithUUID = null;
-        event DeviceGone mDeviceGone = null;
+        // Each starts with an empty handler, so it can be raised with no subscriber.
+        event DeviceFound mDeviceFound = delegate { };
+        event DeviceFoundWithUUID mDeviceFoundWithUUID = delegate { };
+        event DeviceGone mDeviceGone = delegate { };
         public event DeviceFound NotifyDeviceFound
         {
             add { mDeviceFound += value; }
@@ -133,6 +134,15 @@ namespace PCLinkService
             if (mUpdateThread != null)
             {
                 mUpdateThread.Abort();
+                mUpdateThread.Join();
+            }
+
+            if (mUdpReceiveThread != null)
+            {
+                // A loop paused by a connection is released to see the cleared flag, and both
+                // loops have ended before the handles and the list below go.
+                ReceiveWaitHandle.Set();
+                mUdpReceiveThread.Join();
             }
 
             if (DeviceWaitHandle != null)
@@ -337,11 +347,14 @@ namespace PCLinkService
                         {
                             mDeviceFoundWithUUID(device.Name, newdevice, null);
                         }
+                        // Raised after the UUID event, so a handler of both keeps the UUID.
+                        mDeviceFound(device.Name, newdevice);
 
                         BRIVERIADebug.WriteLine(LogType.Info, "[Wi-Fi broadcast] New Device: " + device.Name + "/" + newdevice);
                     }
                 }
             }
+            udpReceive.Close();
         }
 
         public int getCount()
@@ -371,6 +384,8 @@ namespace PCLinkService
         {
             if (disposed)
                 return;
+            if (disposing)
+                Stop();
             disposed = true;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using PCLinkService;
@@ -173,6 +174,28 @@ namespace PCLinkService.Tests
 
             Announce("PC Link Other Phone END 5678");
             Assert.False(m_EventArrived.WaitOne(2000));
+        }
+
+        [Fact]
+        public void PlainFoundEventIsRaisedForANewPhone()
+        {
+            m_Discover.NotifyDeviceFound += (name, ip) => Record("plain found " + name + " " + ip);
+            Thread.Sleep(300);
+            Announce("PC Link My Phone END 1234-abcd");
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (m_Events) { return m_Events.Contains("plain found My Phone 127.0.0.1"); } }, 5000));
+        }
+
+        [Fact]
+        public void StopEndsTheReceiveLoopBeforeAStartAgain()
+        {
+            Thread.Sleep(300);
+            Thread receiveThread = (Thread)typeof(WiFiDiscoverThread).GetField("mUdpReceiveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_Discover);
+
+            m_Discover.Stop();
+            m_Discover.Start();
+
+            Assert.True(receiveThread.Join(2000), "the receive loop of the first Start still runs");
         }
     }
 }
