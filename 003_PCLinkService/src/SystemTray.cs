@@ -75,6 +75,8 @@ namespace PCLinkService
             m_NotifyIcon.BalloonTipText = "BRIVERIA PC Link is running";
             var resourceStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/PCLink.ico"));
             m_NotifyIcon.Icon = new Icon(resourceStream.Stream);
+            // The icon holds its own copy of the data, so the stream can go.
+            resourceStream.Stream.Dispose();
             
             NotifyIconMenu = new ContextMenu();
 
@@ -208,8 +210,8 @@ namespace PCLinkService
 
         /// <summary>
         /// Builds text such as "Phone is connected via USB.". NotifyIcon.Text throws
-        /// ArgumentException above 63 characters on .NET Framework 4.5, so the device name plus
-        /// this suffix must stay within that.
+        /// ArgumentException above 63 characters on .NET Framework 4.5, so the tooltip gets the
+        /// first 63 characters and the balloon the whole text.
         /// </summary>
         private static void onDeviceConnected(string devicename, bool bUSB)
         {
@@ -222,7 +224,7 @@ namespace PCLinkService
             {
                 strText = strText + " via Wi-Fi.";
             }
-            m_NotifyIcon.Text = strText;
+            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = true;
@@ -236,7 +238,7 @@ namespace PCLinkService
         private static void onDeviceDisConnected(string devicename, bool bUSB)
         {
             string strText = devicename + " is disconnected.";
-            m_NotifyIcon.Text = strText;
+            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = false;
@@ -257,7 +259,7 @@ namespace PCLinkService
             {
                 strText = strText + " via Wi-Fi...";
             }
-            m_NotifyIcon.Text = strText;
+            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = true;
@@ -295,7 +297,9 @@ namespace PCLinkService
                 OpenMenuItem = null;
                 SetupWizardMenuItem = null;
                 NotifyIconMenu = null;
+                Icon icon = m_NotifyIcon.Icon;
                 m_NotifyIcon.Icon = null;
+                icon.Dispose();
                 m_NotifyIcon.Dispose();
                 m_NotifyIcon = null;
             }
