@@ -464,6 +464,7 @@ namespace PCLinkService
                         }
                     }
                 }
+                PortableDeviceFolder parentFolder = currentFolder;
                 foreach (PortableDeviceObject file in currentFolder.Files)
                 {
                     if (file.Name.Equals(filesParentFolderName[i]))
@@ -480,6 +481,12 @@ namespace PCLinkService
                         }
                     }
                 }
+                // A segment that names no folder here ends the lookup, so a later segment is
+                // never matched in an ancestor folder.
+                if (currentFolder == parentFolder)
+                {
+                    break;
+                }
 
             }
 
@@ -494,6 +501,10 @@ namespace PCLinkService
             _stopDownloading = false;
 
             PortableDeviceFile file = GetFileOnDevice(androidFilePath);
+            if (file == null)
+            {
+                throw new FileNotFoundException("No such file on the device.", androidFilePath);
+            }
             IPortableDeviceContent content;
 
             _device.Content(out content);
@@ -576,10 +587,15 @@ namespace PCLinkService
             }
             catch (COMException ex)
             {
-                // COM errors end the download here without rethrowing. The partial file stays on
-                // disk.
+                // A COM error, such as the device being unplugged, ends the download: the partial
+                // file is removed and the error goes on to the caller.
                 Console.WriteLine(ex.ErrorCode);
-                return;
+                if (targetStream != null)
+                {
+                    targetStream.Close();
+                    File.Delete(savedFilePath);
+                }
+                throw;
                 
             }
             finally

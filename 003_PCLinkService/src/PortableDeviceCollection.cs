@@ -55,9 +55,11 @@ namespace PCLinkService
 
         public Boolean hasDevice(String name)
         {
-            // ModelName throws InvalidOperationException unless Connect was called on the device.
+            // ModelName needs an open device, so each one is connected first; Connect does nothing
+            // for a device that is already open.
             foreach (PortableDevice device in this)
             {
+                device.Connect();
                 Console.WriteLine("NAME:"+device.ModelName);
                 if (device.ModelName.Equals(name))
                 {
@@ -79,11 +81,12 @@ namespace PCLinkService
             {
                 device.Connect();
                 // The model must match exactly and the protocol must start with "MTP". The first
-                // match is returned still connected.
+                // match is returned still connected, and every other device is disconnected.
                 if (device.ModelName.Equals(name) && device.Protocal.StartsWith("MTP"))
                 {
                     return device;
                 }
+                device.Disconnect();
             }
             Console.WriteLine("no such device, return null");
             return null;
