@@ -83,6 +83,11 @@ namespace PCLinkService
         private static string m_WiFiTAG = "[Wi-Fi] ";
 
         private static ListDictionary m_DeviceList;
+        /// <summary>
+        /// The discover threads add and remove entries while the UI reads the list, so both hold
+        /// this lock. Readers take a copy, and no UI event is raised under it.
+        /// </summary>
+        private static readonly object m_DeviceListLock = new object();
         private static DispatcherTimer m_SearchTimerCounter;
         public static Window m_wConnectDialog;
 
@@ -233,11 +238,17 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Returns the live list, not a copy. Callers see later additions and removals.
+        /// Returns a copy of the list, so callers can enumerate it while devices come and go.
         /// </summary>
         public static ListDictionary GetDeviceList()
         {
-            return m_DeviceList;
+            ListDictionary list = new ListDictionary();
+            lock (m_DeviceListLock)
+            {
+                foreach (DictionaryEntry child in m_DeviceList)
+                    list.Add(child.Key, child.Value);
+            }
+            return list;
         }
 
 
@@ -682,10 +693,11 @@ namespace PCLinkService
             autoDevice_Name = null; 
             autoDevice_SN = null;
 
-            if (1 == m_DeviceList.Count)
+            ListDictionary deviceList = GetDeviceList();
+            if (1 == deviceList.Count)
             {
                  bHasSingleDevice = true;
-                foreach (DictionaryEntry child in m_DeviceList)
+                foreach (DictionaryEntry child in deviceList)
                 {
                     autoDevice_Type = (child.Value as DeviceInfo).Type;
                     autoDevice_bUSB = (child.Value as DeviceInfo).ViaUSB;
@@ -695,14 +707,14 @@ namespace PCLinkService
                 }
 
             }
-            else if (2 == m_DeviceList.Count)
+            else if (2 == deviceList.Count)
             {
                 // With two entries the out values hold the first entry's data even when the result
                 // is false.
                 bHasSingleDevice = false;
 
                 int iCount = 0;                
-                foreach (DictionaryEntry child in m_DeviceList)
+                foreach (DictionaryEntry child in deviceList)
                 {
                     iCount++;
                     if (1 == iCount)
@@ -736,7 +748,7 @@ namespace PCLinkService
         /// </summary>
         public static void GetCurrentList()
         {
-            foreach (DictionaryEntry child in m_DeviceList)
+            foreach (DictionaryEntry child in GetDeviceList())
             {
                 bool bUSB = (child.Value as DeviceInfo).ViaUSB;
                 string name = (child.Value as DeviceInfo).Model;
@@ -846,7 +858,8 @@ namespace PCLinkService
                 info.ViaUSB = true;
                 info.Model = name;
                 info.SNorIP = sn;
-                m_DeviceList.Add(key, info);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Add(key, info);
 
                 if (NotifyUIDeviceFound != null)
                     NotifyUIDeviceFound(SearchType.SearchType_Google_Adb, true, name, sn, null);
@@ -869,7 +882,8 @@ namespace PCLinkService
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "onGoogleAdbDeviceGone(). remove existing device: " + name + "(" + sn + ")");
 
-                m_DeviceList.Remove(key);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Remove(key);
                 if (NotifyUIDeviceGone != null)
                     NotifyUIDeviceGone(SearchType.SearchType_Google_Adb, true, name, sn);
             }
@@ -897,7 +911,8 @@ namespace PCLinkService
                 info.ViaUSB = true;
                 info.Model = name;
                 info.SNorIP = sn;
-                m_DeviceList.Add(key, info);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Add(key, info);
                 if (NotifyUIDeviceFound != null)
                     NotifyUIDeviceFound(SearchType.SearchType_BRIVERIA_Adb, true, name, sn, null);
             }
@@ -914,7 +929,8 @@ namespace PCLinkService
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "onBRIVERIAAdbDeviceGone(). remove existing device: " + name + "(" + sn + ")");
 
-                m_DeviceList.Remove(key);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Remove(key);
                 if (NotifyUIDeviceGone != null)
                     NotifyUIDeviceGone(SearchType.SearchType_BRIVERIA_Adb, true, name, sn);
             }
@@ -938,7 +954,8 @@ namespace PCLinkService
                 info.ViaUSB = false;
                 info.Model = name;
                 info.SNorIP = ip.ToString();
-                m_DeviceList.Add(key, info);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Add(key, info);
 
                 if (NotifyUIDeviceFound != null)
                     NotifyUIDeviceFound(SearchType.SearchType_WiFi, false, name, ip.ToString(), null);
@@ -966,7 +983,8 @@ namespace PCLinkService
                 info.Model = name;
                 info.SNorIP = ip.ToString();
                 info.UUID = uuid;
-                m_DeviceList.Add(key, info);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Add(key, info);
 
                 if (NotifyUIDeviceFound != null)
                     NotifyUIDeviceFound(SearchType.SearchType_WiFi, false, name, ip.ToString(), uuid);
@@ -985,7 +1003,8 @@ namespace PCLinkService
             string key = SearchType.SearchType_WiFi + ip.ToString();
             if (m_DeviceList.Contains(key))
             {
-                m_DeviceList.Remove(key);
+                lock (m_DeviceListLock)
+                    m_DeviceList.Remove(key);
                 if (NotifyUIDeviceGone != null)
                     NotifyUIDeviceGone(SearchType.SearchType_WiFi, false, name, ip.ToString());
             }
