@@ -605,7 +605,7 @@ namespace PCLinkService
                     targetStream.Close();
                 }
                 Marshal.FreeHGlobal(pbytesRead);
-                // The device stream is released on every path, including the early return above.
+                // The device stream is released on every path, including the error above.
                 Marshal.ReleaseComObject(wpdStream);
             }
         }
