@@ -96,7 +96,11 @@ namespace PCLinkService
                 LoadBlockList();
             // The lookup matches on package name, so it scans the whole list. The name-based sort
             // cannot help here.
-            int index = _BlockList.FindIndex((BlockAppInfo blockInfo) => { return (blockInfo.PackageName == packageName); });
+            int index;
+            lock (Lock)
+            {
+                index = _BlockList.FindIndex((BlockAppInfo blockInfo) => { return (blockInfo.PackageName == packageName); });
+            }
             return (index >= 0);
         }
         static public List<BlockAppInfo> GetAppList()
@@ -180,22 +184,25 @@ namespace PCLinkService
         /// </summary>
         static private void LoadBlockList()
         {
-            _BlockList = new List<BlockAppInfo>();
-            if (!Directory.Exists(CURRENT_PATH + DATA_PATH))
-            {
-                BRIVERIADebug.WriteLine(LogType.Info, "Block list: directory not exist");
-                return;
-            }
-            if (!File.Exists(CURRENT_PATH + BLOCKLIST_PATH))
-            {
-                BRIVERIADebug.WriteLine(LogType.Info, "Block list: file not exist");
-                return;
-            }
-            int state = 0;
-            string tmpReadLine;
-            BlockAppInfo tmpBlockAppInfo = new BlockAppInfo();
             lock (Lock)
             {
+                // A caller that waited here while another thread loaded the list keeps that list.
+                if (_BlockList != null)
+                    return;
+                _BlockList = new List<BlockAppInfo>();
+                if (!Directory.Exists(CURRENT_PATH + DATA_PATH))
+                {
+                    BRIVERIADebug.WriteLine(LogType.Info, "Block list: directory not exist");
+                    return;
+                }
+                if (!File.Exists(CURRENT_PATH + BLOCKLIST_PATH))
+                {
+                    BRIVERIADebug.WriteLine(LogType.Info, "Block list: file not exist");
+                    return;
+                }
+                int state = 0;
+                string tmpReadLine;
+                BlockAppInfo tmpBlockAppInfo = new BlockAppInfo();
                 StreamReader readFile = new StreamReader(CURRENT_PATH + BLOCKLIST_PATH);
                 while ((tmpReadLine = readFile.ReadLine()) != null)
                 {
