@@ -109,6 +109,10 @@ namespace PCLinkService.Utility
             {
                 s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Warning] {2}", DateTime.Now, tag, info);
             }
+            else
+            {
+                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t{2,-9} {3}", DateTime.Now, tag, "[" + lt + "]", info);
+            }
 
             Trace.WriteLine(s);
 
