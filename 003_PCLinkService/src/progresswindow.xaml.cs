@@ -14,11 +14,13 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Skips the Topmost setting and ignores desc, so the description stays empty.
+        /// Opens with desc as the description.
         /// </summary>
         public ProgressWindow(string desc)
         {
             this.InitializeComponent();
+            Topmost = RegistryUtil.IsTopMost();
+            description.Text = desc;
         }
 
         private void progress_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
