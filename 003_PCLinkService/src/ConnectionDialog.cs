@@ -121,9 +121,9 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Runs on every close, including the early Close from the constructor. The lock was taken
-        /// with initial ownership, so it is released here on the thread that created it before the
-        /// handle is closed.
+        /// Runs on every close after InitializeComponent has wired it; the early Close from the
+        /// constructor does not reach it. The lock was taken with initial ownership, so it is
+        /// released here on the thread that created it before the handle is closed.
         /// </summary>
         private void onWindowClosing(object sender, CancelEventArgs e)
         {
@@ -392,18 +392,23 @@ namespace PCLinkService
         }
         /// <summary>
         /// Both helpers create the named lock with initial ownership. When it already exists, the
-        /// new handle is kept in the field but does not own the lock, so only the window that
-        /// created it releases it.
+        /// new handle does not own the lock and is closed at once, so only the window that created
+        /// it keeps a handle in the field and releases it.
         /// </summary>
         private bool makeSureOneClickOnly(string oneclick_mutex)
         {
             bool createdNew;
 
-            m_ClickMutex = new Mutex(true, oneclick_mutex, out createdNew);
+            Mutex clickMutex = new Mutex(true, oneclick_mutex, out createdNew);
 
             if (!createdNew)
             {
                 BRIVERIADebug.WriteLine(LogType.Warning, "makeSureOneClickOnly(). !!!!!!!!!!  Error! more than one click....  !!!!!!!!!!");
+                clickMutex.Close();
+            }
+            else
+            {
+                m_ClickMutex = clickMutex;
             }
 
             return createdNew;
@@ -419,6 +424,8 @@ namespace PCLinkService
             if (!createdNew)
             {
                 BRIVERIADebug.WriteLine(LogType.Warning, "makeSureSingleInstance(). !!!!!!!!!!  Connect Dialog is already existing....  !!!!!!!!!!");
+                m_Mutex.Close();
+                m_Mutex = null;
             }
 
             return createdNew;
