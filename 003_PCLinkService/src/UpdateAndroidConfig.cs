@@ -11,17 +11,20 @@ namespace PCLinkService
         public static void UpdateAndroidConfiguration(string strLocalOriginFile, string strLocalNewFile, string strRemoteURL)
         {
             DateTime nBeforDT = System.DateTime.Now;
+            HttpWebResponse webRes = null;
+            Stream stream = null;
+            FileStream fs = null;
 
             try
             {
                 HttpWebRequest webReq = (HttpWebRequest)HttpWebRequest.Create(strRemoteURL);
-                HttpWebResponse webRes = (HttpWebResponse)webReq.GetResponse();
+                webRes = (HttpWebResponse)webReq.GetResponse();
 
-                Stream stream = webRes.GetResponseStream();
+                stream = webRes.GetResponseStream();
                 int maxlength = 8192;
                 byte[] read = new byte[maxlength];
 
-                FileStream fs = new FileStream(strLocalNewFile, FileMode.Create, FileAccess.Write);
+                fs = new FileStream(strLocalNewFile, FileMode.Create, FileAccess.Write);
                 int tempBytes = 0;
                 uint totalBytes = 0;
                 do
@@ -52,6 +55,16 @@ namespace PCLinkService
             {
                 BRIVERIADebug.Write(LogType.Error, "UpdateAndroidConfiguration(). Exception: \n" + e.ToString());
                 return;
+            }
+            finally
+            {
+                // A failed download leaves them open above; closing one twice is harmless.
+                if (fs != null)
+                    fs.Close();
+                if (webRes != null)
+                    webRes.Close();
+                if (stream != null)
+                    stream.Close();
             }
 
             // remove origin file first...
