@@ -786,6 +786,7 @@ namespace PCLinkService.Diagnostic.Items
                 // deadlock once the child fills the redirected pipe buffer.
                 strResult = strOutput.ReadToEnd();
                 pProcess.WaitForExit();
+                pProcess.Close();
             }
             catch (Exception ex)
             {
@@ -921,7 +922,7 @@ namespace PCLinkService.Diagnostic.Items
                 image = IMAGE_UNKNOWN_ICON;
             }
 
-            m_Report.Add(new REPORT_OBJECT() { Report_ItemIndex = ("03"), Report_CheckItem = STR_CHECKITEM_LAV_FILTER, Report_CheckResult = image, Report_Suggestion = (suggestion) });
+            m_Report.Add(new REPORT_OBJECT() { Report_ItemIndex = ("03"), Report_CheckItem = STR_CHECKITEM_LAV_FILTER, Report_CheckResult = image, Report_Suggestion = (errorCode + suggestion) });
 
             if (image == IMAGE_FAIL_ICON)
             {
@@ -939,9 +940,12 @@ namespace PCLinkService.Diagnostic.Items
 
             try
             {
-                // This reads the product name from the 32-bit registry view. A missing key or
-                // value yields "unknown", while the bitness suffixes are still appended.
+                // This reads the product name from the 32-bit registry view, or from the plain key
+                // on a 32-bit Windows, which has no Wow6432Node. A missing key or value yields
+                // "unknown", while the bitness suffixes are still appended.
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(("SOFTWARE\\Wow6432Node\\Microsoft\\Windows NT\\CurrentVersion"), false);
+                if (key == null)
+                    key = Registry.LocalMachine.OpenSubKey(("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"), false);
                 if (key == null)
                 {
                     strResult += ("unknown");
@@ -1052,6 +1056,7 @@ namespace PCLinkService.Diagnostic.Items
             p.Start();
 
             string strOutput = p.StandardOutput.ReadToEnd();
+            p.Close();
             // Lines are split on the platform newline, and blank lines are dropped.
             string[] strLines = strOutput.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -1062,7 +1067,7 @@ namespace PCLinkService.Diagnostic.Items
                 return string.Empty;
 
             // The name is the text after the first ':' on that line, with leading spaces removed.
-            ssid = line.Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries)[1].TrimStart();
+            ssid = line.Substring(line.IndexOf(':') + 1).TrimStart();
             BRIVERIADebug.WriteLine(LogType.Info, ("Wireless SSID: " + ssid));
 
             return ssid;
