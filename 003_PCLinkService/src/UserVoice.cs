@@ -112,10 +112,10 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Reads ProductName from the Wow6432Node view and gives "unknown" where that key is
-        /// absent. It then appends bitness, e.g. "&lt;product&gt;, 64-bit OS, x64-based processor".
-        /// After a caught registry exception it returns whatever was built so far, which can be an
-        /// empty string.
+        /// Reads ProductName from the Wow6432Node view, or from the plain key on a 32-bit Windows,
+        /// and gives "unknown" where neither key is present. It then appends bitness, e.g.
+        /// "&lt;product&gt;, 64-bit OS, x64-based processor". After a caught registry exception it
+        /// returns whatever was built so far, which can be an empty string.
         /// </summary>
         private static string GetOSInfo()
         {
@@ -124,6 +124,8 @@ namespace PCLinkService
             try
             {
                 RegistryKey m_RegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion", false);
+                if (m_RegKey == null)
+                    m_RegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
 
                 if (m_RegKey == null)
                 {
