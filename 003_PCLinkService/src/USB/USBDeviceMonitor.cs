@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using PCLinkService.Utility;
 
 namespace PCLinkService.USB
 {
@@ -47,10 +48,11 @@ namespace PCLinkService.USB
                     m_UnPlugUSBMonitor.Start();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure while building or starting either watcher stops whichever one
-                // already started, so callers never get only half the monitoring.
+                // Any failure while building or starting either watcher is logged and stops
+                // whichever one already started, so callers never get only half the monitoring.
+                BRIVERIADebug.WriteLine(LogType.Error, "USBDeviceMonitor.Init(). Exception:" + ex.Message);
                 DeInit();
             }
         }
