@@ -175,9 +175,10 @@ namespace PCLinkService
 		
 		static void GetLocalAndroidConfigurationVersion()
 		{
+            StreamReader androidColorConfigurationFile = null;
             try
             {
-                StreamReader androidColorConfigurationFile = new StreamReader(BRIVERIA_LOCAL_ANDROID_CONFIG_PATH);
+                androidColorConfigurationFile = new StreamReader(BRIVERIA_LOCAL_ANDROID_CONFIG_PATH);
                 String strLine = androidColorConfigurationFile.ReadLine();
 
                 g_local_android_config_version = GetValueByKey(strLine, "version");
@@ -194,6 +195,8 @@ namespace PCLinkService
             }
             catch (Exception e)
             {
+                if (androidColorConfigurationFile != null)
+                    androidColorConfigurationFile.Close();
                 BRIVERIADebug.WriteLine(LogType.Warning, "Error! failed to get local android video config: " + BRIVERIA_LOCAL_ANDROID_CONFIG_PATH);
                 BRIVERIADebug.WriteLine(LogType.Warning, e.ToString());
                 g_local_android_config_version = "0";
@@ -271,7 +274,9 @@ namespace PCLinkService
 				MessageBox.Show(szMsg, szTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 			}
 
-			ReleaseLock();
+			// While the upgrade dialog is open, its callback or the download's releases the lock.
+			if (m_UpgradeVerifyDialog == null)
+				ReleaseLock();
 
 			m_bgwWorker.DoWork -= DoCheckforUpgradeThread;
 			m_bgwWorker.RunWorkerCompleted -= DoCheckforUpgradeThread_RunWorkerCompleted;
@@ -597,8 +602,8 @@ namespace PCLinkService
 				BRIVERIADebug.WriteLine(LogType.Info, "onDownloadCallBack().  EventType_Complete ");
 
 
-				UnZipFile();
-				InstallNow();
+				if (UnZipFile())
+					InstallNow();
 			}
 			else if (DownloadProgressBar.EventType.EventType_Cancel == et)
 			{
@@ -640,7 +645,7 @@ namespace PCLinkService
 			TimeSpan ts = nAfterDT.Subtract(nBeforDT);
 
 			BRIVERIADebug.Write(LogType.Info, "UnZipFile() Cost Time: " + ts.ToString(@"hh\:mm\:ss"));
-			return true;
+			return File.Exists(g_szLocalEXEFile);
         }
  
         static void InstallNow()
