@@ -230,16 +230,19 @@ namespace PCLinkService
                 installSource.StartInfo.FileName = install_source;
                 installSource.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 installSource.Start();
+                installSource.Close();
 
                 Process installAudio = new Process();
                 installAudio.StartInfo.FileName = install_audio;
                 installAudio.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 installAudio.Start();
+                installAudio.Close();
 
                 Process installVideo = new Process();
                 installVideo.StartInfo.FileName = install_video;
                 installVideo.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 installVideo.Start();
+                installVideo.Close();
             }
             catch(Exception e)
             {
