@@ -253,7 +253,11 @@ namespace PCLinkService
 			else
 			{
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: connect failed");
+				ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.DISCONNECTED);
 				SendMessageToMainWindow(NotificationMessage.NOTI_THREAD_STOP);
+				mTcpClient.Close();
+				mTimer.Stop();
+				return;
 			}
 			ns = null;
             try
@@ -294,6 +298,8 @@ namespace PCLinkService
 					    while(read>0)
 					    {
 					       int readedPer = ns.Read(headbuf, size-read,read);
+					       if (readedPer <= 0)
+					           throw new EndOfStreamException();
 					       read-=readedPer;
 					    }
 				    BRIVERIADebug.WriteLine(LogType.Info, "notification type: " + type);
@@ -427,6 +433,8 @@ namespace PCLinkService
 							    while(read>0)
 							    {
 							       int readedPer = ns.Read(headbuf, size-read,read);
+							       if (readedPer <= 0)
+							           throw new EndOfStreamException();
 							       read-=readedPer;
 							    }
 								 packageName = Encoding.UTF8.GetString(headbuf, 0, size);
@@ -482,6 +490,8 @@ namespace PCLinkService
 								    }
 								    FileStream fs = validScreenshotName ? new FileStream(screenshotpath + screenshotfile, FileMode.Create) : null;
 					                    data = new byte[4];
+								    try
+								    {
 								    while (ns.ReadByte() == NotificationType.SCREENSHOT_DATA)
 					                    {
 				                           ns.Read(data, 0, 4);
@@ -491,11 +501,19 @@ namespace PCLinkService
 												    while(read>0)
 												    {
 												       int readedPer = ns.Read(headbuf, size-read,read);
+												       if (readedPer <= 0)
+												           throw new EndOfStreamException();
 												       read-=readedPer;
 												    }
 											if (fs != null)
 												fs.Write(headbuf, 0, size);
 				                       }
+								    }
+								    finally
+								    {
+								        if (fs != null)
+								            fs.Close();
+								    }
 								    if (fs != null)
 								    {
 								        new Thread(()=>
@@ -509,8 +527,6 @@ namespace PCLinkService
 								                 }
 									        });
 								        }).Start();
-								
-					                    fs.Close();
 								    }
 								    fs = null;
 					                ns.Read(data, 0, 4);
@@ -642,6 +658,8 @@ namespace PCLinkService
 					while(read>0)
 					{
 					int readedPer = ns.Read(headbuf, size-read,read);
+					if (readedPer <= 0)
+					    throw new EndOfStreamException();
 					   read-=readedPer;
 					}
 					if (NotificationType.NOTI_FIRST_VER == type)
@@ -775,8 +793,8 @@ namespace PCLinkService
 				{
 					tcpClient.Client.Close();
 					SendMessageToMainWindow(NotificationMessage.NOTI_THREAD_STOP);
-				    Thread.CurrentThread.Abort();
                     BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc SendPCNameToEnableConnect stop thread");
+				    return;
 
                 }
 			}
@@ -818,6 +836,7 @@ namespace PCLinkService
 
 		 private void WriteStringToNetStream(byte type ,String s)
 		{
+		    NetworkStream ns = this.ns;
 		    if (ns == null)
 				return;
 		    lock (ns)
@@ -837,6 +856,7 @@ namespace PCLinkService
 		 
 		  private void WriteStringAndIntToNetStream(byte type ,String s, int i)
 		{
+		    NetworkStream ns = this.ns;
 		    if (ns == null || s == null)
 				return;
 		    WriteStringToNetStream(type,s);
@@ -849,6 +869,7 @@ namespace PCLinkService
 		  
 		 private void WriteIntToNetStream(int i)
 		{
+		    NetworkStream ns = this.ns;
 		    if (ns == null)
 				return;
 		    lock (ns)
@@ -931,6 +952,7 @@ namespace PCLinkService
 
 		private void TimerElapsed(object sender, ElapsedEventArgs e)
 		{
+		    NetworkStream ns = this.ns;
 		    if (ns == null)
 				return;
 		    lock (ns)
@@ -969,6 +991,7 @@ namespace PCLinkService
 			long currentTimestampMs = DateTime.Now.Ticks / 10000L;
 			if (mPingTimestampMs == -1L || (currentTimestampMs - mPingTimestampMs) > kPingMinIntervalMs)
 			{
+				NetworkStream ns = this.ns;
 				if (ns == null)
 					return;
 				lock (ns)
