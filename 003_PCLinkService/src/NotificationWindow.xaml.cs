@@ -244,17 +244,25 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Raised by System.Timers.Timer on a thread-pool thread, not on the UI thread.
+        /// Raised by System.Timers.Timer on a thread-pool thread, not on the UI thread, so the tick
+        /// is handed to the UI thread, where the timer field and the window are changed. A tick
+        /// from a timer that is no longer the current one is ignored.
         /// </summary>
         private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (mTimer == null)
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(new Action(() => TimerElapsed(sender, e)));
+                return;
+            }
+
+            if (mTimer == null || sender != mTimer)
                 return;
 
             lock (mTimer)
             {
                 // The fired timer is detached and dropped before any new one is made, so a late
-                // tick sees null above and does nothing.
+                // tick sees null or another timer above and does nothing.
                 mTimer.Elapsed -= TimerElapsed;
                 mTimer = null;
 
@@ -413,7 +421,8 @@ namespace PCLinkService
                 return;
             }
 
-            // Invoke moves to the UI thread, because this can be reached from the timer thread.
+            // The timer tick and the mouse handlers both call this on the UI thread, so Invoke runs
+            // the fade at once.
             this.Dispatcher.Invoke(   
             new Action(()=>{
              
