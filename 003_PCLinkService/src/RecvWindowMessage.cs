@@ -46,6 +46,7 @@ namespace PCLinkService
         private SettingsWnd m_SettingsWnd;
         private List<string> tempFileList_contextmenu = new List<string>();
         private int tempUniqueKey;
+        private int tempUniqueKey_contextmenu;
         private int tempIndex;
         private string[] tempFileList;
         private NotificationThread mNotificationThread;
@@ -147,10 +148,11 @@ namespace PCLinkService
                     }
 
                     // Each message carries one file. The first message of a batch sets the array
-                    // size from fileNumbers and fixes the batch key. A count of zero or less is
+                    // size from fileNumbers and fixes the batch key; a message with another key
+                    // starts a new batch and drops an unfinished one. A count of zero or less is
                     // dropped so that no empty array is created. For example, fileNumbers = 3
                     // means three messages fill slots 0, 1 and 2.
-                    if (tempFileList == null)
+                    if (tempFileList == null || tempUniqueKey != jsonFileList.files[0].uniqueKey)
                     {
                         if (jsonFileList.files[0].fileNumbers <= 0)
                         {
@@ -161,8 +163,7 @@ namespace PCLinkService
                         tempFileList = new string[jsonFileList.files[0].fileNumbers];
                         tempUniqueKey = jsonFileList.files[0].uniqueKey;
                     }
-                    // Messages with a different key, or extra ones past the array size, are
-                    // ignored and do not advance the batch.
+                    // Extra messages past the array size are ignored and do not advance the batch.
                     if (tempUniqueKey == jsonFileList.files[0].uniqueKey && tempIndex >= 0 && tempIndex < tempFileList.Length)
                     {
                         tempFileList[tempIndex] = jsonFileList.files[0].filePath;
@@ -201,20 +202,23 @@ namespace PCLinkService
                         cds.lpData = cds.lpData.Replace("\\", "\\\\");   // for IIS8 serializing
                         SendToAndroidDeviceFileList jsonFileList = JsonUtils.ParseFromJson<SendToAndroidDeviceFileList>(cds.lpData);
 
-                        // The key is taken only from the first file after a flush. tempUniqueKey
-                        // is shared with the Command_TransferData path above.
-                        if (tempFileList_contextmenu.Count == 0)
-                            if (0 != jsonFileList.files.Count)
-                            {
-                                BRIVERIADebug.WriteLine(LogType.Normal, "(tempFileList_contextmenu.Count == 0) && (0 != jsonFileList.files.Count)");
-                                tempUniqueKey = jsonFileList.files[0].uniqueKey;
-                            }
-                        // Only files whose key matches the current key are collected. The rest are
-                        // ignored until the timer flushes.
-                        if (tempUniqueKey == jsonFileList.files[0].uniqueKey)
+                        // The key is taken only from the first file after a flush. The list is
+                        // locked because the timer flushes it on a thread-pool thread.
+                        lock (tempFileList_contextmenu)
                         {
-                            BRIVERIADebug.WriteLine(LogType.Normal, "tempUniqueKey == jsonFileList.files[0].uniqueKey");
-                            tempFileList_contextmenu.Add(jsonFileList.files[0].filePath);
+                            if (tempFileList_contextmenu.Count == 0)
+                                if (0 != jsonFileList.files.Count)
+                                {
+                                    BRIVERIADebug.WriteLine(LogType.Normal, "(tempFileList_contextmenu.Count == 0) && (0 != jsonFileList.files.Count)");
+                                    tempUniqueKey_contextmenu = jsonFileList.files[0].uniqueKey;
+                                }
+                            // Only files whose key matches the current key are collected. The rest are
+                            // ignored until the timer flushes.
+                            if (tempUniqueKey_contextmenu == jsonFileList.files[0].uniqueKey)
+                            {
+                                BRIVERIADebug.WriteLine(LogType.Normal, "tempUniqueKey_contextmenu == jsonFileList.files[0].uniqueKey");
+                                tempFileList_contextmenu.Add(jsonFileList.files[0].filePath);
+                            }
                         }
                         mfileTransferTimer.Start();
                         PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(67, "");
@@ -363,7 +367,7 @@ namespace PCLinkService
 
         /// <summary>
         /// Starts a notification channel unless notification is already CONNECTED. Any existing
-        /// thread is only logged, not stopped.
+        /// thread is detached and stopped before the new one starts.
         /// </summary>
         private void LaunchNotificationFunction()
         {
@@ -382,11 +386,17 @@ namespace PCLinkService
             {
                 if (ConnectionManager.m_FunctionState.NotificationEnabled != ConnectionManager.FunctionConnectState.CONNECTED)
                 {
+                    if (mNotificationThread != null)
+                    {
+                        mNotificationThread.SendMessageToMainWindow -= onReceviceNotificationMessage;
+                        mNotificationThread.SendLaunchMirror -= LaunchMirror;
+                        mNotificationThread.Stop();
+                    }
                     BRIVERIADebug.WriteLine(LogType.Info, "new notification thread 1");
                     mNotificationThread = new NotificationThread(strIPAddress, port_noti);
-                    mNotificationThread.Start();
                     mNotificationThread.SendMessageToMainWindow += onReceviceNotificationMessage;
                     mNotificationThread.SendLaunchMirror += LaunchMirror;
+                    mNotificationThread.Start();
                 }
             }
         }
@@ -410,9 +420,9 @@ namespace PCLinkService
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "new notification thread 2");
                 mNotificationThread = new NotificationThread(strIPAddress, port_noti);
-                mNotificationThread.Start();
                 mNotificationThread.SendMessageToMainWindow += onReceviceNotificationMessage;
                 mNotificationThread.SendLaunchMirror += LaunchMirror;
+                mNotificationThread.Start();
 
                 ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.INIT);
             }
@@ -460,8 +470,15 @@ namespace PCLinkService
                     {
                         foreach (Process p in MirrorProcess)
                         {
-                            p.Kill();
-                            BRIVERIADebug.WriteLine(LogType.Info, " > KILL!! < one Mirror Window ");
+                            try
+                            {
+                                p.Kill();
+                                BRIVERIADebug.WriteLine(LogType.Info, " > KILL!! < one Mirror Window ");
+                            }
+                            catch (Exception exp)
+                            {
+                                BRIVERIADebug.WriteLine(LogType.Error, "onDeviceConnecttionCallBack(). failed to kill mirror window. " + exp.Message);
+                            }
                         }
                     }
                 }
@@ -787,19 +804,22 @@ namespace PCLinkService
         void AddFileToThread(object sender, System.Timers.ElapsedEventArgs e)
         {
             BRIVERIADebug.WriteLine(LogType.Info, "RecvWindowMessage: AddFileToThread");
-            BRIVERIADebug.WriteLine(LogType.Info, "tempFileList_contextmenu.Count = " + tempFileList_contextmenu.Count);
-            string[] tempFileList = tempFileList_contextmenu.ToArray();
-            if (mFileTransferThread != null)
+            lock (tempFileList_contextmenu)
             {
-                mFileTransferThread.addTransferFileToQueue(tempFileList);
-            }
-            else
-            {
-                BRIVERIADebug.WriteLine(LogType.Warning, "RecvWindowMessage:AddFileToThread--mFileTransferThread is null");
-            }
+                BRIVERIADebug.WriteLine(LogType.Info, "tempFileList_contextmenu.Count = " + tempFileList_contextmenu.Count);
+                string[] tempFileList = tempFileList_contextmenu.ToArray();
+                if (mFileTransferThread != null)
+                {
+                    mFileTransferThread.addTransferFileToQueue(tempFileList);
+                }
+                else
+                {
+                    BRIVERIADebug.WriteLine(LogType.Warning, "RecvWindowMessage:AddFileToThread--mFileTransferThread is null");
+                }
 
-            tempUniqueKey = 0;
-            tempFileList_contextmenu.Clear();
+                tempUniqueKey_contextmenu = 0;
+                tempFileList_contextmenu.Clear();
+            }
         }
     }
 }
