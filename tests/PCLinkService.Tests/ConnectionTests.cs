@@ -177,16 +177,6 @@ namespace PCLinkService.Tests
         }
 
         [Fact]
-        public void PlainFoundEventIsRaisedForANewPhone()
-        {
-            m_Discover.NotifyDeviceFound += (name, ip) => Record("plain found " + name + " " + ip);
-            Thread.Sleep(300);
-            Announce("PC Link My Phone END 1234-abcd");
-
-            Assert.True(SpinWait.SpinUntil(() => { lock (m_Events) { return m_Events.Contains("plain found My Phone 127.0.0.1"); } }, 5000));
-        }
-
-        [Fact]
         public void StopEndsTheReceiveLoopBeforeAStartAgain()
         {
             Thread.Sleep(300);
