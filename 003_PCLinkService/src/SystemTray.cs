@@ -209,9 +209,16 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// Builds text such as "Phone is connected via USB.". NotifyIcon.Text throws
-        /// ArgumentException above 63 characters on .NET Framework 4.5, so the tooltip gets the
-        /// first 63 characters and the balloon the whole text.
+        /// NotifyIcon.Text throws ArgumentException above 63 characters on .NET Framework 4.5, so
+        /// the tooltip gets the first 63 characters; the balloon shows the whole text.
+        /// </summary>
+        private static string TooltipText(string strText)
+        {
+            return strText.Length > 63 ? strText.Substring(0, 63) : strText;
+        }
+
+        /// <summary>
+        /// Builds text such as "Phone is connected via USB.".
         /// </summary>
         private static void onDeviceConnected(string devicename, bool bUSB)
         {
@@ -224,7 +231,7 @@ namespace PCLinkService
             {
                 strText = strText + " via Wi-Fi.";
             }
-            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
+            m_NotifyIcon.Text = TooltipText(strText);
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = true;
@@ -238,7 +245,7 @@ namespace PCLinkService
         private static void onDeviceDisConnected(string devicename, bool bUSB)
         {
             string strText = devicename + " is disconnected.";
-            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
+            m_NotifyIcon.Text = TooltipText(strText);
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = false;
@@ -259,7 +266,7 @@ namespace PCLinkService
             {
                 strText = strText + " via Wi-Fi...";
             }
-            m_NotifyIcon.Text = strText.Length > 63 ? strText.Substring(0, 63) : strText;
+            m_NotifyIcon.Text = TooltipText(strText);
             m_NotifyIcon.BalloonTipText = strText;
             m_NotifyIcon.ShowBalloonTip(1500);
             m_NotifyIcon.ContextMenu.MenuItems[(int)SystemTrayMenuItem.Disconnect].Visible = true;
