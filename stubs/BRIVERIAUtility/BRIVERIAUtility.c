@@ -39,7 +39,7 @@
 extern char **environ;
 #endif
 
-/* The ADB_ScanState codes (003_PCLinkService/src/USB/ADB_ScanState.cs) this library sends. */
+/* The ADB_ScanState codes (PCLinkService/src/USB/ADB_ScanState.cs) this library sends. */
 enum {
     AdbServerRunning = 0, Event_BeginScan = 1, Event_EndScan = 2, Event_FoundNewDevice = 4,
     Warning_No_Adb_Interface = 8, Warning_USB_UNAUTHORIZED = 10, Warning_USB_REBOOTANDROID = 11
