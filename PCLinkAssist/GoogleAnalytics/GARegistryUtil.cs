@@ -25,8 +25,8 @@ namespace PCLinkService.GoogleAnalytics
         /// </summary>
         public static bool ShouldCheckCount()
         {
-            int bb = RegReadDwordVal(REGISTRY_GA_NEED_CHECK, 1);
-            if (1 != bb)
+            int iCheckCount = RegReadDwordVal(REGISTRY_GA_NEED_CHECK, 1);
+            if (1 != iCheckCount)
             {
                 return false;
             }
@@ -39,8 +39,8 @@ namespace PCLinkService.GoogleAnalytics
         /// </summary>
         public static bool ShouldSendOSVersion()
         {
-            int bb = RegReadDwordVal(REGISTRY_GA_OSVERSION, 0);
-            if (1 != bb)
+            int iOSVersionCount = RegReadDwordVal(REGISTRY_GA_OSVERSION, 0);
+            if (1 != iOSVersionCount)
             {
                 return true;
             }
@@ -56,8 +56,8 @@ namespace PCLinkService.GoogleAnalytics
         /// </summary>
         public static bool IsNewUser()
         {
-            int bb = RegReadDwordVal(REGISTRY_GA_NEW_USER, 1);
-            if (1 != bb)
+            int iNewUserCount = RegReadDwordVal(REGISTRY_GA_NEW_USER, 1);
+            if (1 != iNewUserCount)
             {
                 return false;
             }
