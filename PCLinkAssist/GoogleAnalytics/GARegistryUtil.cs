@@ -69,19 +69,19 @@ namespace PCLinkService.GoogleAnalytics
             int silentInstallCount = RegReadDwordVal(REGISTRY_GA_SILENT_INSTALL, 0);
             return silentInstallCount;
         }
-        public static void SetSilentInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_SILENT_INSTALL, (int)iCount, RegistryValueKind.DWord); }
+        public static void SetSilentInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_SILENT_INSTALL, iCount, RegistryValueKind.DWord); }
         public static int GetNormalInstallCount()
         {
             int normalInstallCount = RegReadDwordVal(REGISTRY_GA_NORMAL_INSTALL, 0);
             return normalInstallCount;
         }
-        public static void SetNormalInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_NORMAL_INSTALL, (int)iCount, RegistryValueKind.DWord); }
+        public static void SetNormalInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_NORMAL_INSTALL, iCount, RegistryValueKind.DWord); }
         public static int GetUnInstallCount()
         {
             int unInstallCount = RegReadDwordVal(REGISTRY_GA_UNINSTALL_COUNT, 0);
             return unInstallCount;
         }
-        public static void SetUnInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_UNINSTALL_COUNT, (int)iCount, RegistryValueKind.DWord); }
+        public static void SetUnInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_UNINSTALL_COUNT, iCount, RegistryValueKind.DWord); }
 
         /// <summary>
         /// CreateSubKey makes the key if it is absent. Any failure, including a value of another
