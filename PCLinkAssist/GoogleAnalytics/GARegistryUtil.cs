@@ -66,20 +66,17 @@ namespace PCLinkService.GoogleAnalytics
         public static void SentOldUser() { RegWriteVal(REGISTRY_GA_NEW_USER, 0, RegistryValueKind.DWord); }
         public static int GetSilentInstallCount()
         {
-            int silentInstallCount = RegReadDwordVal(REGISTRY_GA_SILENT_INSTALL, 0);
-            return silentInstallCount;
+            return RegReadDwordVal(REGISTRY_GA_SILENT_INSTALL, 0);
         }
         public static void SetSilentInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_SILENT_INSTALL, iCount, RegistryValueKind.DWord); }
         public static int GetNormalInstallCount()
         {
-            int normalInstallCount = RegReadDwordVal(REGISTRY_GA_NORMAL_INSTALL, 0);
-            return normalInstallCount;
+            return RegReadDwordVal(REGISTRY_GA_NORMAL_INSTALL, 0);
         }
         public static void SetNormalInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_NORMAL_INSTALL, iCount, RegistryValueKind.DWord); }
         public static int GetUnInstallCount()
         {
-            int unInstallCount = RegReadDwordVal(REGISTRY_GA_UNINSTALL_COUNT, 0);
-            return unInstallCount;
+            return RegReadDwordVal(REGISTRY_GA_UNINSTALL_COUNT, 0);
         }
         public static void SetUnInstallCount(int iCount) { RegWriteVal(REGISTRY_GA_UNINSTALL_COUNT, iCount, RegistryValueKind.DWord); }
 
