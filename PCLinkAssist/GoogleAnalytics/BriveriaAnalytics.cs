@@ -261,7 +261,7 @@ namespace PCLinkService.GoogleAnalytics
         }
 
 		public delegate void UpdateGAEvent(byte type, string data);
-		private static UpdateGAEvent e;
+		private static UpdateGAEvent m_UpdateGAEventHandlers;
 		/// <summary>
 		/// Add and remove retry a compare-exchange until no other thread has replaced the delegate
 		/// in between, so handlers can be attached from any thread without a lock.
@@ -270,25 +270,25 @@ namespace PCLinkService.GoogleAnalytics
 		{
 			add
 			{
-				UpdateGAEvent updateGAEvent = e;
-				UpdateGAEvent updateGAEvent2;
+				UpdateGAEvent current = m_UpdateGAEventHandlers;
+				UpdateGAEvent before;
 				do
 				{
-					updateGAEvent2 = updateGAEvent;
-					UpdateGAEvent value2 = (UpdateGAEvent)Delegate.Combine(updateGAEvent2, value);
-					updateGAEvent = System.Threading.Interlocked.CompareExchange(ref e, value2, updateGAEvent2);
-				} while (updateGAEvent != updateGAEvent2);
+					before = current;
+					UpdateGAEvent updated = (UpdateGAEvent)Delegate.Combine(before, value);
+					current = System.Threading.Interlocked.CompareExchange(ref m_UpdateGAEventHandlers, updated, before);
+				} while (current != before);
 			}
 			remove
 			{
-				UpdateGAEvent updateGAEvent = e;
-				UpdateGAEvent updateGAEvent2;
+				UpdateGAEvent current = m_UpdateGAEventHandlers;
+				UpdateGAEvent before;
 				do
 				{
-					updateGAEvent2 = updateGAEvent;
-					UpdateGAEvent value2 = (UpdateGAEvent)Delegate.Remove(updateGAEvent2, value);
-					updateGAEvent = System.Threading.Interlocked.CompareExchange(ref e, value2, updateGAEvent2);
-				} while (updateGAEvent != updateGAEvent2);
+					before = current;
+					UpdateGAEvent updated = (UpdateGAEvent)Delegate.Remove(before, value);
+					current = System.Threading.Interlocked.CompareExchange(ref m_UpdateGAEventHandlers, updated, before);
+				} while (current != before);
 			}
 		}
 		/// <summary>
@@ -296,9 +296,9 @@ namespace PCLinkService.GoogleAnalytics
 		/// </summary>
 		public static void UpdateGAEventFromOther(byte type, string data)
 		{
-			if (e != null)
+			if (m_UpdateGAEventHandlers != null)
 			{
-				e(type, data);
+				m_UpdateGAEventHandlers(type, data);
 			}
 		}
 
