@@ -353,10 +353,10 @@ namespace PCLinkService
 			char[] charSeparators = new char[] { '\t' };
 			string[] args = message.Split(charSeparators);
 			var pairs = new Dictionary<string, string>();
-			char[] charSeparatorsTab = new char[] { ':' };
+			char[] charSeparatorsColon = new char[] { ':' };
 			for (int i = 0; i < args.Length; i++)
 			{
-				var item = args[i].Split(charSeparatorsTab, 2);
+				var item = args[i].Split(charSeparatorsColon, 2);
 				pairs.Add(item[0], item[1]);
 			}
 			return pairs;
