@@ -71,7 +71,7 @@ namespace PCLinkService
 			{
 				// Trim runs before load on the same pool thread, so an oversized queue is cut down
 				// before anything is resent.
-				ThreadPool.QueueUserWorkItem((callback) =>
+				ThreadPool.QueueUserWorkItem((state) =>
 				{
 					//Serial
 					trimQueuedData();
@@ -95,7 +95,6 @@ namespace PCLinkService
 			Dictionary<string, string> parameters;
 			FormUrlEncodedContent postData;
 			HttpResponseMessage response = null;
-			WaitCallback callback = null;
 
 			string.Format("[GA] Request sendEvent: {0}\t{1}\t{2}\t{3}\t{4}\t{5}", canTrim, "event", category, action, label, value);
 			try
@@ -133,16 +132,12 @@ namespace PCLinkService
 			}
 			catch (Exception)
 			{
-				if (callback == null)
+				ThreadPool.QueueUserWorkItem((state) =>
 				{
-					callback = new WaitCallback((callback2) =>
-					{
-						// canTrim is stored as the ct field and decides whether trimming may drop
-						// this line later.
-						saveToFile(canTrim, "event", category, action, label, value?.ToString());
-					});
-				}
-				ThreadPool.QueueUserWorkItem(callback);
+					// canTrim is stored as the ct field and decides whether trimming may drop
+					// this line later.
+					saveToFile(canTrim, "event", category, action, label, value?.ToString());
+				});
 			}
 			finally
 			{
@@ -166,7 +161,6 @@ namespace PCLinkService
 			Dictionary<string, string> parameters;
 			FormUrlEncodedContent postData;
 			HttpResponseMessage response = null;
-			WaitCallback callback = null;
 
 			string.Format("[GA] Request sendTiming: {0}\t{1}\t{2}\t{3}\t{4}\t{5}", canTrim, "timing", category, variableName, time, label);
 			try
@@ -196,14 +190,10 @@ namespace PCLinkService
 			}
 			catch (Exception)
 			{
-				if (callback == null)
+				ThreadPool.QueueUserWorkItem((state) =>
 				{
-					callback = new WaitCallback((callback2) =>
-					{
-						saveToFile(canTrim, "timing", category, variableName, time.ToString(), label);
-					});
-				}
-				ThreadPool.QueueUserWorkItem(callback);
+					saveToFile(canTrim, "timing", category, variableName, time.ToString(), label);
+				});
 			}
 			finally
 			{
