@@ -36,7 +36,7 @@ namespace PCLinkService.GoogleAnalytics
         }
         public static void SentCheckDone()
         {
-            RegWriteVal(REGISTRY_GA_NEED_CHECK, (int)0, RegistryValueKind.DWord);
+            RegWriteVal(REGISTRY_GA_NEED_CHECK, 0, RegistryValueKind.DWord);
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace PCLinkService.GoogleAnalytics
         }
         public static void SentOSVersion()
         {
-            RegWriteVal(REGISTRY_GA_OSVERSION, (int)1, RegistryValueKind.DWord);
+            RegWriteVal(REGISTRY_GA_OSVERSION, 1, RegistryValueKind.DWord);
         }
 
 
@@ -77,7 +77,7 @@ namespace PCLinkService.GoogleAnalytics
         }
         public static void SentOldUser()
         {
-            RegWriteVal(REGISTRY_GA_NEW_USER, (int)0, RegistryValueKind.DWord);
+            RegWriteVal(REGISTRY_GA_NEW_USER, 0, RegistryValueKind.DWord);
         }
 
         public static int GetSilentInstallCount()
