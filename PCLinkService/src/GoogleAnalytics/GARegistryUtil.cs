@@ -82,8 +82,7 @@ namespace PCLinkService.GoogleAnalytics
 
         public static int GetSilentInstallCount()
         {
-            int iCount = RegReadDwordVal(REGISTRY_GA_SILENT_INSTALL, 0);
-            return iCount;
+            return RegReadDwordVal(REGISTRY_GA_SILENT_INSTALL, 0);
         }
         public static void SetSilentInstallCount(int iCount)
         {
@@ -92,8 +91,7 @@ namespace PCLinkService.GoogleAnalytics
 
         public static int GetNormalInstallCount()
         {
-            int iCount = RegReadDwordVal(REGISTRY_GA_NORMAL_INSTALL, 0);
-            return iCount;
+            return RegReadDwordVal(REGISTRY_GA_NORMAL_INSTALL, 0);
         }
         public static void SetNormalInstallCount(int iCount)
         {
@@ -102,8 +100,7 @@ namespace PCLinkService.GoogleAnalytics
 
         public static int GetUnInstallCount()
         {
-            int iCount = RegReadDwordVal(REGISTRY_GA_UNINSTALL_COUNT, 0);
-            return iCount;
+            return RegReadDwordVal(REGISTRY_GA_UNINSTALL_COUNT, 0);
         }
         public static void SetUnInstallCount(int iCount)
         {
