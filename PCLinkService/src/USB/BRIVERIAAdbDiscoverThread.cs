@@ -37,8 +37,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceFound value2 = (DeviceFound)Delegate.Combine(before, value);
-                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, value2, before);
+                    DeviceFound updated = (DeviceFound)Delegate.Combine(before, value);
+                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -49,8 +49,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceFound value2 = (DeviceFound)Delegate.Remove(before, value);
-                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, value2, before);
+                    DeviceFound updated = (DeviceFound)Delegate.Remove(before, value);
+                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -65,8 +65,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceGone value2 = (DeviceGone)Delegate.Combine(before, value);
-                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, value2, before);
+                    DeviceGone updated = (DeviceGone)Delegate.Combine(before, value);
+                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -77,8 +77,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceGone value2 = (DeviceGone)Delegate.Remove(before, value);
-                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, value2, before);
+                    DeviceGone updated = (DeviceGone)Delegate.Remove(before, value);
+                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, updated, before);
                 }
                 while (current != before);
             }
