@@ -82,14 +82,14 @@ namespace PCLinkService
 
             // the "Open" item
             OpenMenuItem = new MenuItem();
-            OpenMenuItem.Index = 0;
+            OpenMenuItem.Index = (int)SystemTrayMenuItem.Open;
             OpenMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_OPEN_OPTION") as string; 
             OpenMenuItem.Click += onOpenItemClick;
             NotifyIconMenu.MenuItems.Add(OpenMenuItem);
 
             // the "Setup Wizard" item.
             SetupWizardMenuItem = new MenuItem();
-            SetupWizardMenuItem.Index = 1;
+            SetupWizardMenuItem.Index = (int)SystemTrayMenuItem.SetupWizard;
             SetupWizardMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_SETUPWIZARD_SYSTEM_TRAY") as string;
             SetupWizardMenuItem.Click += onSetupWizardItemClick;
             NotifyIconMenu.MenuItems.Add(SetupWizardMenuItem);
@@ -98,7 +98,7 @@ namespace PCLinkService
 
             // the "Disconnect" item
             DisconnectMenuItem = new MenuItem();
-            DisconnectMenuItem.Index = 2;
+            DisconnectMenuItem.Index = (int)SystemTrayMenuItem.Disconnect;
             DisconnectMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_DISCONNECT_OPTION") as string; 
             DisconnectMenuItem.Click += onDisconnectItemClick;
             DisconnectMenuItem.Enabled = true;
@@ -109,14 +109,14 @@ namespace PCLinkService
 
             // the "Settings" item
             SettingMenuItem = new MenuItem();
-            SettingMenuItem.Index = 3;
+            SettingMenuItem.Index = (int)SystemTrayMenuItem.Settings;
             SettingMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_SETTING_OPTION") as string; 
             SettingMenuItem.Click += onSettingItemClick;
             NotifyIconMenu.MenuItems.Add(SettingMenuItem);
 
             //the "History" item
             HistoryMenuItem = new MenuItem();
-            HistoryMenuItem.Index = 4;
+            HistoryMenuItem.Index = (int)SystemTrayMenuItem.NotificationHistory;
             HistoryMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_HISTORY_OPTION") as string;
             HistoryMenuItem.Click += onHistoryMenuItemClick;
             HistoryMenuItem.Enabled = true;
@@ -130,21 +130,21 @@ namespace PCLinkService
 
             //the "Diagnostic" item
             DiagnosticMenuItem = new MenuItem();
-            DiagnosticMenuItem.Index = 5;
+            DiagnosticMenuItem.Index = (int)SystemTrayMenuItem.Diagnostic;
             DiagnosticMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_DIAGNOSTIC_TOOL") as string;
             DiagnosticMenuItem.Click += onDiagnosticItemClick;
             NotifyIconMenu.MenuItems.Add(DiagnosticMenuItem);
             
             //the "FAQ" item
             FAQMenuItem = new MenuItem();
-            FAQMenuItem.Index = 6;
+            FAQMenuItem.Index = (int)SystemTrayMenuItem.FAQ;
             FAQMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_FAQ_TITLE") as string;
             FAQMenuItem.Click += onFAQItemClick;
             NotifyIconMenu.MenuItems.Add(FAQMenuItem);
 
             //the "BugReport" item
             BugReportMenuItem = new MenuItem();
-            BugReportMenuItem.Index = 7;
+            BugReportMenuItem.Index = (int)SystemTrayMenuItem.BugReport;
             BugReportMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_BUG_REPORT_BUTTON") as string;
             BugReportMenuItem.Click += onBugReportItemClick;
             NotifyIconMenu.MenuItems.Add(BugReportMenuItem);
@@ -154,14 +154,14 @@ namespace PCLinkService
 
             //the "About" item
             AboutMenuItem = new MenuItem();
-            AboutMenuItem.Index = 8;
+            AboutMenuItem.Index = (int)SystemTrayMenuItem.About;
             AboutMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_ABOUT_OPTION") as string;
             AboutMenuItem.Click += onAboutItemClick;
             NotifyIconMenu.MenuItems.Add(AboutMenuItem);
 
             // the "Exit" item
             ExitMenuItem = new MenuItem();
-            ExitMenuItem.Index = 9;
+            ExitMenuItem.Index = (int)SystemTrayMenuItem.Exit;
             ExitMenuItem.Text = System.Windows.Application.Current.FindResource("IDS_EXIT_OPTION") as string;            
             ExitMenuItem.Click += onExitItemClick;
             NotifyIconMenu.MenuItems.Add(ExitMenuItem);
