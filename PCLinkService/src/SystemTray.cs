@@ -363,25 +363,25 @@ namespace PCLinkService
         /// </summary>
         static void onFAQItemClick(object sender, EventArgs e)
         {
-            FAQ m_FAQ = new FAQ();
+            FAQ faqWindow = new FAQ();
 
-            if (m_FAQ.IsInitialized)
-                m_FAQ.Show();
+            if (faqWindow.IsInitialized)
+                faqWindow.Show();
         }
 
         static void onBugReportItemClick(object sender, EventArgs e)
         {
-            BugReport.BugReport m_BugReport = new BugReport.BugReport(0, "");
-            m_BugReport.Show();
+            BugReport.BugReport reportWindow = new BugReport.BugReport(0, "");
+            reportWindow.Show();
         }
 
         static void onAboutItemClick(object sender, EventArgs e)
         {
             
-            ReleaseNote m_ReleaseNote = new ReleaseNote();
+            ReleaseNote releaseNoteWindow = new ReleaseNote();
 
-            if (m_ReleaseNote.IsInitialized)
-                m_ReleaseNote.Show();
+            if (releaseNoteWindow.IsInitialized)
+                releaseNoteWindow.Show();
             
         }
 
