@@ -371,7 +371,7 @@ namespace PCLinkService
 
         static void onBugReportItemClick(object sender, EventArgs e)
         {
-            BugReport.BugReport reportWindow = new BugReport.BugReport(0, "");
+            BugReport.BugReport reportWindow = new BugReport.BugReport((int)BugReportToolStartFrom.SystemTray, "");
             reportWindow.Show();
         }
 
