@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using PCLinkService.Popup;
 using PCLinkService.Utility;
+using PCLinkService.GoogleAnalytics;
 using System.ComponentModel;
 using System.Resources;
 using System.Net;
@@ -383,7 +384,7 @@ namespace PCLinkService
 
         private void onDiagnosticBTNClick(object sender, RoutedEventArgs e)
         {
-            ConnectionManager.DoShowDiagnosticTool(1);
+            ConnectionManager.DoShowDiagnosticTool((int)DiagnosticToolStartFrom.ConnectionDialog);
         }
 
         private void onSettingsBTNClick(object sender, RoutedEventArgs e)
