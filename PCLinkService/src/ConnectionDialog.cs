@@ -191,7 +191,7 @@ namespace PCLinkService
             }
 
             DeviceInfo device = DeviceLV.Items[idx] as DeviceInfo;
-            string model = device.Key;
+            string key = device.Key;
             string name = device.NAME;
             bool usb = device.USB;
             string uuid = device.UUID;
@@ -200,16 +200,16 @@ namespace PCLinkService
             {
                 if (device.BRIVERIAAdb)
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + model + ") via [BRIVERIA adb]");
+                    BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + key + ") via [BRIVERIA adb]");
                     // TargetDeviceInfoUpdated is invoked without a null check, so it throws if no
                     // handler is attached.
-                    TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_BRIVERIA_Adb), usb, name, model, uuid);
+                    TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_BRIVERIA_Adb), usb, name, key, uuid);
 
                 }
                 else
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + model + ") via [Google adb]");
-                    TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_Google_Adb), usb, name, model, uuid);
+                    BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + key + ") via [Google adb]");
+                    TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_Google_Adb), usb, name, key, uuid);
                 }
             }
             else
@@ -225,8 +225,8 @@ namespace PCLinkService
                 }
                 // -----------------------------------------------------------------
 
-                BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + model + ") via [Wi-Fi]");
-                TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_WiFi), usb, name, model, uuid);
+                BRIVERIADebug.WriteLine(LogType.Info, "click on model: " + name + "(" + key + ") via [Wi-Fi]");
+                TargetDeviceInfoUpdated((SearchEngine.SearchType.SearchType_WiFi), usb, name, key, uuid);
 
 
             }
