@@ -91,7 +91,7 @@ namespace PCLinkService.USB
         /// </summary>
         private ScanBRIVERIAAdbDeviceCallback m_Instance;
         private bool m_KeepScanning;
-        public int m_Notify_User_WarningMessage = 7;
+        public int m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
         public ListDictionary m_AdbDeviceList;
         private ListDictionary m_tempDeviceList;
 
@@ -197,7 +197,7 @@ namespace PCLinkService.USB
         }
         public void Start()
         {
-            m_Notify_User_WarningMessage = 7;
+            m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
             // Only a call made while stopped reaches the native environment check. Repeated calls
             // just reset the warning code.
             if (m_KeepScanning == false)

@@ -90,7 +90,7 @@ namespace PCLinkService.USB
         /// </summary>
         private ScanGoogleAdbDeviceCallback m_Instance;
         private bool m_KeepScanning;
-        public int m_Notify_User_WarningMessage = 7;
+        public int m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
         public ListDictionary m_AdbDeviceList;
         private ListDictionary m_tempDeviceList;
 
@@ -196,7 +196,7 @@ namespace PCLinkService.USB
         }
         public void Start()
         {
-            m_Notify_User_WarningMessage = 7;
+            m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
             // Only a call made while stopped triggers the native environment check. Further calls
             // only reset the warning code.
             if (m_KeepScanning == false)
