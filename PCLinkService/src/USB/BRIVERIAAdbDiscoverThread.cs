@@ -37,8 +37,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceFound value2 = (DeviceFound)Delegate.Combine(before, value);
-                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, value2, before);
+                    DeviceFound updated = (DeviceFound)Delegate.Combine(before, value);
+                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -49,8 +49,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceFound value2 = (DeviceFound)Delegate.Remove(before, value);
-                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, value2, before);
+                    DeviceFound updated = (DeviceFound)Delegate.Remove(before, value);
+                    current = Interlocked.CompareExchange<DeviceFound>(ref this.m_DeviceFoundHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -65,8 +65,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceGone value2 = (DeviceGone)Delegate.Combine(before, value);
-                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, value2, before);
+                    DeviceGone updated = (DeviceGone)Delegate.Combine(before, value);
+                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -77,8 +77,8 @@ namespace PCLinkService.USB
                 do
                 {
                     before = current;
-                    DeviceGone value2 = (DeviceGone)Delegate.Remove(before, value);
-                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, value2, before);
+                    DeviceGone updated = (DeviceGone)Delegate.Remove(before, value);
+                    current = Interlocked.CompareExchange<DeviceGone>(ref this.m_DeviceGoneHandlers, updated, before);
                 }
                 while (current != before);
             }
@@ -91,7 +91,7 @@ namespace PCLinkService.USB
         /// </summary>
         private ScanBRIVERIAAdbDeviceCallback m_Instance;
         private bool m_KeepScanning;
-        public int m_Notify_User_WarningMessage = 7;
+        public int m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
         public ListDictionary m_AdbDeviceList;
         private ListDictionary m_tempDeviceList;
 
@@ -197,7 +197,7 @@ namespace PCLinkService.USB
         }
         public void Start()
         {
-            m_Notify_User_WarningMessage = 7;
+            m_Notify_User_WarningMessage = (int)ADBDeviceEvent.Warning_START;
             // Only a call made while stopped reaches the native environment check. Repeated calls
             // just reset the warning code.
             if (m_KeepScanning == false)
