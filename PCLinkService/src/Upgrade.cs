@@ -438,26 +438,26 @@ namespace PCLinkService
 				g_ArrayVersionCode[3]);
 
 			// compare version
-			double leverl_custom = Convert.ToDouble(g_szVerMajor);
-			if (leverl_custom > g_ArrayVersionCode[0])
+			double dServerVersionPart = Convert.ToDouble(g_szVerMajor);
+			if (dServerVersionPart > g_ArrayVersionCode[0])
 			{
 				bNewVersion = true;
 				BRIVERIADebug.Write(LogType.Info, "VERSION_MAJOR: has new version !");
 				return;
 			}
-			else if (leverl_custom == g_ArrayVersionCode[0])
+			else if (dServerVersionPart == g_ArrayVersionCode[0])
 			{
-				leverl_custom = Convert.ToDouble(g_szVerMinor);
-				if (leverl_custom > g_ArrayVersionCode[1])
+				dServerVersionPart = Convert.ToDouble(g_szVerMinor);
+				if (dServerVersionPart > g_ArrayVersionCode[1])
 				{
 					bNewVersion = true;
 					BRIVERIADebug.Write(LogType.Info, "VERSION_MINOR: has new version !");
 					return;
 				}
-				else if (leverl_custom == g_ArrayVersionCode[1])
+				else if (dServerVersionPart == g_ArrayVersionCode[1])
 				{
-					leverl_custom = Convert.ToDouble(g_szVerRev);
-					if (leverl_custom > g_ArrayVersionCode[2])
+					dServerVersionPart = Convert.ToDouble(g_szVerRev);
+					if (dServerVersionPart > g_ArrayVersionCode[2])
 					{
 						bNewVersion = true;
 						BRIVERIADebug.Write(LogType.Info, "VERSION_REVISION: has new version !");
