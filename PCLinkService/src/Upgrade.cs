@@ -670,8 +670,6 @@ namespace PCLinkService
 		static string GetValueByKey(string strXML, string szKey)
 		{
 
-			string szValue = null;
-
 			// find first szKey
 			int nBegin = strXML.IndexOf(szKey);
 			if (-1 == nBegin)
@@ -693,9 +691,7 @@ namespace PCLinkService
 			// get string
 			int nCount = nEnd - nBegin;
 
-			szValue = strXML.Substring(nBegin, nCount);
-			
-			return szValue;
+			return strXML.Substring(nBegin, nCount);
 		}
 
 		static int Parse(string version)
