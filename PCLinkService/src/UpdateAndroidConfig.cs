@@ -22,20 +22,20 @@ namespace PCLinkService
 
                 stream = webRes.GetResponseStream();
                 int maxlength = 8192;
-                byte[] read = new byte[maxlength];
+                byte[] buffer = new byte[maxlength];
 
                 fs = new FileStream(strLocalNewFile, FileMode.Create, FileAccess.Write);
-                int tempBytes = 0;
+                int bytesRead = 0;
                 uint totalBytes = 0;
                 do
                 {
-                    tempBytes = stream.Read(read, 0, read.Length);
-                    totalBytes += Convert.ToUInt32(tempBytes);
-                    if (tempBytes > 0)
+                    bytesRead = stream.Read(buffer, 0, buffer.Length);
+                    totalBytes += Convert.ToUInt32(bytesRead);
+                    if (bytesRead > 0)
                     {
-                        fs.Write(read, 0, tempBytes);
+                        fs.Write(buffer, 0, bytesRead);
                     }
-                } while (tempBytes > 0);
+                } while (bytesRead > 0);
 
                 fs.Close();
                 webRes.Close();
