@@ -49,7 +49,7 @@ namespace PCLinkService
             public string UUID { get; set; }
         }
 
-        public delegate void SearchEngine_UpdateProgressBar(int progress_ms);
+        public delegate void SearchEngine_UpdateProgressBar(int progress_sec);
 
         public static event SearchEngine_UpdateProgressBar NotifyUIUpdateProgressBar;
 
