@@ -340,30 +340,30 @@ namespace PCLinkService
             BRIVERIADebug.WriteLine(LogType.Info, "showWarnningMessage_WiFi().");
 
             string kitkatStr = " - Android 4.x" ;
-            string tmpStr1 = "   1. " + Application.Current.FindResource("IDS_KK_USB_NO_ADB_INTERFACE");
-            string tmpStr2 = "   2. " + Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
+            string kitkatStep1Str = "   1. " + Application.Current.FindResource("IDS_KK_USB_NO_ADB_INTERFACE");
+            string kitkatStep2Str = "   2. " + Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
 
             string lollipopStr = " - Android 5.x";
-            string tmpStr3 = "   1. " + Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
+            string lollipopStep1Str = "   1. " + Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
 
             
-            string tmpStr5=   " - "+ Application.Current.FindResource("IDS_L_WIFI_UNDER_SAME_NETWORK");
-            string tmpStr6=   " - "+ Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
+            string wifiSameNetworkStr=   " - "+ Application.Current.FindResource("IDS_L_WIFI_UNDER_SAME_NETWORK");
+            string wifiForegroundStr=   " - "+ Application.Current.FindResource("IDS_L_WIFI_KEEP_ACTIVITY_IN_FOREGROUND");
 
            
-            string tmpStr4 =  " - " + Application.Current.FindResource("IDS_GUIDE_WIFI_HINT");
+            string wifiGuideHintStr =  " - " + Application.Current.FindResource("IDS_GUIDE_WIFI_HINT");
 
             string msg = m_WarningMessageTitle
                                 + "\n\n" + m_USBTAG
                                 + "\n" + kitkatStr
-                                + "\n" + tmpStr1
-                                + "\n" + tmpStr2
+                                + "\n" + kitkatStep1Str
+                                + "\n" + kitkatStep2Str
                                 + "\n" + lollipopStr
-                                + "\n" + tmpStr3
+                                + "\n" + lollipopStep1Str
                                 + "\n\n\n" + m_WiFiTAG
-                                + "\n" + tmpStr5
-                                + "\n" + tmpStr6
-                                + "\n" + tmpStr4;
+                                + "\n" + wifiSameNetworkStr
+                                + "\n" + wifiForegroundStr
+                                + "\n" + wifiGuideHintStr;
 
             showWrongDialog(msg, true);
         }
@@ -379,7 +379,7 @@ namespace PCLinkService
             BRIVERIADebug.WriteLine(LogType.Info, "showWarnningMessage_BRIVERIA_Adb(). m_Notify_User_WarningMessage: " + warningCode);
 
             // The fallback text for any code the switch doesn't list; it shows the raw code.
-            string tmpStr1 = "Unkwown: " + " BRIVERIA interface (code: " + warningCode + ")";
+            string hintStr = "Unkwown: " + " BRIVERIA interface (code: " + warningCode + ")";
 
             switch (warningCode)
             {               
@@ -387,8 +387,8 @@ namespace PCLinkService
                 // Device Manager.
                 case 13:
                     {                        
-                        string drm = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
-                        string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, drm);
+                        string deviceManagerName = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
+                        string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, deviceManagerName);
                         showInstallDialog( Application.Current.FindResource("IDS_INSTALL_DRIVER") as string + "\n" + status);                     
                     }
                     return;
@@ -404,19 +404,19 @@ namespace PCLinkService
                     return;
 
                 case 9:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
                 case 10:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
+                    hintStr = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
                     break;
 
                 case 11:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
                 case 12:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
             }
 
@@ -424,7 +424,7 @@ namespace PCLinkService
 
             string msg = m_WarningMessageTitle
                                 + "\n\n" + m_USBTAG
-                                + "\n" + tmpStr1;
+                                + "\n" + hintStr;
             
             showWrongDialog(msg, false);
 
@@ -440,14 +440,14 @@ namespace PCLinkService
 
             BRIVERIADebug.WriteLine(LogType.Info, "showWarnningMessage_Google_Adb(). m_Notify_User_WarningMessage: " + warningCode);
 
-            string tmpStr1 = "Unkwown: " + " Google interface (code: " + warningCode + ")";
+            string hintStr = "Unkwown: " + " Google interface (code: " + warningCode + ")";
 
             switch (warningCode)
             {
                 case 13:
                     {
-                        string drm = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
-                        string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, drm);
+                        string deviceManagerName = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
+                        string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, deviceManagerName);
                         showInstallDialog(Application.Current.FindResource("IDS_INSTALL_DRIVER") as string + "\n" + status);   
                     }
                     return;               
@@ -463,23 +463,23 @@ namespace PCLinkService
 
 
                 case 8:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_NO_ADB_INTERFACE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_NO_ADB_INTERFACE");
                     break;
 
                 case 9:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
                 case 10:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
+                    hintStr = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
                     break;
 
                 case 11:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
                 case 12:
-                    tmpStr1 = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
+                    hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
             }
 
@@ -487,7 +487,7 @@ namespace PCLinkService
 
             string msg = m_WarningMessageTitle
                                 + "\n\n" + m_USBTAG
-                                + "\n" + tmpStr1;
+                                + "\n" + hintStr;
 
             showWrongDialog(msg, false);
 
@@ -783,15 +783,15 @@ namespace PCLinkService
                     Match mhid = Regex.Match(device.Dependent, @"VID_[0-9|A-F]{4}&PID_[0-9|A-F]{4}");
                     if (mhid.Success)
                     {
-                        HIDD_VIDPID cpa;
+                        HIDD_VIDPID vidPid;
                         // The VID hex digits start after "VID_" at index 4. The PID digits start
                         // at index 13, which is 8 characters for "VID_xxxx" plus 5 for "&PID_".
                         // For example, "VID_0001&PID_00FF" gives 1 and 255.
-                        cpa.VendorID = Convert.ToUInt16(mhid.Value.Substring(4, 4), 16);
-                        cpa.ProductID = Convert.ToUInt16(mhid.Value.Substring(13, 4), 16);
+                        vidPid.VendorID = Convert.ToUInt16(mhid.Value.Substring(4, 4), 16);
+                        vidPid.ProductID = Convert.ToUInt16(mhid.Value.Substring(13, 4), 16);
 
                         // The return value is not used here.
-                        USBDeviceMonitor.IsBRIVERIADevice(cpa.VendorID, cpa.ProductID);
+                        USBDeviceMonitor.IsBRIVERIADevice(vidPid.VendorID, vidPid.ProductID);
                     }
                 }
             }
@@ -820,11 +820,11 @@ namespace PCLinkService
                     Match mhid = Regex.Match(device.Dependent, @"VID_[0-9|A-F]{4}&PID_[0-9|A-F]{4}");
                     if (mhid.Success)
                     {
-                        HIDD_VIDPID cpa;
-                        cpa.VendorID = Convert.ToUInt16(mhid.Value.Substring(4, 4), 16);
-                        cpa.ProductID = Convert.ToUInt16(mhid.Value.Substring(13, 4), 16);
+                        HIDD_VIDPID vidPid;
+                        vidPid.VendorID = Convert.ToUInt16(mhid.Value.Substring(4, 4), 16);
+                        vidPid.ProductID = Convert.ToUInt16(mhid.Value.Substring(13, 4), 16);
 
-                        USBDeviceMonitor.IsBRIVERIADevice(cpa.VendorID, cpa.ProductID);
+                        USBDeviceMonitor.IsBRIVERIADevice(vidPid.VendorID, vidPid.ProductID);
                     }
                 }
             }
