@@ -299,16 +299,16 @@ namespace PCLinkService
 
                 // Neither ADB path reports a specific problem (both codes 8 or lower), so general
                 // USB and Wi-Fi setup hints are shown.
-                if (m_BRIVERIAAdbDiscoverThread.m_Notify_User_WarningMessage <= 8  &&
-                        m_GoogleAdbDiscoverThread.m_Notify_User_WarningMessage <= 8)
+                if (m_BRIVERIAAdbDiscoverThread.m_Notify_User_WarningMessage <= (int)ADB_ScanState.Warning_No_Adb_Interface  &&
+                        m_GoogleAdbDiscoverThread.m_Notify_User_WarningMessage <= (int)ADB_ScanState.Warning_No_Adb_Interface)
                 {
                     showWarnningMessage_WiFi();
                 }
-                else if (m_BRIVERIAAdbDiscoverThread.m_Notify_User_WarningMessage >= 9)
+                else if (m_BRIVERIAAdbDiscoverThread.m_Notify_User_WarningMessage >= (int)ADB_ScanState.Warning_Has_Adb_Interface)
                 {
                     showWarnningMessage_BRIVERIA_Adb();
                 }
-                else if (m_GoogleAdbDiscoverThread.m_Notify_User_WarningMessage >= 9)
+                else if (m_GoogleAdbDiscoverThread.m_Notify_User_WarningMessage >= (int)ADB_ScanState.Warning_Has_Adb_Interface)
                 {
                     showWarnningMessage_Google_Adb();
                 }
@@ -385,7 +385,7 @@ namespace PCLinkService
             {               
                 // Code 13 asks the user to install the driver and points to the install status in
                 // Device Manager.
-                case 13:
+                case (int)ADB_ScanState.Warning_Installing_Driver:
                     {                        
                         string deviceManagerName = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
                         string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, deviceManagerName);
@@ -393,29 +393,29 @@ namespace PCLinkService
                     }
                     return;
 
-                case 14:
+                case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                     showInstallDialog("There is no driver to install. Please contact with the manufacturer.");                   
                     return;
 
                 // Code 15 closes an open install dialog and shows nothing else.
-                case 15:
+                case (int)ADB_ScanState.Warning_Success_To_Installing_Driver:
                     if (m_InstallDialog != null)
                         m_InstallDialog.Close();
                     return;
 
-                case 9:
+                case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
-                case 10:
+                case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                     hintStr = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
                     break;
 
-                case 11:
+                case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
-                case 12:
+                case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
             }
@@ -444,7 +444,7 @@ namespace PCLinkService
 
             switch (warningCode)
             {
-                case 13:
+                case (int)ADB_ScanState.Warning_Installing_Driver:
                     {
                         string deviceManagerName = Application.Current.FindResource("IDS_DEVICE_MANAGER") as string;
                         string status = String.Format(Application.Current.FindResource("IDS_DEVICE_MANAGER_INSTALL_STATUS") as string, deviceManagerName);
@@ -452,33 +452,33 @@ namespace PCLinkService
                     }
                     return;               
 
-                case 14:
+                case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                     showInstallDialog("There is no driver to install. Please contact with the manufacturer.");    
                     return;
 
-                case 15:
+                case (int)ADB_ScanState.Warning_Success_To_Installing_Driver:
                     if (m_InstallDialog != null)
                         m_InstallDialog.Close();
                     return;
 
 
-                case 8:
+                case (int)ADB_ScanState.Warning_No_Adb_Interface:
                     hintStr = " - " + Application.Current.FindResource("IDS_NO_ADB_INTERFACE");
                     break;
 
-                case 9:
+                case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
-                case 10:
+                case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                     hintStr = " - " + Application.Current.FindResource("IDS_ANDROID_DEVICE_UNAUTHORIZED");
                     break;
 
-                case 11:
+                case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
 
-                case 12:
+                case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                     hintStr = " - " + Application.Current.FindResource("IDS_REBOOT_ANDROID_DEVICE");
                     break;
             }
