@@ -780,7 +780,7 @@ namespace PCLinkService
                 foreach (var device in devices)
                 {
                     // Pulls the "VID_xxxx&PID_xxxx" part out of the device path string.
-                    Match mhid = Regex.Match(device.Dependent, @"VID_[0-9|A-F]{4}&PID_[0-9|A-F]{4}");
+                    Match mhid = Regex.Match(device.Dependent, USBDeviceMonitor.VID_PID_MATCH_REGEXP);
                     if (mhid.Success)
                     {
                         HIDD_VIDPID vidPid;
@@ -817,7 +817,7 @@ namespace PCLinkService
 
                 foreach (var device in devices)
                 {
-                    Match mhid = Regex.Match(device.Dependent, @"VID_[0-9|A-F]{4}&PID_[0-9|A-F]{4}");
+                    Match mhid = Regex.Match(device.Dependent, USBDeviceMonitor.VID_PID_MATCH_REGEXP);
                     if (mhid.Success)
                     {
                         HIDD_VIDPID vidPid;
