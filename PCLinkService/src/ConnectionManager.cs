@@ -177,16 +177,16 @@ namespace PCLinkService
         /// The phone counts as gone once neither the mirror nor the notification channel is
         /// connected or starting; that also ends an attempt that never connected.
         /// </summary>
-        public static void UpdateFunctionState(FunctionType f, FunctionConnectState s)
+        public static void UpdateFunctionState(FunctionType function, FunctionConnectState state)
         {
             bool bEnded;
             lock (m_Lock)
             {
-                switch (f)
+                switch (function)
                 {
-                    case FunctionType.Fun_Mirror: m_FunctionState.MirrorEnabled = s; break;
-                    case FunctionType.Fun_Notification: m_FunctionState.NotificationEnabled = s; break;
-                    case FunctionType.Fun_FileTransfer: m_FunctionState.FileTransferEnabled = s; break;
+                    case FunctionType.Fun_Mirror: m_FunctionState.MirrorEnabled = state; break;
+                    case FunctionType.Fun_Notification: m_FunctionState.NotificationEnabled = state; break;
+                    case FunctionType.Fun_FileTransfer: m_FunctionState.FileTransferEnabled = state; break;
                 }
                 bEnded = (m_ConnectInfo.Connected || m_bConnecting)
                          && m_FunctionState.MirrorEnabled == FunctionConnectState.DISCONNECTED
@@ -197,7 +197,7 @@ namespace PCLinkService
                     m_bConnecting = false;
                 }
             }
-            BRIVERIADebug.WriteLine(LogType.Info, "ConnectionManager.UpdateFunctionState(). " + f + ": " + s + (bEnded ? ", device gone" : ""));
+            BRIVERIADebug.WriteLine(LogType.Info, "ConnectionManager.UpdateFunctionState(). " + function + ": " + state + (bEnded ? ", device gone" : ""));
             if (bEnded && m_DeviceConnecttionCallBack != null)
             {
                 m_DeviceConnecttionCallBack(m_ConnectInfo.ViaUSB, false);
