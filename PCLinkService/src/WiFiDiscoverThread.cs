@@ -273,7 +273,7 @@ namespace PCLinkService
                 }
 
                 MatchCollection matches = null;
-                MatchCollection matches2 = null;
+                MatchCollection uuidMatches = null;
                 try
                 {
                     Byte[] buffer = new Byte[1024];
@@ -293,14 +293,14 @@ namespace PCLinkService
                     // the last " END". For "PC Link Phone END abc", the first pattern gives
                     // "Phone" and the second gives "Phone" and "abc".
                     const string REGEX_STRING_MATCH = "PC Link (?<DeviceName>.+) END";
-                    const string REGEX_STRING_MATCH2 = "PC Link (?<DeviceName>.+) END (?<DeviceUuid>.+)";
+                    const string REGEX_STRING_MATCH_UUID = "PC Link (?<DeviceName>.+) END (?<DeviceUuid>.+)";
 
                     Regex reg = null;
                     reg = new Regex(REGEX_STRING_MATCH);
                     // If receiving or matching throws, matches stays null and the message is
                     // skipped below.
                     matches = Regex.Matches(recvMsg, REGEX_STRING_MATCH, RegexOptions.Singleline);
-                    matches2 = Regex.Matches(recvMsg, REGEX_STRING_MATCH2, RegexOptions.Singleline);
+                    uuidMatches = Regex.Matches(recvMsg, REGEX_STRING_MATCH_UUID, RegexOptions.Singleline);
                 }
 
                 catch (Exception e)
@@ -317,11 +317,11 @@ namespace PCLinkService
 
                     // One entry per sender IP. A new name from the same IP is ignored while the
                     // entry is alive.
-                    IPAddress newdevice = ((IPEndPoint)Remote).Address;
+                    IPAddress deviceIP = ((IPEndPoint)Remote).Address;
                     DeviceInfo device = null;
                     // A known live device only has its countdown refilled, so the found event
                     // fires once per appearance.
-                    if (WifiDeviceList.TryGetValue(newdevice, out device) && device.Alive >= 0)
+                    if (WifiDeviceList.TryGetValue(deviceIP, out device) && device.Alive >= 0)
                     {
                         device.Alive = KEEPALIVE_TIMEOUT;
                     }
@@ -331,26 +331,26 @@ namespace PCLinkService
 
                         Group group = matches[0].Groups["DeviceName"];
                         string deviceName = group.Value;
-                        device = new DeviceInfo(deviceName, newdevice, KEEPALIVE_TIMEOUT);
+                        device = new DeviceInfo(deviceName, deviceIP, KEEPALIVE_TIMEOUT);
 
                         // Overwrites an entry already marked -1.
-                        WifiDeviceList.AddOrUpdate(newdevice, device, (oldkey, oldvalue) => device);
+                        WifiDeviceList.AddOrUpdate(deviceIP, device, (oldkey, oldvalue) => device);
 
                         //for 2.0
-                        if (matches2 != null && matches2.Count > 0)
+                        if (uuidMatches != null && uuidMatches.Count > 0)
                         {
-                            Group group2 = matches2[0].Groups["DeviceUuid"];
-                            BRIVERIADebug.WriteLine(LogType.Info, "UdpReceiveThreadProc: new 2.0 device: " + group2.Value);
-                            mDeviceFoundWithUUID(device.Name, newdevice, group2.Value);
+                            Group uuidGroup = uuidMatches[0].Groups["DeviceUuid"];
+                            BRIVERIADebug.WriteLine(LogType.Info, "UdpReceiveThreadProc: new 2.0 device: " + uuidGroup.Value);
+                            mDeviceFoundWithUUID(device.Name, deviceIP, uuidGroup.Value);
                         }
                         else
                         {
-                            mDeviceFoundWithUUID(device.Name, newdevice, null);
+                            mDeviceFoundWithUUID(device.Name, deviceIP, null);
                         }
                         // Raised after the UUID event, so a handler of both keeps the UUID.
-                        mDeviceFound(device.Name, newdevice);
+                        mDeviceFound(device.Name, deviceIP);
 
-                        BRIVERIADebug.WriteLine(LogType.Info, "[Wi-Fi broadcast] New Device: " + device.Name + "/" + newdevice);
+                        BRIVERIADebug.WriteLine(LogType.Info, "[Wi-Fi broadcast] New Device: " + device.Name + "/" + deviceIP);
                     }
                 }
             }
