@@ -262,7 +262,7 @@ namespace PCLinkService
             udpReceive.Bind(ipLocal);
             BRIVERIADebug.WriteLine(LogType.Info, "Bind UDP Port 9986 to receive broadcast event from android device via Wi-Fi.");
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint Remote = (EndPoint)sender;
+            EndPoint Remote = sender;
             while (mIsDiscoveryStart)
             {
                 //lock thread when android device is connected
