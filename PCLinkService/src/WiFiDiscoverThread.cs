@@ -295,8 +295,6 @@ namespace PCLinkService
                     const string REGEX_STRING_MATCH = "PC Link (?<DeviceName>.+) END";
                     const string REGEX_STRING_MATCH_UUID = "PC Link (?<DeviceName>.+) END (?<DeviceUuid>.+)";
 
-                    Regex reg = null;
-                    reg = new Regex(REGEX_STRING_MATCH);
                     // If receiving or matching throws, matches stays null and the message is
                     // skipped below.
                     matches = Regex.Matches(recvMsg, REGEX_STRING_MATCH, RegexOptions.Singleline);
