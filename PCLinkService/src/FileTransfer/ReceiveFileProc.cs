@@ -71,13 +71,13 @@ namespace PCLinkService.FileTransfer
                 BRIVERIADebug.WriteLine(LogType.Info, "MTP message: " + message);
                 switch (message)
                 {
-                    case 0:
+                    case DataType.TYPE_FILE:
                         {
                             string s = ReadStringFromNetworkStream();
                             FileList.Add(s);
                             break;
                         }
-                    case 16:
+                    case DataType.TRANSFER_REQUEST:
                         {
                             long size = ReadLongFromNetworkStream();
                             string name = ReadStringFromNetworkStream();
@@ -91,14 +91,14 @@ namespace PCLinkService.FileTransfer
                         ReadDataFromNetworkStream();
                         break;
                 }
-            } while (message != 20);
+            } while (message != DataType.FINISH_RECEIVE);
             StartTransferViaMTP();
         }
 
         public void RequestFileList()
         {
             BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: RequestFileList");
-            WriteMessageToNetworkStream(17);
+            WriteMessageToNetworkStream(DataType.PROTOCPL_MTP);
         }
         private void StartTransferViaMTP()
         {
@@ -124,7 +124,7 @@ namespace PCLinkService.FileTransfer
                                 MTPDevice.DownloadFile(file, path);
                                 if (!isTransfering) break;
                             }
-                            WriteMessageToNetworkStream(19);
+                            WriteMessageToNetworkStream(DataType.STOP_RECEIVE);
 
                             MTPDevice.SendDownloadProgressToTransferThread -= onProgressUpdate;
                             StopProgress(true, string.Format(Application.Current.FindResource("IDS_FILE_TRANSFER_FIN") as string, path + "\\"));
@@ -152,7 +152,7 @@ namespace PCLinkService.FileTransfer
             BRIVERIADebug.WriteLine(LogType.Info, "StopTCPTransfer()");
             try
             {
-                WriteMessageToNetworkStream(19);
+                WriteMessageToNetworkStream(DataType.STOP_RECEIVE);
             }
             catch (Exception e)
             {
@@ -167,7 +167,7 @@ namespace PCLinkService.FileTransfer
 
             State = ReceiveState.RECEIVING;
             StartProgress();
-            WriteMessageToNetworkStream(18);
+            WriteMessageToNetworkStream(DataType.PROTOCPL_TCP);
 
             FileStream fileStream = null;
             string fileName = null;
@@ -184,14 +184,14 @@ namespace PCLinkService.FileTransfer
                     BRIVERIADebug.WriteLine(LogType.Info, "TCP message: " + message);
                     switch (message)
                     {
-                        case 0:
+                        case DataType.TYPE_FILE:
                             {
                                 fileName = ReadStringFromNetworkStream();
                                 BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: receive file name: " + fileName);
                                 UpdateReceiveFileName(fileName);
                                 break;
                             }
-                        case 2:
+                        case DataType.START_TRANSFER:
                             {
                                 fileSize = ReadLongFromNetworkStream();
 
@@ -221,7 +221,7 @@ namespace PCLinkService.FileTransfer
                                 fileStream = new FileStream(targetPath + fileName, FileMode.Create);
                                 break;
                             }
-                        case 3:
+                        case DataType.RAW_DATA:
                             {
                                 int dataLength = ReadIntFromNetworkStream();
                                 BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: data length: " + dataLength);
@@ -242,7 +242,7 @@ namespace PCLinkService.FileTransfer
                                 UpdateWindowProgress(dataLength);
                                 break;
                             }
-                        case 21:
+                        case DataType.FILE_END:
                             {
                                 fileStream.Close();
                                 fileStream = null;
@@ -251,20 +251,20 @@ namespace PCLinkService.FileTransfer
                                 fileSize = 0;
                                 break;
                             }
-                        case 16:
+                        case DataType.TRANSFER_REQUEST:
                             {
                                 long size = ReadLongFromNetworkStream();
                                 string name = ReadStringFromNetworkStream();
                                 ReceiveTransferRequest(size, name);
                                 break;
                             }
-                        case 1:
+                        case DataType.TYPE_DIRECTORY:
                             break;
                         default:
                             ReadDataFromNetworkStream();
                             break;
                     }
-                } while (message != 20 && message != 19);
+                } while (message != DataType.FINISH_RECEIVE && message != DataType.STOP_RECEIVE);
             }
             catch (Exception)
             {
@@ -276,7 +276,7 @@ namespace PCLinkService.FileTransfer
                 throw;
             }
 
-            WriteMessageToNetworkStream(19);
+            WriteMessageToNetworkStream(DataType.STOP_RECEIVE);
 
             StopProgress(true, string.Format(Application.Current.FindResource("IDS_FILE_TRANSFER_FIN") as string, path + "\\"));
             if (fileStream != null)
@@ -300,7 +300,7 @@ namespace PCLinkService.FileTransfer
                 case TransferType.TCP:
                     if (State == ReceiveState.RECEIVING)
                     {
-                        if (isTransfering) WriteMessageToNetworkStream(19);
+                        if (isTransfering) WriteMessageToNetworkStream(DataType.STOP_RECEIVE);
                         BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: Stop TCP Transfer");
                     }
                     break;
