@@ -73,8 +73,7 @@ namespace PCLinkService.FileTransfer
                 {
                     case DataType.TYPE_FILE:
                         {
-                            string s = ReadStringFromNetworkStream();
-                            FileList.Add(s);
+                            FileList.Add(ReadStringFromNetworkStream());
                             break;
                         }
                     case DataType.TRANSFER_REQUEST:
