@@ -208,13 +208,13 @@ namespace PCLinkService.FileTransfer
                                 targetPath += "\\";
                                 BRIVERIADebug.WriteLine(LogType.Info, "ReceiveFileProc: file size: " + fileSize);
 
-                                int prefix = 1;
+                                int suffix = 1;
                                 int extIndex = fileName.LastIndexOf(".");
                                 string extention = extIndex == -1 ? "" : fileName.Substring(extIndex);
                                 string tmpFileName = fileName.Substring(0, extIndex == -1 ? fileName.Length : extIndex);
                                 while (new FileInfo(targetPath + fileName).Exists)
                                 {
-                                    fileName = tmpFileName + "(" + (prefix++) + ")" + extention;
+                                    fileName = tmpFileName + "(" + (suffix++) + ")" + extention;
                                 }
                                 FirstFileName = FirstFileName ?? fileName;
                                 fileStream = new FileStream(targetPath + fileName, FileMode.Create);
