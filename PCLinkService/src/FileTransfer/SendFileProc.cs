@@ -156,11 +156,11 @@ namespace PCLinkService.FileTransfer
                     // Subscribed before the loop so progress events from the device reach this
                     // window during each transfer.
                     MTPDevice.SendMessageToTransferThread += onProgressUpdate;
-                    foreach (var i in mTransferringFileList)
+                    foreach (var info in mTransferringFileList)
                     {
-                        UpdateWindowMessage(string.Format(System.Windows.Application.Current.FindResource("IDS_DES_SEND_FILE") as string, i.path));
+                        UpdateWindowMessage(string.Format(System.Windows.Application.Current.FindResource("IDS_DES_SEND_FILE") as string, info.path));
                         
-                        MTPDevice.TransferContentToDevice(@i.path, @i.directory);
+                        MTPDevice.TransferContentToDevice(@info.path, @info.directory);
 
                         // Checked after each file, so a cancel takes effect once the current file
                         // has finished or been stopped.
@@ -201,33 +201,33 @@ namespace PCLinkService.FileTransfer
 
             StartProgress();
 
-            foreach (var i in mTransferringFileList)
+            foreach (var info in mTransferringFileList)
             {
                 FileStream fs = null;
                 // The header goes out even for a file that then fails to open, and no data follows
                 // it in that case.
-                WriteStringToNetworkStream((i.type == FileInfos.Type.Directory) ? DataType.TYPE_DIRECTORY : DataType.TYPE_FILE, i.directory + i.name);
-                if(i.type == FileInfos.Type.File)
+                WriteStringToNetworkStream((info.type == FileInfos.Type.Directory) ? DataType.TYPE_DIRECTORY : DataType.TYPE_FILE, info.directory + info.name);
+                if(info.type == FileInfos.Type.File)
                 {
                     try
                     {
-                        fs = new FileStream(i.path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        fs = new FileStream(info.path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     }
                     catch(Exception ex)
                     {
                         BRIVERIADebug.WriteLine(LogType.Error, "SendFileProc: outputThreadProc ex:" + ex.ToString());
-                        BRIVERIADebug.WriteLine(LogType.Error, "SendFileProc: skip file: " + i.path);
+                        BRIVERIADebug.WriteLine(LogType.Error, "SendFileProc: skip file: " + info.path);
                     }
                 }
                 if (fs != null)
                 {
-                    UpdateWindowMessage(string.Format(System.Windows.Application.Current.FindResource("IDS_DES_SEND_FILE") as string, i.path));
+                    UpdateWindowMessage(string.Format(System.Windows.Application.Current.FindResource("IDS_DES_SEND_FILE") as string, info.path));
                     // Progress is reported about every 1% of the file: a 1,000,000-byte file
                     // reports after each 10,000 bytes or so.
-                    long target = i.size / 100;
+                    long target = info.size / 100;
                     long progress = 0;
 
-                    long remainSize = i.size;
+                    long remainSize = info.size;
                     WriteLongToNetworkStream(DataType.START_TRANSFER, remainSize);
                     byte[] buffer = new byte[TRANSFER_SIZE];
                     try
@@ -241,7 +241,7 @@ namespace PCLinkService.FileTransfer
                             var outputCnt = fs.Read(buffer, 0, (int)actualSize);
                             if (outputCnt == 0)
                             {
-                                throw new EndOfStreamException("SendFileProc: file ended before its size: " + i.path);
+                                throw new EndOfStreamException("SendFileProc: file ended before its size: " + info.path);
                             }
                             BRIVERIADebug.WriteLine(LogType.Info, "SendFileProc: read size: " + outputCnt);
                             WriteByteArrayToNetworkStream(DataType.RAW_DATA, outputCnt, buffer);
