@@ -25,13 +25,13 @@ namespace PCLinkService.FileTransfer
         #endregion
 
         #region Method
-        public FileInfos(string n, string f, string d, long s, Type t)
+        public FileInfos(string name, string path, string directory, long size, Type type)
         {
-            this.name = n;
-            this.path = f;
-            this.directory = d;
-            this.size = s;
-            this.type = t;
+            this.name = name;
+            this.path = path;
+            this.directory = directory;
+            this.size = size;
+            this.type = type;
         }
 
         #endregion
