@@ -31,7 +31,7 @@ namespace PCLinkService
         bool mIsThreadStart;
         List<SendFileProc> mSendingList;
         List<ReceiveFileProc> mReceivingList;
-        EventWaitHandle ewh;
+        EventWaitHandle mWakeOutputEvent;
         byte[] mData = new byte[16384];
 
         int unreceivedcount;
@@ -53,9 +53,9 @@ namespace PCLinkService
         public void Start()
         {
             mIsThreadStart = true;
-            if (ewh == null)
+            if (mWakeOutputEvent == null)
             {
-                ewh = new EventWaitHandle(false, EventResetMode.ManualReset);
+                mWakeOutputEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
             }
 
             if (mReceiveThread == null)
@@ -67,15 +67,15 @@ namespace PCLinkService
 
         public void Stop()
         {
-            if (ewh != null)
+            if (mWakeOutputEvent != null)
             {
                 try
                 {
                     // Set releases an output thread blocked in WaitOne before the handle is
                     // closed. The ObjectDisposedException from a handle that is already closed is
                     // only logged.
-                    ewh.Set();
-                    ewh.Close();
+                    mWakeOutputEvent.Set();
+                    mWakeOutputEvent.Close();
                 }
                 catch (ObjectDisposedException ex)
                 {
@@ -84,7 +84,7 @@ namespace PCLinkService
             }
 
             // Clearing these lets a later Start() create a fresh event and receive thread.
-            ewh = null;
+            mWakeOutputEvent = null;
             mIsThreadStart = false;
             mReceiveThread = null;
             // Closing the connection ends a read that is blocked on it, so the receive thread ends too.
@@ -102,7 +102,7 @@ namespace PCLinkService
                 return;
             }
             // Queueing runs on a new thread, so the caller returns before the SendFileProc is
-            // built. ewh must already exist through Start(), or Set throws.
+            // built. mWakeOutputEvent must already exist through Start(), or Set throws.
             Thread SendFileThread = new Thread(() =>
             {
                 SendFileProc sendfile = new SendFileProc(pathList);
@@ -113,7 +113,7 @@ namespace PCLinkService
                     mSendingList.Add(sendfile);
                 }
                 // This wakes the output thread, which may be waiting on the manual-reset event.
-                ewh.Set();
+                mWakeOutputEvent.Set();
             });
             SendFileThread.Start();
         }
@@ -435,10 +435,10 @@ namespace PCLinkService
 
                     // This is reset before waiting, so only a Set that follows wakes the thread. The
                     // list is checked again after Reset, so a file queued since the check is not missed.
-                    ewh.Reset();//manual invoke
+                    mWakeOutputEvent.Reset();//manual invoke
                     if (mSendingList.Count == 0)
                     {
-                        ewh.WaitOne();
+                        mWakeOutputEvent.WaitOne();
                     }
                 }
             }
