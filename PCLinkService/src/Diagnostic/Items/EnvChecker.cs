@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using PCLinkService.BugReport;
 using PCLinkService.Diagnostic.Dialog;
 using PCLinkService.GoogleAnalytics;
+using PCLinkService.USB;
 using PCLinkService.Utility;
 using System;
 using System.Collections.Generic;
@@ -427,17 +428,17 @@ namespace PCLinkService.Diagnostic.Items
                 // below decides the outcome.
                 switch (ret)
                 {
-                    case 8:
+                    case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x111\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_1;
                         break;
-                    case 13:
+                    case (int)ADB_ScanState.Warning_Installing_Driver:
                         errorCode = ("Error Code: 0x112\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_2;
                         break;
-                    case 14:
+                    case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                         errorCode = ("Error Code: 0x113\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_0;
@@ -468,19 +469,19 @@ namespace PCLinkService.Diagnostic.Items
                     switch (ret2)
                     {
                         //Handling
-                        case 9:
+                        case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                             errorCode = ("Error Code: 0x121\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 10:
+                        case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                             errorCode = ("Error Code: 0x122\n");
                             suggestion = STR_ERROR_3;
                             break;
-                        case 11:
+                        case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                             errorCode = ("Error Code: 0x123\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 12:
+                        case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                             errorCode = ("Error Code: 0x124\n");
                             suggestion = STR_ERROR_4;
                             break;
@@ -612,17 +613,17 @@ namespace PCLinkService.Diagnostic.Items
                 int ret = SearchEngine.GetGoogleAdbStatus();
                 switch (ret)
                 {
-                    case 8:
+                    case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x211\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_1;
                         break;
-                    case 13:
+                    case (int)ADB_ScanState.Warning_Installing_Driver:
                         errorCode = ("Error Code: 0x212\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_2;
                         break;
-                    case 14:
+                    case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                         errorCode = ("Error Code: 0x213\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_0;
@@ -649,19 +650,19 @@ namespace PCLinkService.Diagnostic.Items
                     {
 
                         //Handling
-                        case 9:
+                        case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                             errorCode = ("Error Code: 0x221\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 10:
+                        case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                             errorCode = ("Error Code: 0x222\n");
                             suggestion = STR_ERROR_3;
                             break;
-                        case 11:
+                        case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                             errorCode = ("Error Code: 0x223\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 12:
+                        case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                             errorCode = ("Error Code: 0x224\n");
                             suggestion = STR_ERROR_4;
                             break;
