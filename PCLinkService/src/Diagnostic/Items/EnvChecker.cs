@@ -299,7 +299,7 @@ namespace PCLinkService.Diagnostic.Items
 
         private void onBugReportBTNClick(object sender, RoutedEventArgs e)
         {
-            BugReport.BugReport reportWindow = new BugReport.BugReport(1, "");
+            BugReport.BugReport reportWindow = new BugReport.BugReport((int)BugReportToolStartFrom.DiagnosticTool, "");
             reportWindow.Show();
         }
         private void onClick_TroubleShooting(object sender, RoutedEventArgs e)
