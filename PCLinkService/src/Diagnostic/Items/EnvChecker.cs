@@ -422,11 +422,10 @@ namespace PCLinkService.Diagnostic.Items
             else
             {
                 ShowErrorHandlePanel(true);
-                int ret = SearchEngine.GetBRIVERIAAdbStatus();
                 // Only statuses 8, 13 and 14 fail the driver row. Any other value leaves `image`
                 // as pass, so row 01 shows a pass with an empty suggestion and the interface check
                 // below decides the outcome.
-                switch (ret)
+                switch (SearchEngine.GetBRIVERIAAdbStatus())
                 {
                     case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x111\n");
@@ -465,8 +464,7 @@ namespace PCLinkService.Diagnostic.Items
                 if (image == IMAGE_PASS_ICON)
                 {
                     image = IMAGE_FAIL_ICON;
-                    int ret2 = SearchEngine.GetBRIVERIAAdbStatus();
-                    switch (ret2)
+                    switch (SearchEngine.GetBRIVERIAAdbStatus())
                     {
                         //Handling
                         case (int)ADB_ScanState.Warning_Has_Adb_Interface:
@@ -610,8 +608,7 @@ namespace PCLinkService.Diagnostic.Items
             else
             {
                 ShowErrorHandlePanel(true);
-                int ret = SearchEngine.GetGoogleAdbStatus();
-                switch (ret)
+                switch (SearchEngine.GetGoogleAdbStatus())
                 {
                     case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x211\n");
@@ -645,8 +642,7 @@ namespace PCLinkService.Diagnostic.Items
                 if (image == IMAGE_PASS_ICON)
                 {
                     image = IMAGE_FAIL_ICON;
-                    int ret2 = SearchEngine.GetGoogleAdbStatus();
-                    switch (ret2)
+                    switch (SearchEngine.GetGoogleAdbStatus())
                     {
 
                         //Handling
