@@ -1157,7 +1157,7 @@ namespace PCLinkService.Diagnostic.Items
 
             // The long dash separator line in the netsh output is shortened before the text is
             // logged.
-            strResult = strOutput.ToString().Replace("----------------------------------------------------------------------", "--------------------------------------------");
+            strResult = strOutput.Replace("----------------------------------------------------------------------", "--------------------------------------------");
 
             BRIVERIADebug.WriteLine(LogType.Info, ("Firewall Rule: " + strResult));
 
