@@ -513,8 +513,8 @@ namespace PCLinkService.Diagnostic.Items
             // that row's code, or empty when all rows pass.
             if (image == IMAGE_PASS_ICON)
             {
-                bool bRet = AU_BRIVERIAAdbDevice_TestPortForwardRange();
-                if (bRet == true)
+                bool bPortRangeOK = AU_BRIVERIAAdbDevice_TestPortForwardRange();
+                if (bPortRangeOK == true)
                 {
                     image = IMAGE_PASS_ICON;
                 }
@@ -688,8 +688,8 @@ namespace PCLinkService.Diagnostic.Items
             suggestion = ("");
             if(image == IMAGE_PASS_ICON)
             {           
-                bool bRet = AU_GoogleAdbDevice_TestPortForwardRange();
-                if (bRet == true)
+                bool bPortRangeOK = AU_GoogleAdbDevice_TestPortForwardRange();
+                if (bPortRangeOK == true)
                 {
                     image = IMAGE_PASS_ICON;
                 }
