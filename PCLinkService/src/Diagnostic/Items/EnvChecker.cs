@@ -777,11 +777,11 @@ namespace PCLinkService.Diagnostic.Items
                 pProcess.StartInfo.RedirectStandardOutput = true;
                 pProcess.Start();
 
-                System.IO.StreamReader strOutput = pProcess.StandardOutput;
+                System.IO.StreamReader srOutput = pProcess.StandardOutput;
 
                 // Standard output is read to the end before WaitForExit. Waiting first can
                 // deadlock once the child fills the redirected pipe buffer.
-                strResult = strOutput.ReadToEnd();
+                strResult = srOutput.ReadToEnd();
                 pProcess.WaitForExit();
                 pProcess.Close();
             }
