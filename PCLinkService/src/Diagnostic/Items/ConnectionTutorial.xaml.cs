@@ -53,31 +53,22 @@ namespace PCLinkService.Diagnostic.Items
 
         private string GetAndroid5USBSteps()
         {
-            string szContent = "";
-            szContent = "1. " + STR_CONNECTION_USB +
+            return "1. " + STR_CONNECTION_USB +
                 "2. " + STR_LAUNCH_PCLINK;
-
-            return szContent;
         }
 
         private string GetAndroid4USBSteps()
         {
-            string szContent = "";
             // Only the older USB path adds the USB debugging step, as step 3.
-            szContent = "1. " + STR_CONNECTION_USB +
+            return "1. " + STR_CONNECTION_USB +
                 "2. " + STR_LAUNCH_PCLINK +
                 "3. " + STR_ALLOW_USBDEBUGGING;
-
-            return szContent;
         }
 
         private string GetAndroidWiFiSteps()
         {
-            string szContent = "";
-            szContent = "1. " + STR_CONNECTION_WIFI +
+            return "1. " + STR_CONNECTION_WIFI +
                 "2. " + STR_LAUNCH_PCLINK;
-
-            return szContent;
         }
 
         protected override void OnSelected(RoutedEventArgs e)
