@@ -87,9 +87,9 @@ namespace PCLinkService
             {
                 // Anonymous-type members take their names from the expressions, so the custom
                 // fields go out keyed "APP_LABEL", "appVersion" and "modelName".
-                JToken tt = m_Client.Post("/api/v1/tickets.json", new { email = email, ticket = new { subject = subject, message_html = message, attachments_attributes = new[] { new { name = ATTACHMENT_NAME, content_type = "text/plain", content = attachmentConvertString } }, custom_field_values = new { APP_LABEL, m_Fields.appVersion, m_Fields.modelName } } })["ticket"];
+                JToken ticket = m_Client.Post("/api/v1/tickets.json", new { email = email, ticket = new { subject = subject, message_html = message, attachments_attributes = new[] { new { name = ATTACHMENT_NAME, content_type = "text/plain", content = attachmentConvertString } }, custom_field_values = new { APP_LABEL, m_Fields.appVersion, m_Fields.modelName } } })["ticket"];
 
-                if (tt == null)
+                if (ticket == null)
                     return false;
             }
             catch (Exception ex)
