@@ -123,19 +123,19 @@ namespace PCLinkService
 
             try
             {
-                RegistryKey m_RegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion", false);
-                if (m_RegKey == null)
-                    m_RegKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion", false);
+                if (regKey == null)
+                    regKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
 
-                if (m_RegKey == null)
+                if (regKey == null)
                 {
                     strOSName = "unknown";                    
                 }
                 else
                 {
-                    string ProductName = m_RegKey.GetValue("ProductName", "unknown").ToString();
+                    string ProductName = regKey.GetValue("ProductName", "unknown").ToString();
                     strOSName = strOSName + ProductName;
-                    m_RegKey.Close();
+                    regKey.Close();
                 }
 
                 if (RegistryUtil.Is64BitOS())
