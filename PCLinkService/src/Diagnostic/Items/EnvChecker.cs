@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using PCLinkService.BugReport;
 using PCLinkService.Diagnostic.Dialog;
 using PCLinkService.GoogleAnalytics;
+using PCLinkService.USB;
 using PCLinkService.Utility;
 using System;
 using System.Collections.Generic;
@@ -298,7 +299,7 @@ namespace PCLinkService.Diagnostic.Items
 
         private void onBugReportBTNClick(object sender, RoutedEventArgs e)
         {
-            BugReport.BugReport reportWindow = new BugReport.BugReport(1, "");
+            BugReport.BugReport reportWindow = new BugReport.BugReport((int)BugReportToolStartFrom.DiagnosticTool, "");
             reportWindow.Show();
         }
         private void onClick_TroubleShooting(object sender, RoutedEventArgs e)
@@ -421,23 +422,22 @@ namespace PCLinkService.Diagnostic.Items
             else
             {
                 ShowErrorHandlePanel(true);
-                int ret = SearchEngine.GetBRIVERIAAdbStatus();
                 // Only statuses 8, 13 and 14 fail the driver row. Any other value leaves `image`
                 // as pass, so row 01 shows a pass with an empty suggestion and the interface check
                 // below decides the outcome.
-                switch (ret)
+                switch (SearchEngine.GetBRIVERIAAdbStatus())
                 {
-                    case 8:
+                    case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x111\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_1;
                         break;
-                    case 13:
+                    case (int)ADB_ScanState.Warning_Installing_Driver:
                         errorCode = ("Error Code: 0x112\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_2;
                         break;
-                    case 14:
+                    case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                         errorCode = ("Error Code: 0x113\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_0;
@@ -464,23 +464,22 @@ namespace PCLinkService.Diagnostic.Items
                 if (image == IMAGE_PASS_ICON)
                 {
                     image = IMAGE_FAIL_ICON;
-                    int ret2 = SearchEngine.GetBRIVERIAAdbStatus();
-                    switch (ret2)
+                    switch (SearchEngine.GetBRIVERIAAdbStatus())
                     {
                         //Handling
-                        case 9:
+                        case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                             errorCode = ("Error Code: 0x121\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 10:
+                        case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                             errorCode = ("Error Code: 0x122\n");
                             suggestion = STR_ERROR_3;
                             break;
-                        case 11:
+                        case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                             errorCode = ("Error Code: 0x123\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 12:
+                        case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                             errorCode = ("Error Code: 0x124\n");
                             suggestion = STR_ERROR_4;
                             break;
@@ -514,8 +513,8 @@ namespace PCLinkService.Diagnostic.Items
             // that row's code, or empty when all rows pass.
             if (image == IMAGE_PASS_ICON)
             {
-                bool bRet = AU_BRIVERIAAdbDevice_TestPortForwardRange();
-                if (bRet == true)
+                bool bPortRangeOK = AU_BRIVERIAAdbDevice_TestPortForwardRange();
+                if (bPortRangeOK == true)
                 {
                     image = IMAGE_PASS_ICON;
                 }
@@ -609,20 +608,19 @@ namespace PCLinkService.Diagnostic.Items
             else
             {
                 ShowErrorHandlePanel(true);
-                int ret = SearchEngine.GetGoogleAdbStatus();
-                switch (ret)
+                switch (SearchEngine.GetGoogleAdbStatus())
                 {
-                    case 8:
+                    case (int)ADB_ScanState.Warning_No_Adb_Interface:
                         errorCode = ("Error Code: 0x211\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_1;
                         break;
-                    case 13:
+                    case (int)ADB_ScanState.Warning_Installing_Driver:
                         errorCode = ("Error Code: 0x212\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_2;
                         break;
-                    case 14:
+                    case (int)ADB_ScanState.Warning_Failed_To_Installing_Driver:
                         errorCode = ("Error Code: 0x213\n");
                         image = IMAGE_FAIL_ICON;
                         suggestion = STR_ERROR_0;
@@ -644,24 +642,23 @@ namespace PCLinkService.Diagnostic.Items
                 if (image == IMAGE_PASS_ICON)
                 {
                     image = IMAGE_FAIL_ICON;
-                    int ret2 = SearchEngine.GetGoogleAdbStatus();
-                    switch (ret2)
+                    switch (SearchEngine.GetGoogleAdbStatus())
                     {
 
                         //Handling
-                        case 9:
+                        case (int)ADB_ScanState.Warning_Has_Adb_Interface:
                             errorCode = ("Error Code: 0x221\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 10:
+                        case (int)ADB_ScanState.Warning_USB_UNAUTHORIZED:
                             errorCode = ("Error Code: 0x222\n");
                             suggestion = STR_ERROR_3;
                             break;
-                        case 11:
+                        case (int)ADB_ScanState.Warning_USB_REBOOTANDROID:
                             errorCode = ("Error Code: 0x223\n");
                             suggestion = STR_ERROR_4;
                             break;
-                        case 12:
+                        case (int)ADB_ScanState.Warning_USB_NO_SUPPORTED_DEVICE:
                             errorCode = ("Error Code: 0x224\n");
                             suggestion = STR_ERROR_4;
                             break;
@@ -691,8 +688,8 @@ namespace PCLinkService.Diagnostic.Items
             suggestion = ("");
             if(image == IMAGE_PASS_ICON)
             {           
-                bool bRet = AU_GoogleAdbDevice_TestPortForwardRange();
-                if (bRet == true)
+                bool bPortRangeOK = AU_GoogleAdbDevice_TestPortForwardRange();
+                if (bPortRangeOK == true)
                 {
                     image = IMAGE_PASS_ICON;
                 }
@@ -780,11 +777,11 @@ namespace PCLinkService.Diagnostic.Items
                 pProcess.StartInfo.RedirectStandardOutput = true;
                 pProcess.Start();
 
-                System.IO.StreamReader strOutput = pProcess.StandardOutput;
+                System.IO.StreamReader srOutput = pProcess.StandardOutput;
 
                 // Standard output is read to the end before WaitForExit. Waiting first can
                 // deadlock once the child fills the redirected pipe buffer.
-                strResult = strOutput.ReadToEnd();
+                strResult = srOutput.ReadToEnd();
                 pProcess.WaitForExit();
                 pProcess.Close();
             }
@@ -1160,7 +1157,7 @@ namespace PCLinkService.Diagnostic.Items
 
             // The long dash separator line in the netsh output is shortened before the text is
             // logged.
-            strResult = strOutput.ToString().Replace("----------------------------------------------------------------------", "--------------------------------------------");
+            strResult = strOutput.Replace("----------------------------------------------------------------------", "--------------------------------------------");
 
             BRIVERIADebug.WriteLine(LogType.Info, ("Firewall Rule: " + strResult));
 
