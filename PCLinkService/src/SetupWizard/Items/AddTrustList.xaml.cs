@@ -32,7 +32,7 @@ namespace PCLinkService.SetupWizard.Items
         {
             if (OnUICallBack != null)
             {
-                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, 3);
+                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, (int)WindowViewIndex.ConnectMethod);
             }
         }
 

@@ -57,7 +57,7 @@ namespace PCLinkService.SetupWizard.Items
         {
             // Back jumps to page 3 rather than the previous page.
             if (OnUICallBack != null)
-                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, 3);
+                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, (int)WindowViewIndex.ConnectMethod);
         }
 
         private void onNextBTNClick(object sender, RoutedEventArgs e)
@@ -71,7 +71,7 @@ namespace PCLinkService.SetupWizard.Items
             onLVItemSelected();
 
             if (OnUICallBack != null)
-                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, 7);
+                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, (int)WindowViewIndex.AddTrustList);
         }
         #endregion
 
