@@ -116,8 +116,7 @@ namespace PCLinkService.SetupWizard.Items
 
         private void onLVItemSelected()
         {
-            ListView LV = DeviceLV;
-            int selectedIdx = LV.SelectedIndex;
+            int selectedIdx = DeviceLV.SelectedIndex;
             // With nothing selected the first listed device is used; the list is non-empty here
             // because onNextBTNClick checks the count.
             if (selectedIdx < 0)
