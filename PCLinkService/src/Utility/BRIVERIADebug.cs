@@ -23,12 +23,12 @@ namespace PCLinkService.Utility
         {
             WriteLine(LogType.Info, "CleanLogsNow().");
             
-            DirectoryInfo m_LogDir = new DirectoryInfo(Constant.BRIVERIA_PCLINK_LOG_FOLDER);
-            FileInfo[] m_LogFileArray = null;
+            DirectoryInfo logDir = new DirectoryInfo(Constant.BRIVERIA_PCLINK_LOG_FOLDER);
+            FileInfo[] logFiles = null;
             try
             {
-                m_LogFileArray = m_LogDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
-                foreach (FileInfo log in m_LogFileArray)
+                logFiles = logDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
+                foreach (FileInfo log in logFiles)
                 {
                     File.Delete(log.FullName);
                 }
@@ -38,8 +38,8 @@ namespace PCLinkService.Utility
                 BRIVERIADebug.WriteLine(LogType.Error, "CleanLogsNow() err:" + ex.Message);
             }
             
-            m_LogFileArray = null;
-            m_LogDir = null;
+            logFiles = null;
+            logDir = null;
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace PCLinkService.Utility
             {
                 // The name holds month, day, hour, minute and second with no year. Two starts
                 // within the same second append to the same file.
-                String m_LogFileName = string.Format("{0:MMdd_HHmm_ss}", DateTime.Now) + "_PCLinkServiceLog.txt";
-                String m_LogFilePath = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\PC Link\log\", m_LogFileName);
-                m_LogFile = new StreamWriter(m_LogFilePath, true, Encoding.UTF8);
+                String logFileName = string.Format("{0:MMdd_HHmm_ss}", DateTime.Now) + "_PCLinkServiceLog.txt";
+                String logFilePath = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\PC Link\log\", logFileName);
+                m_LogFile = new StreamWriter(logFilePath, true, Encoding.UTF8);
             }
         }
 
