@@ -100,34 +100,34 @@ namespace PCLinkService.Utility
 
         public static void WriteLine(LogType lt, string tag, string info)
         {
-            string s = "";
+            string line = "";
             if (LogType.Error == lt)
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Error]   {2}", DateTime.Now, tag, info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Error]   {2}", DateTime.Now, tag, info);
             }
             else if (LogType.Warning == lt)
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Warning] {2}", DateTime.Now, tag, info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Warning] {2}", DateTime.Now, tag, info);
             }
             else
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t{2,-9} {3}", DateTime.Now, tag, "[" + lt + "]", info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t{2,-9} {3}", DateTime.Now, tag, "[" + lt + "]", info);
             }
 
-            Trace.WriteLine(s);
+            Trace.WriteLine(line);
 
             if (m_DebuggindMode)
-                WriteFile(lt, s);
+                WriteFile(lt, line);
         }
 
         public static void WriteLine(LogType lt, string info)
         {
-            string s = string.Format("[{0:yyyy-MM-dd HH:mm:ss,fff}]\t{1}", DateTime.Now, info);
+            string line = string.Format("[{0:yyyy-MM-dd HH:mm:ss,fff}]\t{1}", DateTime.Now, info);
 
-            Trace.WriteLine(s);
+            Trace.WriteLine(line);
 
             if (m_DebuggindMode)
-                WriteFile(lt, s);
+                WriteFile(lt, line);
         }
 
         public static void Write(LogType lt, string info)
