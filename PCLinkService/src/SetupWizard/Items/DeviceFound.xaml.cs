@@ -123,7 +123,7 @@ namespace PCLinkService.SetupWizard.Items
                 selectedIdx = 0;
             var item = (ConnectionDialog.DeviceInfo)(DeviceLV.Items[selectedIdx]);
             string key = item.Key;
-            string Name = item.NAME;
+            string model = item.NAME;
             bool bUSB = item.USB;
             string UUID = item.UUID;
 
@@ -132,20 +132,20 @@ namespace PCLinkService.SetupWizard.Items
                 // When both adb flags are set, the BRIVERIA adb path is preferred over Google adb.
                 if(item.BRIVERIAAdb == true)
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + key + ") via [BRIVERIA adb]");
-                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_BRIVERIA_Adb, bUSB, Name, key, UUID);
+                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [BRIVERIA adb]");
+                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_BRIVERIA_Adb, bUSB, model, key, UUID);
                 }
                 else
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + key + ") via [Google adb]");
-                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_Google_Adb, bUSB, Name, key, UUID);
+                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [Google adb]");
+                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_Google_Adb, bUSB, model, key, UUID);
                 }
             }
             else
             {
-                BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + key + ") via [Wi-Fi]"
+                BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [Wi-Fi]"
                 );
-                OnConnectionCallBack(SearchEngine.SearchType.SearchType_WiFi, bUSB, Name, key, UUID);
+                OnConnectionCallBack(SearchEngine.SearchType.SearchType_WiFi, bUSB, model, key, UUID);
             }
         }
         #endregion
