@@ -23,12 +23,12 @@ namespace PCLinkService.Utility
         {
             WriteLine(LogType.Info, "CleanLogsNow().");
             
-            DirectoryInfo m_LogDir = new DirectoryInfo(Constant.BRIVERIA_PCLINK_LOG_FOLDER);
-            FileInfo[] m_LogFileArray = null;
+            DirectoryInfo logDir = new DirectoryInfo(Constant.BRIVERIA_PCLINK_LOG_FOLDER);
+            FileInfo[] logFiles = null;
             try
             {
-                m_LogFileArray = m_LogDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
-                foreach (FileInfo log in m_LogFileArray)
+                logFiles = logDir.GetFiles().OrderBy(p => p.LastWriteTime).ToArray();
+                foreach (FileInfo log in logFiles)
                 {
                     File.Delete(log.FullName);
                 }
@@ -38,8 +38,8 @@ namespace PCLinkService.Utility
                 BRIVERIADebug.WriteLine(LogType.Error, "CleanLogsNow() err:" + ex.Message);
             }
             
-            m_LogFileArray = null;
-            m_LogDir = null;
+            logFiles = null;
+            logDir = null;
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace PCLinkService.Utility
             {
                 // The name holds month, day, hour, minute and second with no year. Two starts
                 // within the same second append to the same file.
-                String m_LogFileName = string.Format("{0:MMdd_HHmm_ss}", DateTime.Now) + "_PCLinkServiceLog.txt";
-                String m_LogFilePath = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\PC Link\log\", m_LogFileName);
-                m_LogFile = new StreamWriter(m_LogFilePath, true, Encoding.UTF8);
+                String logFileName = string.Format("{0:MMdd_HHmm_ss}", DateTime.Now) + "_PCLinkServiceLog.txt";
+                String logFilePath = System.IO.Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\PC Link\log\", logFileName);
+                m_LogFile = new StreamWriter(logFilePath, true, Encoding.UTF8);
             }
         }
 
@@ -100,34 +100,34 @@ namespace PCLinkService.Utility
 
         public static void WriteLine(LogType lt, string tag, string info)
         {
-            string s = "";
+            string line = "";
             if (LogType.Error == lt)
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Error]   {2}", DateTime.Now, tag, info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Error]   {2}", DateTime.Now, tag, info);
             }
             else if (LogType.Warning == lt)
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Warning] {2}", DateTime.Now, tag, info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t[Warning] {2}", DateTime.Now, tag, info);
             }
             else
             {
-                s = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t{2,-9} {3}", DateTime.Now, tag, "[" + lt + "]", info);
+                line = string.Format("[{0:MM-dd HH:mm:ss,fff}] {1}\t\t{2,-9} {3}", DateTime.Now, tag, "[" + lt + "]", info);
             }
 
-            Trace.WriteLine(s);
+            Trace.WriteLine(line);
 
             if (m_DebuggindMode)
-                WriteFile(lt, s);
+                WriteFile(lt, line);
         }
 
         public static void WriteLine(LogType lt, string info)
         {
-            string s = string.Format("[{0:yyyy-MM-dd HH:mm:ss,fff}]\t{1}", DateTime.Now, info);
+            string line = string.Format("[{0:yyyy-MM-dd HH:mm:ss,fff}]\t{1}", DateTime.Now, info);
 
-            Trace.WriteLine(s);
+            Trace.WriteLine(line);
 
             if (m_DebuggindMode)
-                WriteFile(lt, s);
+                WriteFile(lt, line);
         }
 
         public static void Write(LogType lt, string info)

@@ -57,7 +57,7 @@ namespace PCLinkService.SetupWizard.Items
         {
             // Back jumps to page 3 rather than the previous page.
             if (OnUICallBack != null)
-                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, 3);
+                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, (int)WindowViewIndex.ConnectMethod);
         }
 
         private void onNextBTNClick(object sender, RoutedEventArgs e)
@@ -71,7 +71,7 @@ namespace PCLinkService.SetupWizard.Items
             onLVItemSelected();
 
             if (OnUICallBack != null)
-                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, 7);
+                OnUICallBack(MESSAGE_TYPE.MSGTYPE_GOTO_SPECIFIC_PAGE, (int)WindowViewIndex.AddTrustList);
         }
         #endregion
 
@@ -116,15 +116,14 @@ namespace PCLinkService.SetupWizard.Items
 
         private void onLVItemSelected()
         {
-            ListView LV = DeviceLV;
-            int selectedIdx = LV.SelectedIndex;
+            int selectedIdx = DeviceLV.SelectedIndex;
             // With nothing selected the first listed device is used; the list is non-empty here
             // because onNextBTNClick checks the count.
             if (selectedIdx < 0)
                 selectedIdx = 0;
             var item = (ConnectionDialog.DeviceInfo)(DeviceLV.Items[selectedIdx]);
-            string cmd = item.Key;
-            string Name = item.NAME;
+            string key = item.Key;
+            string model = item.NAME;
             bool bUSB = item.USB;
             string UUID = item.UUID;
 
@@ -133,20 +132,20 @@ namespace PCLinkService.SetupWizard.Items
                 // When both adb flags are set, the BRIVERIA adb path is preferred over Google adb.
                 if(item.BRIVERIAAdb == true)
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + cmd + ") via [BRIVERIA adb]");
-                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_BRIVERIA_Adb, bUSB, Name, cmd, UUID);
+                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [BRIVERIA adb]");
+                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_BRIVERIA_Adb, bUSB, model, key, UUID);
                 }
                 else
                 {
-                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + cmd + ") via [Google adb]");
-                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_Google_Adb, bUSB, Name, cmd, UUID);
+                    BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [Google adb]");
+                    OnConnectionCallBack(SearchEngine.SearchType.SearchType_Google_Adb, bUSB, model, key, UUID);
                 }
             }
             else
             {
-                BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + Name + "(" + cmd + ") via [Wi-Fi]"
+                BRIVERIADebug.WriteLine(LogType.Info, "[SetupWizard] select on model: " + model + "(" + key + ") via [Wi-Fi]"
                 );
-                OnConnectionCallBack(SearchEngine.SearchType.SearchType_WiFi, bUSB, Name, cmd, UUID);
+                OnConnectionCallBack(SearchEngine.SearchType.SearchType_WiFi, bUSB, model, key, UUID);
             }
         }
         #endregion
