@@ -80,16 +80,16 @@ namespace PCLinkService
             UpdateBlockListToFile();
             // Adding any app switches the notification setting to 2, the value that makes
             // IsAppBlock consult the list.
-            RegistryUtil.SetAndroidNotificationSettings(2);
+            RegistryUtil.SetAndroidNotificationSettings((int)NotificationSetting.CUSTOMIZED);
             BlockListChanged();
         }
 
         static public bool IsAppBlock(string packageName)
         {
             // Setting 1 blocks every app and 0 blocks none, whatever the list holds.
-            if (RegistryUtil.GetAndroidNotificationSettings() == 1)
+            if (RegistryUtil.GetAndroidNotificationSettings() == (int)NotificationSetting.BLOCK_ALL)
                 return true;
-            if (RegistryUtil.GetAndroidNotificationSettings() == 0)
+            if (RegistryUtil.GetAndroidNotificationSettings() == (int)NotificationSetting.RECEIVE_ALL)
                 return false;
 
             if (_BlockList == null)
