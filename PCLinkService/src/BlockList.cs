@@ -115,7 +115,7 @@ namespace PCLinkService
         /// Each index is removed in turn, so every removal shifts the later items. Indices must be
         /// given in descending order, or the wrong entries get removed.
         /// </summary>
-        static public void RemoveFromBlockList(List<int> tmpList)
+        static public void RemoveFromBlockList(List<int> indices)
         {
             if (_BlockList == null)
                 LoadBlockList();
@@ -123,9 +123,9 @@ namespace PCLinkService
             int i;
             lock(Lock)
             {
-                for (i = 0; i < tmpList.Count; i++)
+                for (i = 0; i < indices.Count; i++)
                 {
-                    _BlockList.RemoveAt(tmpList[i]);
+                    _BlockList.RemoveAt(indices[i]);
                 }
             }
             UpdateBlockListToFile();
