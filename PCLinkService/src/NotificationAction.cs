@@ -13,9 +13,9 @@ namespace PCLinkService
         public string title { get; set; }
         public BitmapImage icon { get; set; }
 
-        public NotificationAction(string t)
+        public NotificationAction(string actionTitle)
         {
-            title = t;
+            title = actionTitle;
         }
     }
 }
