@@ -76,7 +76,7 @@ namespace PCLinkService
             // Scale relative to a 1440-wide work area, clamped at 0.8. A 1280-wide area gives
             // 0.889, so the borders become about 35.6. A 1024-wide area gives 0.711, clamped to
             // 0.8.
-            double resolution = (double)workingArea.Right / 1440d;
+            double resolution = workingArea.Right / 1440d;
             // At 1440 or wider the window keeps full size; it is never enlarged.
             if (resolution >= 1)
                 return;
@@ -317,7 +317,7 @@ namespace PCLinkService
             const int WS_EX_TOOLWINDOW = 0x00000080;
 
             WindowInteropHelper helper = new WindowInteropHelper(this);
-            Int32 wl = (Int32)Win32.GetWindowLong(helper.Handle, GWL_EXSTYLE);
+            Int32 wl = Win32.GetWindowLong(helper.Handle, GWL_EXSTYLE);
             wl |= WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW;
             Win32.SetWindowLong(helper.Handle, GWL_EXSTYLE, wl);
             UpdateWindowPosition();
