@@ -988,7 +988,7 @@ namespace PCLinkService
 
 		public void ping()
 		{
-			long currentTimestampMs = DateTime.Now.Ticks / 10000L;
+			long currentTimestampMs = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 			if (mPingTimestampMs == -1L || (currentTimestampMs - mPingTimestampMs) > kPingMinIntervalMs)
 			{
 				NetworkStream ns = this.ns;
