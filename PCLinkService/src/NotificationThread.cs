@@ -206,12 +206,12 @@ namespace PCLinkService
 			NotificationMessage notiType = NotificationMessage.NOTI_POSTED;
 			MemoryStream icon = null;
 			actionsCount = 0;
-			var mRemoteEndPoint = new IPEndPoint(mRemoteIp, mRemotePort);
-			TcpClient mTcpClient = new TcpClient();
-				if (mTcpClient.Connected)
+			var remoteEndPoint = new IPEndPoint(mRemoteIp, mRemotePort);
+			TcpClient tcpClient = new TcpClient();
+				if (tcpClient.Connected)
 				{
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: already connected");
-                    mTcpClient.Client.Disconnect(true);                 
+                    tcpClient.Client.Disconnect(true);                 
 				}
 			int retryCount = 0;
 			do
@@ -219,7 +219,7 @@ namespace PCLinkService
 				try
 				{
                     BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: connect to " + mRemoteIp + ":" + mRemotePort);
-					mTcpClient.Connect(mRemoteEndPoint);
+					tcpClient.Connect(remoteEndPoint);
 				}
 				catch (Exception e)
 				{
@@ -244,9 +244,9 @@ namespace PCLinkService
 					Thread.Sleep(1000);
 				}
 				retryCount++;
-			} while(!mTcpClient.Connected && retryCount < 10);
+			} while(!tcpClient.Connected && retryCount < 10);
 
-			if (mTcpClient.Connected)
+			if (tcpClient.Connected)
 			{
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: " + mRemoteIp + ":" + mRemotePort + " connected");
 			}
@@ -255,27 +255,27 @@ namespace PCLinkService
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: connect failed");
 				ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.DISCONNECTED);
 				SendMessageToMainWindow(NotificationMessage.NOTI_THREAD_STOP);
-				mTcpClient.Close();
+				tcpClient.Close();
 				mTimer.Stop();
 				return;
 			}
 			ns = null;
             try
             {
-                ns = mTcpClient.GetStream();
+                ns = tcpClient.GetStream();
                 BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: mIsAndroidOldVersion:" + ConnectionManager.mIsAndroidOldVersion);
                 if (!ConnectionManager.mIsAndroidOldVersion)
                 {
-                    mTcpClient.ReceiveTimeout = 2000;
-                    SendPCNameToEnableConnect(mTcpClient);
-                    mTcpClient.ReceiveTimeout = 0;
+                    tcpClient.ReceiveTimeout = 2000;
+                    SendPCNameToEnableConnect(tcpClient);
+                    tcpClient.ReceiveTimeout = 0;
                 }
 
-                if (mIsReveiveThreadStart && mTcpClient.Connected)
+                if (mIsReveiveThreadStart && tcpClient.Connected)
                 {
                     mTimer.Start();
                 }
-				while (mIsReveiveThreadStart && mTcpClient.Connected)
+				while (mIsReveiveThreadStart && tcpClient.Connected)
 				{
                     type = ns.ReadByte();
                     data =new byte[4];
@@ -606,7 +606,7 @@ namespace PCLinkService
 				ns = null;
 			}
                 BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: close tcp client");
-            mTcpClient.Client.Close();
+            tcpClient.Client.Close();
 			ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.DISCONNECTED);
 			mDisconnectMirrorTimer.Stop();
 			mDisconnectMirrorTimer.Start();
