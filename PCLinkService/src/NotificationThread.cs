@@ -594,9 +594,9 @@ namespace PCLinkService
                     WriteStringToNetStream(NotificationType.STOP_THREAD, null);
                 }
 			}
-			catch (Exception e2)
+			catch (Exception e)
 			{
-				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e2.ToString());
+				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e.ToString());
 			}
 			Thread.Sleep(1000);
 			if (ns != null)
@@ -798,9 +798,9 @@ namespace PCLinkService
 
                 }
 			}
-			catch (Exception e2)
+			catch (Exception e)
 			{
-				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc SendPCNameToEnableConnect ex:" + e2.ToString());
+				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc SendPCNameToEnableConnect ex:" + e.ToString());
 				BRIVERIADebug.WriteLine(LogType.Error, "check uuid is "+ConnectionManager.m_ConnectInfo.UUID);
 				if (!ConnectionManager.IsConnected())
 				{
@@ -1002,9 +1002,9 @@ namespace PCLinkService
 						BRIVERIADebug.WriteLine(LogType.Info, "ping now!");
 						mPingTimestampMs = currentTimestampMs;
 					}
-					catch (Exception e1)
+					catch (Exception e)
 					{
-						BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e1.ToString());
+						BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e.ToString());
 						if (ns != null)
 						{
 							ns.Close();
