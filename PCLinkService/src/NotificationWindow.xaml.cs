@@ -76,14 +76,14 @@ namespace PCLinkService
             // Scale relative to a 1440-wide work area, clamped at 0.8. A 1280-wide area gives
             // 0.889, so the borders become about 35.6. A 1024-wide area gives 0.711, clamped to
             // 0.8.
-            double resolution = workingArea.Right / 1440d;
+            double scale = workingArea.Right / 1440d;
             // At 1440 or wider the window keeps full size; it is never enlarged.
-            if (resolution >= 1)
+            if (scale >= 1)
                 return;
-            resolution = (resolution < 0.8) ? 0.8 : resolution;
-            RightBorder *= resolution;
-            BottomBorder *= resolution;
-            LayoutTransform = new ScaleTransform(resolution, resolution);
+            scale = (scale < 0.8) ? 0.8 : scale;
+            RightBorder *= scale;
+            BottomBorder *= scale;
+            LayoutTransform = new ScaleTransform(scale, scale);
         }
 
         public void Reset()
