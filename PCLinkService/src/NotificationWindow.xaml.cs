@@ -437,7 +437,7 @@ namespace PCLinkService
         /// <summary>
         /// Any leftover timer is dropped before OnNotificationStay creates a new one.
         /// </summary>
-        private void OnFadeInCompleted(object sender, System.EventArgs events)
+        private void OnFadeInCompleted(object sender, System.EventArgs e)
         {
             FadeInStoryBoard.Completed -= OnFadeInCompleted;
             FadeInStoryBoard = null;
