@@ -89,7 +89,7 @@ namespace PCLinkService
 		private System.Timers.Timer mTimer = new System.Timers.Timer();
 		private System.Timers.Timer mDisconnectMirrorTimer = new System.Timers.Timer(10000);
 		private bool mIsReveiveThreadStart;
-		private string PC_ID;
+		private string mPCID;
 		private const long kPingMinIntervalMs = 5000L;
         private long mPingTimestampMs = -1L;
         NetworkStream ns;
@@ -137,7 +137,7 @@ namespace PCLinkService
 		}
 		public void Start()
 		{
-                PC_ID = ConnectionManager.m_PCID;
+                mPCID = ConnectionManager.m_PCID;
 			mIsReveiveThreadStart = true;
 			if (null == mReceiveThread)
 			{
@@ -636,7 +636,7 @@ namespace PCLinkService
 					if (!ConnectionManager.m_hasPCLinkManager)
 					{
 					    WriteStringToNetStream( NotificationType.PC_NAME, Environment.MachineName);
-						WriteStringToNetStream( NotificationType.PC_ID, PC_ID);
+						WriteStringToNetStream( NotificationType.PC_ID, mPCID);
 						BRIVERIADebug.WriteLine(LogType.Info, "After Send PC Name & PC_ID, ns.ReadByte()");
 					}
 					int type= ns.ReadByte();
