@@ -80,16 +80,16 @@ namespace PCLinkService
             UpdateBlockListToFile();
             // Adding any app switches the notification setting to 2, the value that makes
             // IsAppBlock consult the list.
-            RegistryUtil.SetAndroidNotificationSettings(2);
+            RegistryUtil.SetAndroidNotificationSettings((int)NotificationSetting.CUSTOMIZED);
             BlockListChanged();
         }
 
         static public bool IsAppBlock(string packageName)
         {
             // Setting 1 blocks every app and 0 blocks none, whatever the list holds.
-            if (RegistryUtil.GetAndroidNotificationSettings() == 1)
+            if (RegistryUtil.GetAndroidNotificationSettings() == (int)NotificationSetting.BLOCK_ALL)
                 return true;
-            if (RegistryUtil.GetAndroidNotificationSettings() == 0)
+            if (RegistryUtil.GetAndroidNotificationSettings() == (int)NotificationSetting.RECEIVE_ALL)
                 return false;
 
             if (_BlockList == null)
@@ -115,7 +115,7 @@ namespace PCLinkService
         /// Each index is removed in turn, so every removal shifts the later items. Indices must be
         /// given in descending order, or the wrong entries get removed.
         /// </summary>
-        static public void RemoveFromBlockList(List<int> tmpList)
+        static public void RemoveFromBlockList(List<int> indices)
         {
             if (_BlockList == null)
                 LoadBlockList();
@@ -123,9 +123,9 @@ namespace PCLinkService
             int i;
             lock(Lock)
             {
-                for (i = 0; i < tmpList.Count; i++)
+                for (i = 0; i < indices.Count; i++)
                 {
-                    _BlockList.RemoveAt(tmpList[i]);
+                    _BlockList.RemoveAt(indices[i]);
                 }
             }
             UpdateBlockListToFile();

@@ -89,7 +89,7 @@ namespace PCLinkService
 		private System.Timers.Timer mTimer = new System.Timers.Timer();
 		private System.Timers.Timer mDisconnectMirrorTimer = new System.Timers.Timer(10000);
 		private bool mIsReveiveThreadStart;
-		private string PC_ID;
+		private string mPCID;
 		private const long kPingMinIntervalMs = 5000L;
         private long mPingTimestampMs = -1L;
         NetworkStream ns;
@@ -137,7 +137,7 @@ namespace PCLinkService
 		}
 		public void Start()
 		{
-                PC_ID = ConnectionManager.m_PCID;
+                mPCID = ConnectionManager.m_PCID;
 			mIsReveiveThreadStart = true;
 			if (null == mReceiveThread)
 			{
@@ -206,12 +206,12 @@ namespace PCLinkService
 			NotificationMessage notiType = NotificationMessage.NOTI_POSTED;
 			MemoryStream icon = null;
 			actionsCount = 0;
-			var mRemoteEndPoint = new IPEndPoint(mRemoteIp, mRemotePort);
-			TcpClient mTcpClient = new TcpClient();
-				if (mTcpClient.Connected)
+			var remoteEndPoint = new IPEndPoint(mRemoteIp, mRemotePort);
+			TcpClient tcpClient = new TcpClient();
+				if (tcpClient.Connected)
 				{
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: already connected");
-                    mTcpClient.Client.Disconnect(true);                 
+                    tcpClient.Client.Disconnect(true);                 
 				}
 			int retryCount = 0;
 			do
@@ -219,7 +219,7 @@ namespace PCLinkService
 				try
 				{
                     BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: connect to " + mRemoteIp + ":" + mRemotePort);
-					mTcpClient.Connect(mRemoteEndPoint);
+					tcpClient.Connect(remoteEndPoint);
 				}
 				catch (Exception e)
 				{
@@ -244,9 +244,9 @@ namespace PCLinkService
 					Thread.Sleep(1000);
 				}
 				retryCount++;
-			} while(!mTcpClient.Connected && retryCount < 10);
+			} while(!tcpClient.Connected && retryCount < 10);
 
-			if (mTcpClient.Connected)
+			if (tcpClient.Connected)
 			{
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: " + mRemoteIp + ":" + mRemotePort + " connected");
 			}
@@ -255,27 +255,27 @@ namespace PCLinkService
                 BRIVERIADebug.WriteLine(LogType.Info, "Notification thread: connect failed");
 				ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.DISCONNECTED);
 				SendMessageToMainWindow(NotificationMessage.NOTI_THREAD_STOP);
-				mTcpClient.Close();
+				tcpClient.Close();
 				mTimer.Stop();
 				return;
 			}
 			ns = null;
             try
             {
-                ns = mTcpClient.GetStream();
+                ns = tcpClient.GetStream();
                 BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: mIsAndroidOldVersion:" + ConnectionManager.mIsAndroidOldVersion);
                 if (!ConnectionManager.mIsAndroidOldVersion)
                 {
-                    mTcpClient.ReceiveTimeout = 2000;
-                    SendPCNameToEnableConnect(mTcpClient);
-                    mTcpClient.ReceiveTimeout = 0;
+                    tcpClient.ReceiveTimeout = 2000;
+                    SendPCNameToEnableConnect(tcpClient);
+                    tcpClient.ReceiveTimeout = 0;
                 }
 
-                if (mIsReveiveThreadStart && mTcpClient.Connected)
+                if (mIsReveiveThreadStart && tcpClient.Connected)
                 {
                     mTimer.Start();
                 }
-				while (mIsReveiveThreadStart && mTcpClient.Connected)
+				while (mIsReveiveThreadStart && tcpClient.Connected)
 				{
                     type = ns.ReadByte();
                     data =new byte[4];
@@ -594,9 +594,9 @@ namespace PCLinkService
                     WriteStringToNetStream(NotificationType.STOP_THREAD, null);
                 }
 			}
-			catch (Exception e2)
+			catch (Exception e)
 			{
-				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e2.ToString());
+				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e.ToString());
 			}
 			Thread.Sleep(1000);
 			if (ns != null)
@@ -606,7 +606,7 @@ namespace PCLinkService
 				ns = null;
 			}
                 BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: close tcp client");
-            mTcpClient.Client.Close();
+            tcpClient.Client.Close();
 			ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_Notification, ConnectionManager.FunctionConnectState.DISCONNECTED);
 			mDisconnectMirrorTimer.Stop();
 			mDisconnectMirrorTimer.Start();
@@ -636,7 +636,7 @@ namespace PCLinkService
 					if (!ConnectionManager.m_hasPCLinkManager)
 					{
 					    WriteStringToNetStream( NotificationType.PC_NAME, Environment.MachineName);
-						WriteStringToNetStream( NotificationType.PC_ID, PC_ID);
+						WriteStringToNetStream( NotificationType.PC_ID, mPCID);
 						BRIVERIADebug.WriteLine(LogType.Info, "After Send PC Name & PC_ID, ns.ReadByte()");
 					}
 					int type= ns.ReadByte();
@@ -798,9 +798,9 @@ namespace PCLinkService
 
                 }
 			}
-			catch (Exception e2)
+			catch (Exception e)
 			{
-				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc SendPCNameToEnableConnect ex:" + e2.ToString());
+				BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc SendPCNameToEnableConnect ex:" + e.ToString());
 				BRIVERIADebug.WriteLine(LogType.Error, "check uuid is "+ConnectionManager.m_ConnectInfo.UUID);
 				if (!ConnectionManager.IsConnected())
 				{
@@ -988,7 +988,7 @@ namespace PCLinkService
 
 		public void ping()
 		{
-			long currentTimestampMs = DateTime.Now.Ticks / 10000L;
+			long currentTimestampMs = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 			if (mPingTimestampMs == -1L || (currentTimestampMs - mPingTimestampMs) > kPingMinIntervalMs)
 			{
 				NetworkStream ns = this.ns;
@@ -1002,9 +1002,9 @@ namespace PCLinkService
 						BRIVERIADebug.WriteLine(LogType.Info, "ping now!");
 						mPingTimestampMs = currentTimestampMs;
 					}
-					catch (Exception e1)
+					catch (Exception e)
 					{
-						BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e1.ToString());
+						BRIVERIADebug.WriteLine(LogType.Info, "NotificationThread: ReceiveThreadProc ex:"+e.ToString());
 						if (ns != null)
 						{
 							ns.Close();
