@@ -88,7 +88,7 @@ namespace PCLinkService
 
             WindowInteropHelper wndInterHelper = new WindowInteropHelper(this);
             // WS_EX_TOOLWINDOW keeps this hidden window off the taskbar and out of Alt+Tab.
-            int exStyle = (int)Win32.GetWindowLong(wndInterHelper.Handle, (int)Win32.GetWindowLongFields.GWL_EXSTYLE);
+            int exStyle = Win32.GetWindowLong(wndInterHelper.Handle, (int)Win32.GetWindowLongFields.GWL_EXSTYLE);
             exStyle |= (int)Win32.WindowStylesEx.WS_EX_TOOLWINDOW;
             Win32.SetWindowLong(wndInterHelper.Handle, (int)Win32.GetWindowLongFields.GWL_EXSTYLE, exStyle);                        
 
