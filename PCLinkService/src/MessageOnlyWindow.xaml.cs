@@ -47,8 +47,8 @@ namespace PCLinkService
             // Lets WM_COPYDATA from other processes through the window message filter, even from
             // lower-integrity processes; without it their messages to this window are dropped.
             ChangeWindowMessageFilter(WM_COPYDATA, MSGFLT_ADD);
-            int WM_LANGUAGE_CHANGED = 0x49;
-            ChangeWindowMessageFilter((uint)WM_LANGUAGE_CHANGED, MSGFLT_ADD);
+            int WM_COPYGLOBALDATA = 0x49;
+            ChangeWindowMessageFilter((uint)WM_COPYGLOBALDATA, MSGFLT_ADD);
 
             
             // check for upgrade service
