@@ -37,11 +37,11 @@ namespace PCLinkService
         public delegate void SendMessage(SystemTray.SystemTrayState state, Object data, bool bUSB);
         public event SendMessage SendMessageToSystemTray
         {
-            add { dw += value; }
-            remove { dw -= value; }
+            add { mSendMessageToSystemTray += value; }
+            remove { mSendMessageToSystemTray -= value; }
         }
 
-        private SendMessage dw;
+        private SendMessage mSendMessageToSystemTray;
         private Window m_wMainWnd;
         private SettingsWnd m_SettingsWnd;
         private List<string> tempFileList_contextmenu = new List<string>();
@@ -447,15 +447,15 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// dw is invoked with no null check, so a SendMessageToSystemTray subscriber must be
-        /// attached before any connection callback fires.
+        /// mSendMessageToSystemTray is invoked with no null check, so a SendMessageToSystemTray
+        /// subscriber must be attached before any connection callback fires.
         /// </summary>
         private void onDeviceConnecttionCallBack(bool bUSB, bool bConnected)
         {
             m_USB = bUSB;
             if (bConnected)
             {
-                dw(SystemTray.SystemTrayState.State_DeviceConnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
+                mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceConnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
             }
             else
             {
@@ -507,13 +507,13 @@ namespace PCLinkService
                 // Clearing the feature set makes the next connection read fresh bits before it
                 // starts channels.
                 RegistryUtil.SetAndroidFeatureSet(0);
-                dw(SystemTray.SystemTrayState.State_DeviceDisconnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
+                mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceDisconnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
             }
         }
 
         private void onDeviceConnectingCallBack(bool bUSB)
         {
-            dw(SystemTray.SystemTrayState.State_DeviceConnecting, ConnectionManager.m_ConnectInfo.Model, bUSB);
+            mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceConnecting, ConnectionManager.m_ConnectInfo.Model, bUSB);
         }
 
         private void onLaunchSettingsCallBack()
@@ -714,11 +714,11 @@ namespace PCLinkService
                     break;
 
                 case NotificationMessage.NOTI_HIDE_HISTORY_ITEM:
-                    dw(SystemTray.SystemTrayState.State_UnDisplayHistroyItem, null, true);
+                    mSendMessageToSystemTray(SystemTray.SystemTrayState.State_UnDisplayHistroyItem, null, true);
                     break;
 
                 case NotificationMessage.NOTI_SHOW_HISTORY_ITEM:
-                    dw(SystemTray.SystemTrayState.State_DisplayHistroyItem, null, true);
+                    mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DisplayHistroyItem, null, true);
                     break;
             case NotificationMessage.NOTI_STOP_APP_NOTI:
                 break;
