@@ -413,10 +413,10 @@ namespace PCLinkService
             int port_noti = ConnectionManager.m_ConnectInfo.iServiceNotification;
             int port_filetrans = ConnectionManager.m_ConnectInfo.iServiceFileTransfer;
             int featureSet = RegistryUtil.GetAndroidFeatureSet();
-            bool blMirror = ((featureSet & 512) == 512);
+            bool blNotification = ((featureSet & 512) == 512);
             bool blFileTransfer = ((featureSet & 1024) == 1024);
 
-            if (blMirror && mNotificationThread == null)
+            if (blNotification && mNotificationThread == null)
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "new notification thread 2");
                 mNotificationThread = new NotificationThread(strIPAddress, port_noti);
@@ -635,12 +635,12 @@ namespace PCLinkService
                     BRIVERIADebug.WriteLine(LogType.Info, " NotificationMessage.NOTI_THREAD_STOP :  mNotificationThread = null;");
 
                     int featureSet = RegistryUtil.GetAndroidFeatureSet();
-                    bool blMirror = ((featureSet & 512) == 512);
+                    bool blNotification = ((featureSet & 512) == 512);
 
                     //wait 5 second to see mirror function recovery itself
                     System.Threading.Thread.Sleep(5000);
 
-                    if (blMirror)
+                    if (blNotification)
                     {
                         if (ConnectionManager.m_FunctionState.MirrorEnabled == ConnectionManager.FunctionConnectState.CONNECTED)
                         {
