@@ -413,8 +413,8 @@ namespace PCLinkService
             int port_noti = ConnectionManager.m_ConnectInfo.iServiceNotification;
             int port_filetrans = ConnectionManager.m_ConnectInfo.iServiceFileTransfer;
             int featureSet = RegistryUtil.GetAndroidFeatureSet();
-            bool blNotification = ((featureSet & 512) == 512);
-            bool blFileTransfer = ((featureSet & 1024) == 1024);
+            bool blNotification = ((featureSet & Features.SUPPORT_NOTIFICATION) == Features.SUPPORT_NOTIFICATION);
+            bool blFileTransfer = ((featureSet & Features.SUPPORT_FILETRANSFER) == Features.SUPPORT_FILETRANSFER);
 
             if (blNotification && mNotificationThread == null)
             {
@@ -635,7 +635,7 @@ namespace PCLinkService
                     BRIVERIADebug.WriteLine(LogType.Info, " NotificationMessage.NOTI_THREAD_STOP :  mNotificationThread = null;");
 
                     int featureSet = RegistryUtil.GetAndroidFeatureSet();
-                    bool blNotification = ((featureSet & 512) == 512);
+                    bool blNotification = ((featureSet & Features.SUPPORT_NOTIFICATION) == Features.SUPPORT_NOTIFICATION);
 
                     //wait 5 second to see mirror function recovery itself
                     System.Threading.Thread.Sleep(5000);
@@ -753,7 +753,7 @@ namespace PCLinkService
                     ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_FileTransfer, ConnectionManager.FunctionConnectState.DISCONNECTED);
 
                     int featureSet = RegistryUtil.GetAndroidFeatureSet();
-                    bool blFileTrasnfer = ((featureSet & 1024) == 1024);
+                    bool blFileTrasnfer = ((featureSet & Features.SUPPORT_FILETRANSFER) == Features.SUPPORT_FILETRANSFER);
 
                     if (blFileTrasnfer)
                     {
