@@ -132,7 +132,7 @@ namespace PCLinkService
                 }
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_TransferData)
                 {
-                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(67, "");
+                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(NotificationThread.GAType.GA_FILETRANSFER, "");
                     PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_File_Transfer(true);
                     BRIVERIADebug.WriteLine(LogType.Normal, "cmd: Command_TransferData");
                     BRIVERIADebug.WriteLine(LogType.Normal, "TransferData = " + cds.lpData);
@@ -221,7 +221,7 @@ namespace PCLinkService
                             }
                         }
                         mfileTransferTimer.Start();
-                        PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(67, "");
+                        PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(NotificationThread.GAType.GA_FILETRANSFER, "");
                         PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_File_Transfer(false);
 
                     }
@@ -263,7 +263,7 @@ namespace PCLinkService
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_ShowSettingWnd)
                 {
                     BRIVERIADebug.WriteLine(LogType.Info, "cmd: Command_ShowSettingWnd");
-                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_Settings_Launch(2);
+                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_Settings_Launch((int)PCLinkService.GoogleAnalytics.SettingsStartFrom.MirrorWindow);
                     showSettingWnd();
                 }
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_UpdateTrustDevice)
