@@ -263,8 +263,7 @@ namespace PCLinkService
 
                 if (fetched > 0)
                 {
-                    PortableDeviceObject o1 = WrapObject(properties, objectId);
-                    parent.Files.Add(o1);
+                    parent.Files.Add(WrapObject(properties, objectId));
                 }
             } while (fetched > 0);
         }
@@ -318,8 +317,7 @@ namespace PCLinkService
         /// </summary>
         public void GetInternalStorageContents()
         {
-            PortableDeviceFolder folder = GetObjectContents(internalStorageObjectId);
-            internalRoot = folder;
+            internalRoot = GetObjectContents(internalStorageObjectId);
         }
 
         /// <summary>
