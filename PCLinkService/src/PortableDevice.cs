@@ -157,7 +157,7 @@ namespace PCLinkService
         public delegate void SendMessage(int transferedbytes);
 
         /// <summary>
-        /// Returns the WindowsPortableDeviceLib.PortableDeviceClass that is associated
+        /// Returns the PortableDeviceApiLib.PortableDeviceClass that is associated
         /// with this device.  Advanced users may use this to call native WPD APIs.
         /// </summary>
         internal PortableDeviceClass PortableDeviceClass
