@@ -37,11 +37,11 @@ namespace PCLinkService
         public delegate void SendMessage(SystemTray.SystemTrayState state, Object data, bool bUSB);
         public event SendMessage SendMessageToSystemTray
         {
-            add { dw += value; }
-            remove { dw -= value; }
+            add { mSendMessageToSystemTray += value; }
+            remove { mSendMessageToSystemTray -= value; }
         }
 
-        private SendMessage dw;
+        private SendMessage mSendMessageToSystemTray;
         private Window m_wMainWnd;
         private SettingsWnd m_SettingsWnd;
         private List<string> tempFileList_contextmenu = new List<string>();
@@ -132,7 +132,7 @@ namespace PCLinkService
                 }
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_TransferData)
                 {
-                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(67, "");
+                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(NotificationThread.GAType.GA_FILETRANSFER, "");
                     PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_File_Transfer(true);
                     BRIVERIADebug.WriteLine(LogType.Normal, "cmd: Command_TransferData");
                     BRIVERIADebug.WriteLine(LogType.Normal, "TransferData = " + cds.lpData);
@@ -221,7 +221,7 @@ namespace PCLinkService
                             }
                         }
                         mfileTransferTimer.Start();
-                        PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(67, "");
+                        PCLinkService.GoogleAnalytics.BriveriaAnalytics.UpdateGAEventFromOther(NotificationThread.GAType.GA_FILETRANSFER, "");
                         PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_File_Transfer(false);
 
                     }
@@ -263,7 +263,7 @@ namespace PCLinkService
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_ShowSettingWnd)
                 {
                     BRIVERIADebug.WriteLine(LogType.Info, "cmd: Command_ShowSettingWnd");
-                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_Settings_Launch(2);
+                    PCLinkService.GoogleAnalytics.BriveriaAnalytics.GAEvent_Settings_Launch((int)PCLinkService.GoogleAnalytics.SettingsStartFrom.MirrorWindow);
                     showSettingWnd();
                 }
                 else if (cds.dwData == (IntPtr)PCLinkCommandType.Command_UpdateTrustDevice)
@@ -413,10 +413,10 @@ namespace PCLinkService
             int port_noti = ConnectionManager.m_ConnectInfo.iServiceNotification;
             int port_filetrans = ConnectionManager.m_ConnectInfo.iServiceFileTransfer;
             int featureSet = RegistryUtil.GetAndroidFeatureSet();
-            bool blMirror = ((featureSet & 512) == 512);
-            bool blFileTransfer = ((featureSet & 1024) == 1024);
+            bool blNotification = ((featureSet & Features.SUPPORT_NOTIFICATION) == Features.SUPPORT_NOTIFICATION);
+            bool blFileTransfer = ((featureSet & Features.SUPPORT_FILETRANSFER) == Features.SUPPORT_FILETRANSFER);
 
-            if (blMirror && mNotificationThread == null)
+            if (blNotification && mNotificationThread == null)
             {
                 BRIVERIADebug.WriteLine(LogType.Info, "new notification thread 2");
                 mNotificationThread = new NotificationThread(strIPAddress, port_noti);
@@ -447,15 +447,15 @@ namespace PCLinkService
         }
 
         /// <summary>
-        /// dw is invoked with no null check, so a SendMessageToSystemTray subscriber must be
-        /// attached before any connection callback fires.
+        /// mSendMessageToSystemTray is invoked with no null check, so a SendMessageToSystemTray
+        /// subscriber must be attached before any connection callback fires.
         /// </summary>
         private void onDeviceConnecttionCallBack(bool bUSB, bool bConnected)
         {
             m_USB = bUSB;
             if (bConnected)
             {
-                dw(SystemTray.SystemTrayState.State_DeviceConnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
+                mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceConnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
             }
             else
             {
@@ -507,13 +507,13 @@ namespace PCLinkService
                 // Clearing the feature set makes the next connection read fresh bits before it
                 // starts channels.
                 RegistryUtil.SetAndroidFeatureSet(0);
-                dw(SystemTray.SystemTrayState.State_DeviceDisconnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
+                mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceDisconnected, ConnectionManager.m_ConnectInfo.Model, bUSB);
             }
         }
 
         private void onDeviceConnectingCallBack(bool bUSB)
         {
-            dw(SystemTray.SystemTrayState.State_DeviceConnecting, ConnectionManager.m_ConnectInfo.Model, bUSB);
+            mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DeviceConnecting, ConnectionManager.m_ConnectInfo.Model, bUSB);
         }
 
         private void onLaunchSettingsCallBack()
@@ -635,12 +635,12 @@ namespace PCLinkService
                     BRIVERIADebug.WriteLine(LogType.Info, " NotificationMessage.NOTI_THREAD_STOP :  mNotificationThread = null;");
 
                     int featureSet = RegistryUtil.GetAndroidFeatureSet();
-                    bool blMirror = ((featureSet & 512) == 512);
+                    bool blNotification = ((featureSet & Features.SUPPORT_NOTIFICATION) == Features.SUPPORT_NOTIFICATION);
 
                     //wait 5 second to see mirror function recovery itself
                     System.Threading.Thread.Sleep(5000);
 
-                    if (blMirror)
+                    if (blNotification)
                     {
                         if (ConnectionManager.m_FunctionState.MirrorEnabled == ConnectionManager.FunctionConnectState.CONNECTED)
                         {
@@ -714,11 +714,11 @@ namespace PCLinkService
                     break;
 
                 case NotificationMessage.NOTI_HIDE_HISTORY_ITEM:
-                    dw(SystemTray.SystemTrayState.State_UnDisplayHistroyItem, null, true);
+                    mSendMessageToSystemTray(SystemTray.SystemTrayState.State_UnDisplayHistroyItem, null, true);
                     break;
 
                 case NotificationMessage.NOTI_SHOW_HISTORY_ITEM:
-                    dw(SystemTray.SystemTrayState.State_DisplayHistroyItem, null, true);
+                    mSendMessageToSystemTray(SystemTray.SystemTrayState.State_DisplayHistroyItem, null, true);
                     break;
             case NotificationMessage.NOTI_STOP_APP_NOTI:
                 break;
@@ -753,7 +753,7 @@ namespace PCLinkService
                     ConnectionManager.UpdateFunctionState(ConnectionManager.FunctionType.Fun_FileTransfer, ConnectionManager.FunctionConnectState.DISCONNECTED);
 
                     int featureSet = RegistryUtil.GetAndroidFeatureSet();
-                    bool blFileTrasnfer = ((featureSet & 1024) == 1024);
+                    bool blFileTrasnfer = ((featureSet & Features.SUPPORT_FILETRANSFER) == Features.SUPPORT_FILETRANSFER);
 
                     if (blFileTrasnfer)
                     {
